@@ -186,8 +186,8 @@ namespace Illustrator2BrisaRa.App
                         // its own. Quantity is truncated to an int and negatives clamp to 0, so
                         // 2.7 becomes 2 and -3 becomes 0.
                         if (!string.IsNullOrWhiteSpace(qty.Text)) r.Quantity = Math.Max(0, (int)Ui.ParseNumber(qty.Text));
-                        if (!string.IsNullOrWhiteSpace(wBox.Text)) r.WidthMm = Ui.ParseNumber(wBox.Text);
-                        if (!string.IsNullOrWhiteSpace(hBox.Text)) r.HeightMm = Ui.ParseNumber(hBox.Text);
+                        if (!string.IsNullOrWhiteSpace(wBox.Text)) r.WidthMm = (double)Ui.ParseNumber(wBox.Text);
+                        if (!string.IsNullOrWhiteSpace(hBox.Text)) r.HeightMm = (double)Ui.ParseNumber(hBox.Text);
                     }
                     refresh();
                 });
@@ -215,8 +215,8 @@ namespace Illustrator2BrisaRa.App
                     List<string> notes;
                     // An empty height box passes null, which the form describes as unlimited
                     // length.
-                    List<BaskiNestPage> pages = BaskiRunner.Plan(sel, Ui.ParseNumber(sheetW.Text),
-                        string.IsNullOrWhiteSpace(sheetH.Text) ? (double?)null : Ui.ParseNumber(sheetH.Text), Ui.ParseNumber(gap.Text), out notes);
+                    List<BaskiNestPage> pages = BaskiRunner.Plan(sel, (double)Ui.ParseNumber(sheetW.Text),
+                        string.IsNullOrWhiteSpace(sheetH.Text) ? (double?)null : (double)Ui.ParseNumber(sheetH.Text), (double)Ui.ParseNumber(gap.Text), out notes);
                     // Declining the prompt returns before Build, so no new document is created.
                     if (pages.Count > 1 && !Ui.Confirm(ctx.Owner, "İçerik tek sayfaya sığmıyor; " + pages.Count + " sayfa oluşturulacak. Devam?", "Baskı Birleştir")) return;
                     Dictionary<string, object> res = BaskiRunner.Build(ctx.Ai, pages);

@@ -200,11 +200,11 @@ namespace Illustrator2BrisaRa.App {
         /// <summary>
         /// Throws if the text is not numeric or is zero or below.
         /// </summary>
-        private static double Positive(string text, string name) { double v; try { v = Ui.ParseNumber(text); } catch { throw new InvalidOperationException(name + " sayısal olmalıdır."); } if (v <= 0) throw new InvalidOperationException(name + " sıfırdan büyük olmalıdır."); return v; }
+        private static double Positive(string text, string name) { double v; try { v = (double)Ui.ParseNumber(text); } catch { throw new InvalidOperationException(name + " sayısal olmalıdır."); } if (v <= 0) throw new InvalidOperationException(name + " sıfırdan büyük olmalıdır."); return v; }
         /// <summary>
         /// Like `Positive`, but zero is accepted.
         /// </summary>
-        private static double NonNegative(string text, string name) { double v; try { v = Ui.ParseNumber(text); } catch { throw new InvalidOperationException(name + " sayısal olmalıdır."); } if (v < 0) throw new InvalidOperationException(name + " sıfırdan küçük olamaz."); return v; }
+        private static double NonNegative(string text, string name) { double v; try { v = (double)Ui.ParseNumber(text); } catch { throw new InvalidOperationException(name + " sayısal olmalıdır."); } if (v < 0) throw new InvalidOperationException(name + " sıfırdan küçük olamaz."); return v; }
         private readonly System.Collections.ObjectModel.ObservableCollection<DtfRow> _held = new System.Collections.ObjectModel.ObservableCollection<DtfRow>();
         /// <summary>
         /// Ids start at 1 and only ever grow, so a removed row's id is never given out again by

@@ -46,12 +46,12 @@ namespace Illustrator2BrisaRa.App
                         Dictionary<string, object> origin = ctx.Ai.Call("artboardOrigin()");
                         // The code is placed 10 mm in from the artboard's left and top edges: with
                         // left 0, bottom 0 and heightMm 100, x is 10 and topY is 90.
-                        double x = CalculatorKeys.Number(origin, "left") + 10;
-                        double topY = CalculatorKeys.Number(origin, "bottom") + CalculatorKeys.Number(origin, "heightMm") - 10;
+                        double x = (double)(CalculatorKeys.Number(origin, "left") + 10);
+                        double topY = (double)(CalculatorKeys.Number(origin, "bottom") + CalculatorKeys.Number(origin, "heightMm") - 10);
                         // The combo's selected index is cast straight to QrEcc, so the item order
                         // L, M, Q, H must stay aligned with that enum; the quiet-zone value is
                         // truncated, so 2.7 modules becomes 2.
-                        int rects = QrDraw.Draw(ctx.Ai, qrText.Text, (QrEcc)qrEcc.SelectedIndex, Ui.ParseNumber(qrSide.Text), (int)Ui.ParseNumber(qrQuiet.Text), x, topY);
+                        int rects = QrDraw.Draw(ctx.Ai, qrText.Text, (QrEcc)qrEcc.SelectedIndex, (double)Ui.ParseNumber(qrSide.Text), (int)Ui.ParseNumber(qrQuiet.Text), x, topY);
                         ctx.Status("QR çizildi (" + rects + " şerit, artboard sol-üst köşesine 10 mm içeride). Gerekirse taşıyın.");
                     });
                 }, "Aynı QrEncoder (sürüm 1–40); tek bileşik yol, siyah.")));

@@ -163,7 +163,7 @@ namespace Illustrator2BrisaRa.App
                 // Checks run in order: the text must parse, integer fields must have no fraction,
                 // and the value may be zero but not negative; each failure shows its message and
                 // keeps the dialog open.
-                try { value = Ui.ParseNumber(raw); }
+                try { value = (double)Ui.ParseNumber(raw); }
                 catch { error.Text = "Sayısal bir değer yazın (ör. 12,5)."; error.Visibility = Visibility.Visible; return; }
                 if (integer && value != Math.Truncate(value)) { error.Text = "Bu alan tam sayı ister."; error.Visibility = Visibility.Visible; return; }
                 if (value < 0) { error.Text = "Değer sıfırdan küçük olamaz."; error.Visibility = Visibility.Visible; return; }

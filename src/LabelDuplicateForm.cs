@@ -177,7 +177,7 @@ namespace Illustrator2BrisaRa.App
             value = 0;
             try
             {
-                value = Ui.ParseNumber(text);
+                value = (double)Ui.ParseNumber(text);
                 return !double.IsNaN(value) && !double.IsInfinity(value);
             }
             catch { return false; }
@@ -190,8 +190,8 @@ namespace Illustrator2BrisaRa.App
         private static void GetLabelCutSizeMm(HostContext ctx, out double widthMm, out double heightMm, out int count)
         {
             var info = ctx.Ai.Call("labelSource()");
-            widthMm = Math.Round(CalculatorKeys.Number(info, "widthMm"), 1, MidpointRounding.ToEven);
-            heightMm = Math.Round(CalculatorKeys.Number(info, "heightMm"), 1, MidpointRounding.ToEven);
+            widthMm = (double)Math.Round(CalculatorKeys.Number(info, "widthMm"), 1, MidpointRounding.ToEven);
+            heightMm = (double)Math.Round(CalculatorKeys.Number(info, "heightMm"), 1, MidpointRounding.ToEven);
             // The cast truncates the count toward zero.
             count = (int)CalculatorKeys.Number(info, "count");
         }

@@ -11,7 +11,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Ai2BrisaRa.Core;
 
 namespace Illustrator2BrisaRa.App
 {

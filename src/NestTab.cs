@@ -150,10 +150,10 @@ namespace Illustrator2BrisaRa.App
                     var options = new NestOptions
                     {
                         CellMm = cells[Math.Max(0, cell.SelectedIndex)],
-                        SpacingMm = Ui.ParseNumber(gap.Text),
-                        MarginMm = Ui.ParseNumber(margin.Text),
-                        StepDeg = Ui.ParseNumber(angle.Text),
-                        Seconds = Ui.ParseNumber(seconds.Text),
+                        SpacingMm = (double)Ui.ParseNumber(gap.Text),
+                        MarginMm = (double)Ui.ParseNumber(margin.Text),
+                        StepDeg = (double)Ui.ParseNumber(angle.Text),
+                        Seconds = (double)Ui.ParseNumber(seconds.Text),
                         Quantity = (int)Ui.ParseNumber(qty.Text),
                         Fill = sample.IsChecked == true,
                         AllowInside = inside.IsChecked == true,

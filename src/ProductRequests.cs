@@ -12,7 +12,7 @@ namespace Illustrator2BrisaRa.App
 {
     internal static class ProductRequests
     {
-        internal static BrisaRaProductCreateRequest BuildCreate(Guid customerId, string name, string code, BrisaRaLookupItem group, BrisaRaLookupItem brand, BrisaRaLookupItem unit, BrisaRaLookupItem tax, BrisaRaLookupItem template, decimal widthMm, decimal heightMm, decimal manualPrice, decimal purchasePrice, string description, string imageUrl, bool ecommerce, List<BrisaRaAttributeSelection> attributes, string referenceCurrency = null, decimal? referencePrice = null)
+        internal static BrisaRaProductCreateRequest BuildCreate(Guid customerId, string name, string code, BrisaRaLookupItem group, BrisaRaLookupItem brand, BrisaRaLookupItem unit, BrisaRaLookupItem tax, BrisaRaLookupItem template, decimal widthMm, decimal heightMm, decimal manualPrice, decimal purchasePrice, string description, string imageUrl, bool ecommerce, List<BrisaRaAttributeSelection> attributes = null, string referenceCurrency = null, decimal? referencePrice = null)
         {
             // Checks stop at the first failure, so the message names the first missing field;
             // group and brand are optional and go out as Guid.Empty.

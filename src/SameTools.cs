@@ -53,7 +53,7 @@ namespace Illustrator2BrisaRa.App
             if(busy) return;
             try{
               busy=true;
-              double g=Ui.ParseNumber(gap.Text);
+              double g=(double)Ui.ParseNumber(gap.Text);
               if(g<0)return;
               if(source=="Count"){
                 int n=(int)Ui.ParseNumber(count.Text);
@@ -63,7 +63,7 @@ namespace Illustrator2BrisaRa.App
                 length.Text=total.ToString("0.###",CultureInfo.CurrentCulture);
                 status.Text=(horizontal?"Yatay: ":"Dikey: ")+n.ToString()+" obje için "+length.Text+" mm.";
               }else{
-                double total=Ui.ParseNumber(length.Text);
+                double total=(double)Ui.ParseNumber(length.Text);
                 if(total<=0)return;
                 // Inverts the count formula and rounds down so the items always fit. A total of 70
                 // with size 20 and gap 5 gives (70+5)/(20+5) = 3. A total of 69 gives 74/25 =
@@ -125,8 +125,8 @@ namespace Illustrator2BrisaRa.App
         // The result is discarded here.
         ctx.Ai.Call("sizeOfSelection()");
         // Each key matches its caption, so a remembered choice is tied to that caption text.
-        var width=Check("En","En",true),height=Check("Boy","Boy",true),ow=Check("Çizgi kalınlığı","Çizgi kalınlığı",true),oc=Check("Çizgi rengi","Çizgi rengi",true),fc=Check("Dolgu rengi","Dolgu rengi",true),type=Check("Obje türü","Obje türü",true);
-        var text=Check("Metin içeriği","Metin içeriği",false),curve=Check("Eğri yapısı","Eğri yapısı",false),group=Check("Grup yapısı","Grup yapısı",false),deep=Check("Grupların içinde","Grupların içinde de aransın mı?",false,new Thickness(0,8,0,3));
+        CheckBox width=Check("En","En",true),height=Check("Boy","Boy",true),ow=Check("Çizgi kalınlığı","Çizgi kalınlığı",true),oc=Check("Çizgi rengi","Çizgi rengi",true),fc=Check("Dolgu rengi","Dolgu rengi",true),type=Check("Obje türü","Obje türü",true);
+        CheckBox text=Check("Metin içeriği","Metin içeriği",false),curve=Check("Eğri yapısı","Eğri yapısı",false),group=Check("Grup yapısı","Grup yapısı",false),deep=Check("Grupların içinde","Grupların içinde de aransın mı?",false,new Thickness(0,8,0,3));
         // The deep option is left out of this array, so it does not count toward the at-least-one
         // rule and is passed to the host as a separate second argument.
         var checks=new[]{width,height,ow,oc,fc,type,text,curve,group};
@@ -174,7 +174,7 @@ namespace Illustrator2BrisaRa.App
         // and 0.5 loads as 1.5.
         try{double loaded;if(File.Exists(closenessPath)&&double.TryParse(File.ReadAllText(closenessPath).Trim(),NumberStyles.Float,CultureInfo.InvariantCulture,out loaded)&&!double.IsNaN(loaded))closenessValue=Math.Max(1.5,Math.Min(30,loaded));}catch{}
         Func<string,TextBox> box=text=>new TextBox{Text=text,Height=32,Margin=new Thickness(0,3,0,3),Padding=new Thickness(6,3,6,3)};
-        var count=box("47"),size=box("20"),gap=box("1"),width=box("1000");
+        TextBox count=box("47"),size=box("20"),gap=box("1"),width=box("1000");
         var closeness=new Slider{Minimum=1.5,Maximum=30,Value=closenessValue,TickFrequency=.5,IsSnapToTickEnabled=true,Width=118,VerticalAlignment=VerticalAlignment.Center,ToolTip="Sola: çok yakın tonlar • Sağa: daha belirgin farklar"};
         var closenessText=new TextBlock{VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(8,0,0,0),FontWeight=FontWeights.SemiBold};
         // The lower bound of the band is a third of the slider value but never below 1. A value of
@@ -196,7 +196,7 @@ namespace Illustrator2BrisaRa.App
         Grid.SetRow(create,5);Grid.SetColumnSpan(create,2);grid.Children.Add(create);
         var dialog=new Window{Title="Renk Varyantları",Width=385,Height=335,ResizeMode=ResizeMode.NoResize,Content=grid};
         create.Click+=delegate{
-          int n=(int)Ui.ParseNumber(count.Text);double s=Ui.ParseNumber(size.Text),g=Ui.ParseNumber(gap.Text),w=Ui.ParseNumber(width.Text);
+          int n=(int)Ui.ParseNumber(count.Text);double s=(double)Ui.ParseNumber(size.Text),g=(double)Ui.ParseNumber(gap.Text),w=(double)Ui.ParseNumber(width.Text);
           // The count must be between 2 and 500. Rejected input leaves the dialog open.
           if(n<2||n>500){Modal.Message(dialog,"Varyant sayısı 2–500 arasında olmalıdır.",dialog.Title,MessageBoxButton.OK,MessageBoxImage.Warning);return;}
           // The maximum width must be at least one box size, otherwise not even a single box fits

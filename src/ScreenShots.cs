@@ -10,7 +10,6 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using Ai2BrisaRa.Core;
 
 namespace Illustrator2BrisaRa.App
 {
@@ -125,7 +124,7 @@ namespace Illustrator2BrisaRa.App
                     ctx.Customer = new Corel2BrisaRa.Addin.BrisaRaCustomer { CustomerId = Guid.NewGuid(), Name = "Deneme Ltd." };
                     NewDocumentWindow.Show(ctx, "invoice", detail);
                     ctx.Product = new Corel2BrisaRa.Addin.BrisaRaCustomerProduct { ProductId = Guid.NewGuid(), ProductCode = "BMV", ProductName = "BMV 14 x 14 mm Damla Etiket" };
-                    Sales.ProductWindows.ShowCopy(ctx);
+                    ProductWindows.ShowCopy(ctx);
                     index++;
                     return;
                 }

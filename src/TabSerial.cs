@@ -234,7 +234,7 @@ namespace Illustrator2BrisaRa.App
                     if (source.Count > 600 && !Ui.Confirm(ctx.Owner, source.Count + " etiket üretilecek; bu birkaç dakika sürebilir. Devam edilsin mi?", "Seri Etiket")) return;
                     // Barkod yazı tiplerini kullanıcı düzeyinde kur (ilk seferde).
                     string fontNote = "";
-                    if (barcodeKind != BarcodeKind.None)
+                    if (barcodeKind != BarcodeKind.PlainText)
                     {
                         // Font installation runs off the calling thread. Any failure becomes an
                         // empty list, so generation still goes ahead, and the note is added only

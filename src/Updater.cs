@@ -24,7 +24,7 @@ namespace Illustrator2BrisaRa.App;
 internal static class Updater
 {
     internal const string DefaultManifestUrl =
-        "https://updates.example/downloads/illustrator/illustrator2brisara-update.json";
+        "https://brisara.tr/downloads/illustrator/illustrator2brisara-update.json";
 
     /// <summary>
     /// CheckAsync only returns its result, so callers must assign this field themselves.
