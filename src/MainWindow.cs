@@ -129,6 +129,8 @@ namespace Illustrator2BrisaRa.App
             ShortcutService.Window = this;
             ShortcutService.Tabs = Tabs;
             ShortcutService.Dir = _ctx.Dir;
+            ShortcutService.Load();
+            foreach (string error in ShortcutService.Apply()) _ctx.Status(error, true);
             for (int digit = 1; digit <= 9; digit++)
             {
                 // Copied into a loop-local so each lambda captures its own value: digit 3 gives
