@@ -78,7 +78,8 @@ namespace BrisaRaApiStub
             var server = new StubServer(args.Length > 1 ? File.ReadAllText(args[1]) : null);
             server.Start(int.Parse(args[0]));
             Console.WriteLine("BrisaRa API yedeği: " + server.BaseUrl + "  (X-Api-Key: " + server.ApiKey + ")  Durdurmak için Enter.");
-            Console.ReadLine();
+            // Without a console (started in the background) it runs until the process is ended.
+            if (Console.ReadLine() == null) Thread.Sleep(Timeout.Infinite);
             server.Stop();
         }
 

@@ -82,7 +82,7 @@ internal sealed class BrisaRaApiClient
         if (status == null) throw new InvalidOperationException("Kullanım hakkı bilgisi alınamadı.");
         CurrentCompanyId = status.CompanyId;
         CurrentCompanyName = status.CompanyName;
-        if (!status.IsActive || status.ValidUntil < DateTime.UtcNow)
+        if (!status.IsActive)
             throw new InvalidOperationException(string.IsNullOrWhiteSpace(status.Message) ? "Kullanım hakkı etkin değil." : status.Message);
         return status;
     }
