@@ -88,12 +88,13 @@ namespace Illustrator2BrisaRa.Tests
         }
 
         [Fact]
-        public void MarginKeepsCopiesFromTheEdge()
+        public void ExactFitTouchesTheEdgeUnlessAMarginIsAsked()
         {
-            Func<double, int> placed = margin => ShapeNestEngine.Nest(new List<NestRegion> { Region(Rect(0, 0, 30, 30)) },
-                new List<NestPart> { Part(1, Rect(0, 0, 25, 25)) }, new NestSettings { MarginMm = margin, TimeBudgetMs = 20 }).Placements.Count;
-            Assert.Equal(1, placed(0));
-            Assert.Equal(0, placed(3));
+            // Two 14.5 mm squares 1 mm apart fill 30 mm exactly.
+            Func<double, int> placed = margin => ShapeNestEngine.Nest(new List<NestRegion> { Region(Rect(3, 7, 30, 14.5)) },
+                new List<NestPart> { Part(2, Rect(0, 0, 14.5, 14.5)) }, new NestSettings { MarginMm = margin, TimeBudgetMs = 20 }).Placements.Count;
+            Assert.Equal(2, placed(0));
+            Assert.Equal(0, placed(0.1));
         }
 
         [Fact]

@@ -88,8 +88,8 @@ internal static class ShapeNestEngine
         double grow = half - Math.Max(0, s.MarginMm);
         PathsD room = grow == 0 ? cont : Clipper.InflatePaths(cont, grow, JoinType.Miter, EndType.Polygon, 4, Precision);
         Bounds(room, out double gx, out double gy, out double gx1, out double gy1);
-        int gw = room.Count == 0 ? 0 : Math.Max(1, (int)Math.Ceiling((gx1 - gx) / cell));
-        int gh = room.Count == 0 ? 0 : Math.Max(1, (int)Math.Ceiling((gy1 - gy) / cell));
+        int gw = room.Count == 0 ? 0 : Math.Max(1, (int)Math.Ceiling(Snap((gx1 - gx) / cell)));
+        int gh = room.Count == 0 ? 0 : Math.Max(1, (int)Math.Ceiling(Snap((gy1 - gy) / cell)));
         var free = new bool[gw * gh];
         if (gw > 0) Raster(room, gx, gy, cell, gw, gh, new bool[gw * gh], free);
         int words = (gw >> 6) + 1;
@@ -116,7 +116,7 @@ internal static class ShapeNestEngine
                 PathsD turned = Rotate(shape, angle, cx, cy);
                 if (half > 0) turned = Clipper.InflatePaths(turned, half, JoinType.Round, EndType.Polygon, 2, Precision);
                 Bounds(turned, out double ox, out double oy, out double ox1, out double oy1);
-                int w = Math.Max(1, (int)Math.Ceiling((ox1 - ox) / cell - 1e-9)), h = Math.Max(1, (int)Math.Ceiling((oy1 - oy) / cell - 1e-9));
+                int w = Math.Max(1, (int)Math.Ceiling(Snap((ox1 - ox) / cell))), h = Math.Max(1, (int)Math.Ceiling(Snap((oy1 - oy) / cell)));
                 var cover = new bool[w * h];
                 Raster(turned, ox, oy, cell, w, h, cover, null);
                 masks[i].Add(new Mask { Part = i, W = w, H = h, Angle = angle, OriginX = ox, OriginY = oy, Runs = ToRuns(cover, w, h) });
@@ -128,7 +128,7 @@ internal static class ShapeNestEngine
         int totalCopies = s.FillToCapacity ? int.MaxValue : parts.Sum(p => Math.Max(0, p.Quantity));
         do
         {
-            var run = RunOnce(parts, masks, area, s.FillToCapacity, result.Runs == 0 ? null : random, blocked, words, gw, gh,
+            var run = RunOnce(parts, masks, area, s.FillToCapacity, result.Runs == 0 ? null : random, result.Runs % 3, blocked, words, gw, gh,
                 result.Runs == 0 ? -1 : s.TimeBudgetMs, watch);
             if (run == null) break; // ran out of time midway
             result.Runs++;
@@ -158,15 +158,14 @@ internal static class ShapeNestEngine
     }
 
     /// <summary>
-    /// One greedy pass; the first (random null) goes largest first, later ones shuffle the order
-    /// and the rule that picks between rotations. Returns null when the budget ends midway.
+    /// One greedy pass; the first (random null) goes largest first, later ones shuffle the order.
+    /// rule picks between rotations (see Score). Returns null when the budget ends midway.
     /// </summary>
-    private static List<Spot> RunOnce(IList<NestPart> parts, List<Mask>[] masks, double[] area, bool fill, Random random,
+    private static List<Spot> RunOnce(IList<NestPart> parts, List<Mask>[] masks, double[] area, bool fill, Random random, int rule,
         ulong[] blocked, int words, int gw, int gh, int budgetMs, Stopwatch watch)
     {
         var grid = (ulong[])blocked.Clone();
         var hints = new Dictionary<Mask, int>(); // where each mask's bottom-left search goes on
-        int rule = random == null ? 0 : random.Next(3);
         var spots = new List<Spot>();
 
         List<int> order;
@@ -325,7 +324,7 @@ internal static class ShapeNestEngine
             for (int k = 0; k < path.Count; k++)
             {
                 PointD p = path[k], q = path[(k + 1) % path.Count];
-                double ua = (p.x - x0) / cell, va = (p.y - y0) / cell, ub = (q.x - x0) / cell, vb = (q.y - y0) / cell;
+                double ua = Snap((p.x - x0) / cell), va = Snap((p.y - y0) / cell), ub = Snap((q.x - x0) / cell), vb = Snap((q.y - y0) / cell);
                 // Row centres this edge crosses, for the inside test.
                 double vlo = Math.Min(va, vb), vhi = Math.Max(va, vb);
                 for (int r = Math.Max(0, (int)Math.Floor(vlo - 0.5)); r <= Math.Min(h - 1, (int)Math.Ceiling(vhi - 0.5)); r++)
@@ -366,6 +365,13 @@ internal static class ShapeNestEngine
             }
             for (int c = 0; c < w; c++) if (edgeCells[r * w + c]) cover[r * w + c] = true;
         }
+    }
+
+    /// <summary>Grid positions within a thousandth of a cell of a grid line are on it (Clipper rounds).</summary>
+    private static double Snap(double v)
+    {
+        double r = Math.Round(v);
+        return Math.Abs(v - r) < 1e-3 ? r : v;
     }
 
     /// <summary>
