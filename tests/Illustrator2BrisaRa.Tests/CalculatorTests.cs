@@ -32,7 +32,7 @@ namespace Illustrator2BrisaRa.Tests
             var asked = new List<string>();
             decimal r = CalculatorFunctionEngine.Execute("{sonuc} = {seciliObjeEn_mm} + {seciliObjeEn_mm}", Keys(0), (title, numeric) => { asked.Add(title); return "12,5"; });
             Assert.Equal(25m, r);
-            Assert.Equal(new[] { "seciliObjeEn_mm" }, asked);
+            Assert.Contains("seciliObjeEn_mm", Assert.Single(asked));
             Assert.Throws<OperationCanceledException>(() => CalculatorFunctionEngine.Execute("{sonuc} = {fiyat} * 2", Keys(3), (t, n) => null));
             Assert.Contains("fiyat", Assert.Throws<InvalidOperationException>(() => CalculatorFunctionEngine.Execute("{sonuc} = {fiyat} * 2", Keys(3), (t, n) => "1", false)).Message);
             Assert.Throws<InvalidOperationException>(() => CalculatorFunctionEngine.Execute("{sonuc} = {giris} / (1 - 1)", Keys(3), null));

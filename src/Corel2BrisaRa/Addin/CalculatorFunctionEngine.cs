@@ -23,7 +23,7 @@ internal static class CalculatorFunctionEngine
 
     /// <summary>
     /// Runs the formula over values. A variable missing from values is asked through
-    /// prompt(name, numeric: true) when askForMissing is set and a prompt is given (null answer =
+    /// prompt(title, numeric: true) when askForMissing is set and a prompt is given (null answer =
     /// cancelled); otherwise it is an error. values is not changed.
     /// </summary>
     public static decimal Execute(string formula, IDictionary<string, decimal> values, Func<string, bool, string> prompt, bool askForMissing = true)
@@ -37,7 +37,7 @@ internal static class CalculatorFunctionEngine
             {
                 if (vars.TryGetValue(name, out decimal v)) return v;
                 if (!askForMissing || prompt == null) throw new InvalidOperationException("Tanımsız değişken: {" + name + "}");
-                string answer = prompt(name, true);
+                string answer = prompt("{" + name + "} değeri", true);
                 if (answer == null) throw new OperationCanceledException("Hesap iptal edildi.");
                 if (!CalculatorEngine.TryParseNumber(answer, out v)) throw new InvalidOperationException("Geçersiz sayı: " + answer);
                 return vars[name] = v;
