@@ -342,7 +342,8 @@ internal static class DtfMultiLayoutEngine
 
     /// <summary>
     /// One batch: a full pass in the given order, then passes in shuffled orders (largest first,
-    /// loosely) until the time budget is spent or 30 passes in a row bring nothing better.
+    /// loosely) until the time budget is spent or 30 passes in a row bring nothing better; without
+    /// interleave, one more pass choosing spots bottom-left.
     /// </summary>
     static Run Chunk(List<Geo> copies, List<int> order, int cols, int limit, double c, DtfMultiSettings s, Random rnd, Action<string> status, int batch)
     {
@@ -357,11 +358,13 @@ internal static class DtfMultiLayoutEngine
                 var keys = order.ToDictionary(k => k, k => copies[k].Area * (0.75 + 0.5 * rnd.NextDouble()));
                 next = order.OrderByDescending(k => keys[k]).ToList();
             }
-            var r = Drop(copies, next, cols, limit, c, rnd.Next(2) == 0, s.Interleave);
+            var r = Drop(copies, next, cols, limit, c, !s.Interleave || rnd.Next(2) == 0, s.Interleave);
             runs++;
             if (r.Area > best.Area + Eps || (r.Area > best.Area - Eps && r.Top < best.Top - Eps)) { best = r; stale = 0; }
             else stale++;
             if (runs % 10 == 0) status?.Invoke("Yuvalanıyor… parti " + batch + ": " + best.Spots.Count + " adet, " + runs + " deneme");
+            // Kept in list order, only the other way of choosing a spot is left to try.
+            if (!s.Interleave) break;
         }
         return best;
     }
