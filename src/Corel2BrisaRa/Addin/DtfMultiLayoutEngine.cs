@@ -131,8 +131,8 @@ internal static class DtfMultiLayoutEngine
     sealed class Pose { public double Angle, Cos, Sin, MinX, MinY, W, H; public Foot Foot; }
 
     /// <summary>
-    /// A rasterised pose: per column the lowest and highest cell of the shape (columns with no cell
-    /// hold Lo = int.MaxValue), and LowB, the lowest cell per column of the shape grown by the gap,
+    /// A rasterised pose: Hi, the highest cell of the shape per column (-1 where none), and LowB,
+    /// the lowest cell per column of the shape grown by the gap (int.MaxValue where none),
     /// starting Off columns left of the shape; Order lists LowB's columns lowest first (the likely
     /// contacts, so a hopeless column is dropped soon).
     /// </summary>
