@@ -69,6 +69,8 @@ namespace Illustrator2BrisaRa.Tests
                 File.WriteAllText(txt, "Çiğdem\nŞule\n", Encoding.GetEncoding(1254));
                 Assert.Equal(new[] { "Çiğdem", "Şule" }, TabularFileReader.Read(txt).Rows.Select(r => r.Single()));
                 Assert.Throws<InvalidOperationException>(() => new ListValueSource(TabularFileReader.Read(csv).Rows, 0, 3));
+                File.WriteAllText(csv, "Çiğdem;x\n", new UTF8Encoding(false));
+                Assert.Equal("Çiğdem", TabularFileReader.Read(csv).Rows[0][0]);
             }
             finally { Directory.Delete(dir, true); }
         }
