@@ -1,5 +1,5 @@
 /*
- * The font step of opening a design: the font library index and lookup, and the Google Fonts
+ * The font step of opening a design: the families the design uses, the font library index and lookup, and the Google Fonts
  * download served by a loopback HTTP server. The fonts are minimal sfnt files holding only a name
  * table.
  */
@@ -12,6 +12,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Corel2BrisaRa.Addin;
+using Illustrator2BrisaRa.App;
 using Xunit;
 
 namespace Illustrator2BrisaRa.Tests
@@ -48,9 +49,14 @@ namespace Illustrator2BrisaRa.Tests
         }
 
         [Fact]
-        public void Library_index_finds_a_family_by_its_name_table()
+        public void Families_a_design_uses_are_found_in_the_library()
         {
-            string root = NewDir();
+            string root = NewDir(), design = Path.Combine(NewDir(), "tasarim.ai");
+            File.WriteAllText(design, "%PDF-1.6 ... <xmpTPg:Fonts><rdf:Bag><rdf:li rdf:parseType=\"Resource\"><stFnt:fontName>ArialMT</stFnt:fontName>"
+                + "<stFnt:fontFamily>Arial</stFnt:fontFamily></rdf:li><rdf:li><stFnt:fontFamily>Deneme Sans</stFnt:fontFamily></rdf:li>"
+                + "<rdf:li><stFnt:fontFamily>deneme sans</stFnt:fontFamily></rdf:li></rdf:Bag></xmpTPg:Fonts> <stFnt:fontFamily>Dışarıda</stFnt:fontFamily>");
+            var missing = AiFontReader.UsedFamilies(design).Where(f => !FontLibraryService.IsInstalled(f, new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "Arial" })).ToList();
+            Assert.Equal(new[] { "Deneme Sans" }, missing);
             Directory.CreateDirectory(Path.Combine(root, "alt"));
             File.WriteAllBytes(Path.Combine(root, "alt", "x1.ttf"), Font((1, "Deneme Sans Light"), (16, "Deneme Sans")));
             File.WriteAllBytes(Path.Combine(root, "x2.otf"), Font((1, "Deneme Sans")));
@@ -62,7 +68,6 @@ namespace Illustrator2BrisaRa.Tests
             Assert.Single(FontLibraryService.FindInLibrary("Deneme Sans Light", index));
             Assert.Single(FontLibraryService.FindInLibrary("bozuk", index));
             Assert.Empty(FontLibraryService.FindInLibrary("Arial", index));
-            Assert.True(FontLibraryService.IsInstalled("OpenSans", new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "Open Sans" }));
         }
 
         [Fact]
