@@ -144,13 +144,13 @@ namespace Corel2BrisaRa.Addin
             string tail = Encoding.ASCII.GetString(bytes, tailStart, bytes.Length - tailStart);
             Match start = Regex.Matches(tail, @"startxref\s+(\d+)").Cast<Match>().LastOrDefault();
             if (start == null || !long.TryParse(start.Groups[1].Value, out long at) || at >= bytes.Length) return false;
-            string head = Encoding.ASCII.GetString(bytes, (int)at, (int)Math.Min(400, bytes.Length - at));
+            string head = Encoding.ASCII.GetString(bytes, (int)at, (int)Math.Min(400, bytes.Length - at)).TrimStart();
             if (Regex.IsMatch(head, @"^\d+\s+\d+\s+obj")) return true;
             if (!head.StartsWith("xref")) return false;
             Match entry = Regex.Match(head, @"(\d{10}) \d{5} n");
             if (!entry.Success) return true;
             long obj = long.Parse(entry.Groups[1].Value, CultureInfo.InvariantCulture);
-            return obj < bytes.Length && Regex.IsMatch(Encoding.ASCII.GetString(bytes, (int)obj, (int)Math.Min(40, bytes.Length - obj)), @"^\d+\s+\d+\s+obj");
+            return obj < bytes.Length && Regex.IsMatch(Encoding.ASCII.GetString(bytes, (int)obj, (int)Math.Min(40, bytes.Length - obj)).TrimStart(), @"^\d+\s+\d+\s+obj");
         }
 
         /// <summary>Visits every object reachable from the catalog once (without climbing /Parent) and tallies what it finds.</summary>
