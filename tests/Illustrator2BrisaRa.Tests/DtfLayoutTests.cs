@@ -7,20 +7,22 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Corel2BrisaRa.Addin;
+using Illustrator2BrisaRa.App;
 using Xunit;
 
 namespace Illustrator2BrisaRa.Tests
 {
     public class DtfLayoutTests
     {
-        static readonly double[] Quarter = { 0, 90, 180, 270 };
+        static readonly double[] Quarter = DtfRunner.Angles(90).ToArray();
 
         // DtfRunner.ArrangeAsync's settings: sheet mode halves the film; frame and sheet use 10 mm.
         static DtfMultiSettings Mode(string mode, double film, double gap, double margin, bool nest, double[] angles) => new DtfMultiSettings
         {
-            FilmWidthMm = mode == "sheet" ? film / 2 : film, GapMm = gap, EdgeMarginMm = mode == "free" ? margin : 10, Nest = nest,
+            FilmWidthMm = mode == "sheet" ? film / 2 : film, GapMm = gap, EdgeMarginMm = mode == "free" ? margin : DtfRunner.CutMarginMm, Nest = nest,
             Interleave = true, RotationsDeg = angles, CellMm = 0.5, TimeBudgetMsPerChunk = 1500,
-            MaxBatchLengthMm = mode == "frame" ? 1000 : mode == "sheet" ? 350 : 0, SingleBatchUpToMm = mode == "frame" ? 1300 : 0,
+            MaxBatchLengthMm = mode == "frame" ? DtfRunner.FrameMaxMm : mode == "sheet" ? DtfRunner.SheetMaxMm : 0,
+            SingleBatchUpToMm = mode == "frame" ? DtfRunner.FrameSingleMm : 0,
         };
 
         static DtfMultiItem Box(double w, double h, int qty, double x = 30, double y = 200)
@@ -104,13 +106,13 @@ namespace Illustrator2BrisaRa.Tests
             var s = Mode("frame", 580, 5, 0, false, Quarter);
             var r = DtfMultiLayoutEngine.Layout(items, s);
             Assert.Equal(180, r.Placements.Count);
-            Assert.True(r.Batches.Count >= 2 && r.Batches.All(b => b.LengthMm <= 1000 + 1e-6));
+            Assert.True(r.Batches.Count >= 2 && r.Batches.All(b => b.LengthMm <= DtfRunner.FrameMaxMm + 1e-6));
             Check(items, s, r);
             NoOverlap(r, 5);
             var sheet = Mode("sheet", 580, 5, 0, false, Quarter);
             var q = DtfMultiLayoutEngine.Layout(items, sheet);
             Assert.Equal(180, q.Placements.Count);
-            Assert.True(q.Batches.Count >= 2 && q.Batches.All(b => b.LengthMm <= 350 + 1e-6));
+            Assert.True(q.Batches.Count >= 2 && q.Batches.All(b => b.LengthMm <= DtfRunner.SheetMaxMm + 1e-6));
             Check(items, sheet, q);
         }
 
@@ -140,7 +142,7 @@ namespace Illustrator2BrisaRa.Tests
             var many = new List<DtfMultiItem> { Circle(60, 40) };
             var q = DtfMultiLayoutEngine.Layout(many, sheet);
             Assert.Equal(40, q.Placements.Count);
-            Assert.True(q.Batches.Count >= 2 && q.Batches.All(b => b.LengthMm <= 350 + 1e-6));
+            Assert.True(q.Batches.Count >= 2 && q.Batches.All(b => b.LengthMm <= DtfRunner.SheetMaxMm + 1e-6));
             Check(many, sheet, q);
         }
 
