@@ -1,5 +1,5 @@
 /*
- * PDF analysis, the repaired copy and the open call, through PdfTools, on PDFs the tests write:
+ * PDF analysis, the repaired copy and the open call, through PdfTools, and the print PDF's file name, on PDFs the tests write:
  * one from PdfPig's builder and one written by hand with a spot colour, transparency, an embedded
  * font, a wrong page count and shifted xref offsets.
  */
@@ -103,6 +103,13 @@ namespace Illustrator2BrisaRa.Tests
             Assert.Equal("openFile(" + IllustratorBridge.JsString(three) + ",3)", PdfTools.OpenCall(three));
             Assert.ThrowsAny<Exception>(() => PdfTools.Analyze(bad));
             Assert.Equal("openFile(" + IllustratorBridge.JsString(bad) + ")", PdfTools.OpenCall(bad));
+        }
+
+        [Fact]
+        public void Print_file_name_takes_company_word_product_stem_code_and_quantity()
+        {
+            Assert.Equal("ORNEK_Hyundai_BMV01_250_Adet", PdfExportDialog.PrintFileName("ORNEK TASARIM AJANSI", "Hyundai 14 x 14 mm ebatında", "BMV01", "250"));
+            Assert.Equal("Acme_Kartvizit Sık", PdfExportDialog.PrintFileName(" Acme ", "Kartvizit Şık", null, " "));
         }
     }
 }
