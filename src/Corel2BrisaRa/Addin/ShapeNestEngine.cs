@@ -98,30 +98,32 @@ internal static class ShapeNestEngine
             for (int x = 0; x < gw; x++)
                 if (!free[y * gw + x]) blocked[y * words + (x >> 6)] |= 1UL << (x & 63);
 
-        // Each part at each rotation, turned about the centre of its own bounds.
+        // Each part at each rotation, turned about the centre of its own bounds. Past half the
+        // budget no further rotations are made (the first one always is).
         var masks = new List<Mask>[parts.Count];
+        var shapes = new PathsD[parts.Count];
         var area = new double[parts.Count];
         var centers = new double[parts.Count, 2];
         for (int i = 0; i < parts.Count; i++)
         {
             masks[i] = new List<Mask>();
-            PathsD shape = Solid(parts[i].Regions, s.AllowInside, true);
-            if (shape.Count == 0) continue;
-            area[i] = Math.Abs(Clipper.Area(shape));
+            shapes[i] = Solid(parts[i].Regions, s.AllowInside, true);
+            area[i] = Math.Abs(Clipper.Area(shapes[i]));
             Bounds(ToPaths(parts[i].Regions.SelectMany(r => r.Rings.Concat(r.OpenPaths))), out double bx, out double by, out double bx1, out double by1);
-            double cx = (bx + bx1) / 2, cy = (by + by1) / 2;
-            centers[i, 0] = cx; centers[i, 1] = cy;
-            foreach (double angle in rotations)
+            centers[i, 0] = (bx + bx1) / 2; centers[i, 1] = (by + by1) / 2;
+        }
+        for (int k = 0; k < rotations.Length && (k == 0 || watch.ElapsedMilliseconds < s.TimeBudgetMs / 2); k++)
+            for (int i = 0; i < parts.Count; i++)
             {
-                PathsD turned = Rotate(shape, angle, cx, cy);
+                if (shapes[i].Count == 0) continue;
+                PathsD turned = Rotate(shapes[i], rotations[k], centers[i, 0], centers[i, 1]);
                 if (half > 0) turned = Clipper.InflatePaths(turned, half, JoinType.Round, EndType.Polygon, 2, Precision);
                 Bounds(turned, out double ox, out double oy, out double ox1, out double oy1);
                 int w = Math.Max(1, (int)Math.Ceiling(Snap((ox1 - ox) / cell))), h = Math.Max(1, (int)Math.Ceiling(Snap((oy1 - oy) / cell)));
                 var cover = new bool[w * h];
                 Raster(turned, ox, oy, cell, w, h, cover, null);
-                masks[i].Add(new Mask { Part = i, W = w, H = h, Angle = angle, OriginX = ox, OriginY = oy, Runs = ToRuns(cover, w, h) });
+                masks[i].Add(new Mask { Part = i, W = w, H = h, Angle = rotations[k], OriginX = ox, OriginY = oy, Runs = ToRuns(cover, w, h) });
             }
-        }
 
         var random = new Random(s.Seed);
         List<Spot> best = null;
