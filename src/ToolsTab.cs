@@ -109,13 +109,13 @@ namespace Illustrator2BrisaRa.App
             root.Children.Add(Ui.Grid2(
                 Ui.Btn("Seçimin Alanını Göster", delegate
                 {
-                    // The flag is set before RefreshMetrics and cleared right after it, so later
-                    // metric refreshes run without the true-area calculation.
+                    // The flag is set for this one RefreshMetrics and then given back the value it
+                    // had (the calculator's formula may need it), even when the refresh fails.
+                    bool wanted = ctx.WantTrueArea;
                     ctx.WantTrueArea = true; // gerçek alan ağır; sadece istenince hesapla
                     ctx.Guard(delegate
                     {
-                        ctx.RefreshMetrics();
-                        ctx.WantTrueArea = false;
+                        try { ctx.RefreshMetrics(); } finally { ctx.WantTrueArea = wanted; }
                         var m = ctx.Metrics;
                         string s = "Alan (yol): " + CalculatorKeys.Number(m, "areaMm2").ToString("0.##")
                                  + " mm² • gerçek: " + CalculatorKeys.Number(m, "trueAreaMm2").ToString("0.##")
