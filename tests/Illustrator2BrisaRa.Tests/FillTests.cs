@@ -5,8 +5,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Corel2BrisaRa.Addin;
+using Illustrator2BrisaRa.App;
 using Xunit;
 
 namespace Illustrator2BrisaRa.Tests
@@ -71,12 +71,14 @@ namespace Illustrator2BrisaRa.Tests
             var line = new DamlaPath { Id = "DV6 2", Area = 200, Coefficient = 0.01, OutlineWidth = 3 };
             line.Points.Add(new DamlaPoint { X = 30, Y = 60 });
             line.Points.Add(new DamlaPoint { X = 33, Y = 64, DistanceFromPrevious = 5, IsEnding = true });
-            string g = new DamlaV5Engine(new DamlaV5Settings { FileName = "T", Quantity = 1, HorizontalCount = 1, VerticalCount = 1, Turns = 1, CylinderHeight = 10, DosePercent = 50, Speed = 1000, PourHorizontal = true }).Generate(new[] { drop, line });
+            string g = FillRunner.GenerateGCode(new[] { drop, line }, 1.7, 1000, 10, 50, "T");
             // X/Y from the bottom-left of the objects (drop edge 23, 53); A sums the doses.
+            Assert.StartsWith("; DV6 G-Code: T\n", g);
             Assert.Contains("G0 X2 Y2\nG0 Z-10\nG1 A0.5 F1000\nG0 Z0\n", g);
             Assert.Contains("G0 X7 Y7\nG0 Z-10\nG1 X10 Y11 A1.5 F1000\nG0 Z0\n", g);
             Assert.EndsWith("M30\n", g);
-            Assert.Matches(new Regex(@"^; DV6 G-Code: T\n"), g);
+            // Stroke 1 mm of the two Ø16 cylinders at density 1.1.
+            Assert.Equal(0.44.ToString("0.00") + " g", FillRunner.GramsText(1, 1.1));
         }
     }
 }
