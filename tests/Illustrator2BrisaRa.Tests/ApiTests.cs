@@ -8,11 +8,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using BrisaRaApiStub;
 using Corel2BrisaRa.Addin;
+using Illustrator2BrisaRa.App;
 using Xunit;
 
 namespace Illustrator2BrisaRa.Tests
@@ -130,8 +130,7 @@ namespace Illustrator2BrisaRa.Tests
             File.Delete(png);
             using (var web = new WebClient()) Assert.Equal(pngBytes, web.DownloadData(url));
 
-            var request = new BrisaRaProductCreateRequest { CustomerId = C1, ProductName = "Yeni Etiket", ProductCode = schema.SuggestedProductCode, UnitId = unit.Id, TaxId = tax.Id,
-                TemplateProductId = template.Id, AutoPrice = true, WidthMm = 50, HeightMm = 30, Description = "", ImageUrl = url, Attributes = attributes };
+            var request = ProductRequests.BuildCreate(C1, "Yeni Etiket", schema.SuggestedProductCode, null, null, unit, tax, template, 50, 30, 0, 0, "", url, false, attributes);
             var created = await _api.CreateProductAsync(request);
             Assert.True(created.ProductCode == "U-1001" && created.IsCustomizable && created.SalesRate == 8.25m);
             var listed = (await _api.GetCustomerProductsAsync(C1, 1, 60, "U-1001", false)).Items.Single();
@@ -177,8 +176,7 @@ namespace Illustrator2BrisaRa.Tests
             Assert.Equal(new[] { "BMV", "GNL-1", "KRT-EUR", "SIL-1", "STK1" }, (await _api.GetProductsAsync(C1, "")).Select(p => p.Code));
             var service = (await _api.GetProductsAsync(C1, "montaj")).Single();
             Assert.Equal(20m, service.TaxRate);
-            var request = new BrisaRaSalesDocumentRequest { CustomerId = C1, Date = DateTime.Today.ToString("yyyy-MM-dd"), Narration = "deneme", IdempotencyKey = Guid.NewGuid().ToString("N"),
-                Lines = { new BrisaRaSalesDocumentLineRequest { ProductId = service.ProductId, Quantity = 2, UnitPrice = null } } };
+            var request = DocumentLines.BuildRequest(C1, DateTime.Today, null, "deneme", 0, new[] { new BrisaRaSalesLineDraft { Product = service, Quantity = 2 } });
             var saved = await _api.CreateSalesDocumentAsync("invoice", request);
             Assert.StartsWith("FAT/" + DateTime.Today.Year + "-", saved.VoucherNo);
             Assert.Equal(saved.VoucherNo, (await _api.CreateSalesDocumentAsync("invoice", request)).VoucherNo);
@@ -209,18 +207,16 @@ namespace Illustrator2BrisaRa.Tests
             finally { Directory.Delete(dir, true); }
         }
 
-        [Fact] // C-ApiTest (ApiTest.cs joins the build with SelfTest.cs; until then there is nothing to run)
+        [Fact] // C-ApiTest
         public async Task ApiTestRunsEveryReadCallAndFailsOnTheLicence()
         {
-            var run = typeof(BrisaRaApiClient).Assembly.GetType("Illustrator2BrisaRa.App.ApiTest")?.GetMethod("Run", BindingFlags.Static | BindingFlags.NonPublic);
-            if (run == null) return;
             string dir = TempDir();
             var output = new StringWriter(); var console = Console.Out;
             try
             {
                 new BrisaRaApiSettings { BaseUrl = _server.BaseUrl, ApiKey = _server.ApiKey }.Save(dir);
                 Console.SetOut(output);
-                int code = await Task.Run(() => (int)run.Invoke(null, new object[] { new[] { dir } }));
+                int code = await Task.Run(() => ApiTest.Run(new[] { dir }));
                 Console.SetOut(console);
                 var lines = output.ToString().Split('\n');
                 Assert.Equal(1, code);
