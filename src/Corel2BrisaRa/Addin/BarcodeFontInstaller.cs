@@ -1,17 +1,10 @@
 /*
- * Installs the Libre Barcode fonts (SIL OFL, src/fonts/, embedded) for the current Windows user,
- * as Windows does it for a per-user font: the file in %LOCALAPPDATA%\Microsoft\Windows\Fonts, its
- * entry under HKCU\...\Fonts, loaded into the session and announced with WM_FONTCHANGE. A family
- * that Windows already has is left alone.
+ * Installs the Libre Barcode fonts (SIL OFL, src/fonts/, embedded) for the current Windows user:
+ * each missing family is written out of the program and handed to FontLibraryService's per-user
+ * install. A family that Windows already has is left alone.
  */
-using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Drawing.Text;
 using System.IO;
-using System.Linq;
-using System.Runtime.InteropServices;
-using Microsoft.Win32;
 
 namespace Corel2BrisaRa.Addin;
 
@@ -25,35 +18,25 @@ internal static class BarcodeFontInstaller
         new[] { "Libre Barcode EAN13 Text", "LibreBarcodeEAN13Text-Regular.ttf" },
     };
 
-    [DllImport("gdi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern int AddFontResource(string fileName);
-
-    [DllImport("user32.dll")]
-    private static extern bool PostMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-
     /// <summary>Installs the missing barcode fonts; returns the families installed by this call.</summary>
     public static List<string> EnsureInstalled()
     {
-        HashSet<string> present;
-        using (var collection = new InstalledFontCollection())
-            present = new HashSet<string>(collection.Families.Select(f => f.Name), StringComparer.OrdinalIgnoreCase);
+        HashSet<string> present = FontLibraryService.InstalledFamilies();
         var installed = new List<string>();
-        string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "Windows", "Fonts");
+        var files = new List<string>();
+        string dir = Path.Combine(Path.GetTempPath(), "i2m-barcode-fonts");
         foreach (string[] font in Fonts)
         {
-            if (present.Contains(font[0])) continue;
+            if (FontLibraryService.IsInstalled(font[0], present)) continue;
             Directory.CreateDirectory(dir);
             string path = Path.Combine(dir, font[1]);
             using (Stream source = typeof(BarcodeFontInstaller).Assembly.GetManifestResourceStream(font[1]))
             using (FileStream target = File.Create(path))
                 source.CopyTo(target);
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\Fonts"))
-                key.SetValue(font[0] + " Regular (TrueType)", path);
-            if (AddFontResource(path) == 0) throw new Win32Exception(Marshal.GetLastWin32Error(), "Yazı tipi yüklenemedi: " + font[0]);
+            files.Add(path);
             installed.Add(font[0]);
         }
-        // HWND_BROADCAST, WM_FONTCHANGE: running programs reread the font list.
-        if (installed.Count > 0) PostMessage((IntPtr)0xffff, 0x001D, IntPtr.Zero, IntPtr.Zero);
+        if (files.Count > 0) FontLibraryService.InstallFontFiles(files, _ => { });
         return installed;
     }
 }
