@@ -1,6 +1,6 @@
 /*
  * Seri Etiket's engines: the sheet grid, the serial and file value sources (txt, csv, xlsx), the
- * barcode font texts and the QR matrix.
+ * barcode font texts, the QR matrix, and the embedded spot palette.
  */
 using System;
 using System.IO;
@@ -8,6 +8,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using Corel2BrisaRa.Addin;
+using Illustrator2BrisaRa.App;
 using Xunit;
 
 namespace Illustrator2BrisaRa.Tests
@@ -104,6 +105,17 @@ namespace Illustrator2BrisaRa.Tests
             Assert.Equal(25, QrEncoder.Encode("https://brisara.tr/qr-test", QrEcc.Medium).GetLength(0));
             Assert.Equal(21, QrEncoder.Encode("Q01", QrEcc.High).GetLength(1));
             Assert.Throws<InvalidOperationException>(() => QrEncoder.Encode(new string('x', 3000), QrEcc.High));
+        }
+
+        [Fact]
+        public void SpotPaletteReadsTheEmbeddedColours()
+        {
+            var palette = SpotPalette.Load();
+            Assert.True(palette.Count >= 5);
+            Assert.Equal("NO_CLEAR", palette[0]["name"]);
+            var white = palette.Single(p => (string)p["name"] == "White");
+            Assert.Equal(15d, (double)white["c"], 6);
+            Assert.Contains("\"name\":\"White\"", SpotPalette.Json());
         }
     }
 }
