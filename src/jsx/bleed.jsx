@@ -98,8 +98,10 @@ MUHA.bleedApply = function (tag, ringsJson) {
             if (!subs) { rings.sort(function (x, y) { return MUHA.ringArea(y) - MUHA.ringArea(x); }); mask.setEntirePath(MUHA.ringPoints(rings[0])); }
             else {
                 for (i = 0; i < rings.length; i++) {
-                    (i < subs.length ? subs[i] : subs.add()).setEntirePath(MUHA.ringPoints(rings[i]));
-                    subs[i].closed = true;
+                    // A new sub-path goes to the front (index 0), so it is held by b, not subs[i].
+                    b = i < subs.length ? subs[i] : subs.add();
+                    b.setEntirePath(MUHA.ringPoints(rings[i]));
+                    b.closed = true;
                 }
                 for (i = subs.length - 1; i >= rings.length; i--) subs[i].remove();
             }
