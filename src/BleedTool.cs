@@ -29,15 +29,14 @@ namespace Illustrator2BrisaRa.App
         /// <summary>Bleeds the selection by marginMm per side; pxPerMm is the raster resolution of the traced cases.</summary>
         internal static BleedResult Run(IllustratorBridge ai, double marginMm, double pxPerMm)
         {
-            var prep = ai.Call("bleedPrepare(" + Ui.Inv(marginMm) + ")");
-            var result = new BleedResult
-            {
-                Bleeds = Convert.ToInt32(prep["bleeds"]),
-                NoFill = Convert.ToInt32(prep["noFill"]),
-                Skipped = Convert.ToInt32(prep["skipped"]),
-            };
+            var result = new BleedResult();
             try
             {
+                // Inside the try, so tags left by a prepare that fails partway are cleared too.
+                var prep = ai.Call("bleedPrepare(" + Ui.Inv(marginMm) + ")");
+                result.Bleeds = Convert.ToInt32(prep["bleeds"]);
+                result.NoFill = Convert.ToInt32(prep["noFill"]);
+                result.Skipped = Convert.ToInt32(prep["skipped"]);
                 foreach (string tag in ((IEnumerable)prep["tags"]).Cast<string>())
                 {
                     NestRegion region = ContourRunner.RegionForTag(ai, tag, marginMm, pxPerMm);
