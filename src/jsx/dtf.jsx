@@ -201,12 +201,15 @@ MUHA.dtfBuild = function (recordJson) {
 
 // Document-wide: every path filled or stroked with the spot White, Clear or Promoter is counted,
 // gets fill / stroke overprint, and is brought to the front of its layer or group, White first,
-// then Clear, then Promoter (so Promoter ends on top). {White, Clear, Promoter, FillOverprints,
+// then Clear, then Promoter (so Promoter ends on top). A compound path is one object, read and set
+// through its first sub-path (its paint is shared). {White, Clear, Promoter, FillOverprints,
 // OutlineOverprints}.
 MUHA.dtfSpotCheck = function () {
     return MUHA.run(function () {
-        var doc = MUHA.doc(), paths = MUHA.list(doc.pathItems), names = ['White', 'Clear', 'Promoter'], found = { White: [], Clear: [], Promoter: [] };
+        var doc = MUHA.doc(), all = MUHA.list(doc.pathItems), cps = doc.compoundPathItems, paths = [], names = ['White', 'Clear', 'Promoter'], found = { White: [], Clear: [], Promoter: [] };
         var r = { White: 0, Clear: 0, Promoter: 0, FillOverprints: 0, OutlineOverprints: 0 }, i, k, p, fill, stroke;
+        for (i = 0; i < all.length; i++) if (all[i].parent.typename !== 'CompoundPathItem') paths.push(all[i]);
+        for (i = 0; i < cps.length; i++) if (cps[i].pathItems.length) paths.push(cps[i].pathItems[0]);
         function spot(col) {
             var n, j;
             try { if (col.typename !== 'SpotColor') return null; n = col.spot.name.toLowerCase(); } catch (e) { return null; }
