@@ -153,7 +153,7 @@ MUHA.nestOrigin = function (container) {
     return { x: (px - py) / 2, y: (px + py) / 2 };
 };
 
-// Groups of the document whose name starts with prefix, in document order; {names}.
+// Groups of the document (nested ones too) whose name satisfies match(name), in document order.
 MUHA.attemptGroups = function (doc, match) {
     var all = doc.groupItems, out = [], i;
     for (i = 0; i < all.length; i++) if (match(all[i].name)) out.push(all[i]);
