@@ -30,10 +30,10 @@ namespace BrisaRaApiStub
     /// priced per cm² through its Configuration.</summary>
     public class Product
     {
-        public Guid ProductId, CustomerId, GroupId, BrandId, UnitId, TaxId, TemplateProductId;
+        public Guid ProductId, CustomerId, UnitId, TaxId, TemplateProductId;
         public string ProductCode, ProductName, Description, ImageUrl, ReferenceCurrencyCode;
-        public bool IsCustomizable, IsTemplate, IsEcommerce;
-        public decimal SalesRate, PurchaseRate, WidthMm, HeightMm, PricePerCm2;
+        public bool IsCustomizable, IsTemplate;
+        public decimal SalesRate, WidthMm, HeightMm, PricePerCm2;
         public decimal? BaseSalesPriceInRefCurrency;
         public List<Attribute> Configuration = new List<Attribute>();
         public List<Selection> Attributes = new List<Selection>();
@@ -47,9 +47,9 @@ namespace BrisaRaApiStub
         public int DaysAgo; public DateTime Date; public bool IsConverted; public decimal BillDiscountPercent;
         public List<Line> Lines = new List<Line>();
     }
-    public class DocumentRequest { public Guid CustomerId; public string Date, ValidityDate, Narration, IdempotencyKey; public decimal BillDiscountPercent; public List<Line> Lines = new List<Line>(); }
-    public class PriceRequest { public Guid CustomerId, ProductId; public decimal Quantity, WidthMm, HeightMm; public List<Selection> Attributes = new List<Selection>(); }
-    public class DesignFile { public Guid FileId, CustomerId, ProductId; public string OriginalFileName; public int Version; public DateTime UploadedAt; public byte[] Content; }
+    public class DocumentRequest { public Guid CustomerId; public string Date, Narration, IdempotencyKey; public decimal BillDiscountPercent; public List<Line> Lines = new List<Line>(); }
+    public class PriceRequest { public Guid CustomerId, ProductId; public decimal WidthMm, HeightMm; public List<Selection> Attributes = new List<Selection>(); }
+    public class DesignFile { public Guid FileId, CustomerId, ProductId; public string OriginalFileName; public int Version; public byte[] Content; }
     public class Seed
     {
         public string ApiKey; public Company Company;
@@ -179,14 +179,14 @@ namespace BrisaRaApiStub
             {
                 var t = ProductById(id(1));
                 if (!t.IsTemplate) throw new Fail(404, "Bu ürün özelleştirilebilir bir şablon değil.");
-                return new { t.ProductId, Attributes = t.Configuration };
+                return new { Attributes = t.Configuration };
             }
             if (m == "POST" && at("design-price"))
             {
                 var r = _json.Deserialize<PriceRequest>(text);
                 CustomerById(r.CustomerId);
                 decimal unit = Price(ProductById(r.ProductId), r.WidthMm, r.HeightMm, r.Attributes);
-                return new { UnitPrice = unit, r.Quantity, TotalPrice = unit * r.Quantity };
+                return new { UnitPrice = unit };
             }
             if (m == "POST" && at("product-images"))
             {
@@ -249,7 +249,7 @@ namespace BrisaRaApiStub
                 if (m == "POST")
                 {
                     var file = FilePart(req, input);
-                    var f = new DesignFile { FileId = Guid.NewGuid(), CustomerId = customer.CustomerId, ProductId = product.ProductId, OriginalFileName = file.Key, UploadedAt = DateTime.UtcNow, Content = file.Value,
+                    var f = new DesignFile { FileId = Guid.NewGuid(), CustomerId = customer.CustomerId, ProductId = product.ProductId, OriginalFileName = file.Key, Content = file.Value,
                         Version = _files.Where(o => o.ProductId == product.ProductId).Select(o => o.Version).DefaultIfEmpty(0).Max() + 1 };
                     _files.Add(f);
                     return Out(f);
@@ -322,7 +322,7 @@ namespace BrisaRaApiStub
                 }
                 _d.Documents.Add(doc);
             }
-            return new { doc.DocumentId, doc.VoucherNo, Message = old != null ? "Bu belge daha önce kaydedilmişti." : kind == "invoice" ? "Taslak olarak kaydedildi." : "" };
+            return new { doc.VoucherNo, Message = old != null ? "Bu belge daha önce kaydedilmişti." : kind == "invoice" ? "Taslak olarak kaydedildi." : "" };
         }
 
         private static bool Has(string value, string search) =>
@@ -338,7 +338,7 @@ namespace BrisaRaApiStub
         private static object Page<T>(List<T> list, System.Collections.Specialized.NameValueCollection q, Func<T, object> map)
         {
             int page = Math.Max(1, int.TryParse(q["page"], out var p) ? p : 1), size = Math.Max(1, int.TryParse(q["pageSize"], out var s) ? s : 20);
-            return new { Items = list.Skip((page - 1) * size).Take(size).Select(map).ToList(), Page = page, PageSize = size, TotalCount = list.Count, TotalPages = Math.Max(1, (list.Count + size - 1) / size) };
+            return new { Items = list.Skip((page - 1) * size).Take(size).Select(map).ToList(), Page = page, TotalCount = list.Count, TotalPages = Math.Max(1, (list.Count + size - 1) / size) };
         }
 
         private Customer CustomerById(Guid id) => _d.Customers.FirstOrDefault(c => c.CustomerId == id) ?? throw new Fail(404, "Müşteri bulunamadı.");
@@ -402,7 +402,7 @@ namespace BrisaRaApiStub
             p.ReferenceCurrencyCode, p.BaseSalesPriceInRefCurrency, CanDelete = CanDelete(p)
         };
 
-        private static object Out(DesignFile f) => new { f.FileId, f.OriginalFileName, f.Version, Size = f.Content.LongLength, UploadedAt = Iso(f.UploadedAt) + "Z" };
+        private static object Out(DesignFile f) => new { f.FileId, f.OriginalFileName, f.Version };
 
         /// <summary>The part named "file" of a multipart/form-data body: its file name and bytes.</summary>
         private static KeyValuePair<string, byte[]> FilePart(HttpListenerRequest req, byte[] body)

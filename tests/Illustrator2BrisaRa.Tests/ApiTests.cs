@@ -180,9 +180,10 @@ namespace Illustrator2BrisaRa.Tests
             var saved = await _api.CreateSalesDocumentAsync("invoice", request);
             Assert.StartsWith("FAT/" + DateTime.Today.Year + "-", saved.VoucherNo);
             Assert.Equal(saved.VoucherNo, (await _api.CreateSalesDocumentAsync("invoice", request)).VoucherNo);
-            var detail = await _api.GetDocumentDetailAsync("invoice", saved.DocumentId);
+            var listed = (await _api.GetCustomerDocumentsAsync(C1, "invoice", DateTime.Today, DateTime.Today, 1, 20, true)).Items.Single();
+            Assert.Equal(saved.VoucherNo, listed.VoucherNo);
+            var detail = await _api.GetDocumentDetailAsync("invoice", listed.DocumentId);
             Assert.True(detail.Status == "Taslak" && detail.Lines.Single().Rate == 250m && detail.GrandTotal == 600m);
-            Assert.Equal(saved.DocumentId, (await _api.GetCustomerDocumentsAsync(C1, "invoice", DateTime.Today, DateTime.Today, 1, 20, true)).Items.Single().DocumentId);
         }
 
         [Fact] // T-File-Upload, T-File-ListServer, T-File-Download

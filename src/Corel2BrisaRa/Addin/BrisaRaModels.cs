@@ -25,14 +25,12 @@ internal sealed class BrisaRaCustomer
     public Guid CustomerId { get; set; }
     public string Code { get; set; }
     public string Name { get; set; }
-    public override string ToString() => Name;
 }
 
 internal sealed class BrisaRaPage<T>
 {
     public List<T> Items { get; set; } = new List<T>();
     public int Page { get; set; }
-    public int PageSize { get; set; }
     public int TotalCount { get; set; }
     public int TotalPages { get; set; }
 }
@@ -85,8 +83,6 @@ internal sealed class BrisaRaDesignFile
     public Guid FileId { get; set; }
     public string OriginalFileName { get; set; }
     public int Version { get; set; }
-    public long Size { get; set; }
-    public DateTime UploadedAt { get; set; }
 }
 
 internal sealed class BrisaRaDocument
@@ -163,7 +159,6 @@ internal sealed class BrisaRaProductSchema
 
 internal sealed class BrisaRaProductConfiguration
 {
-    public Guid ProductId { get; set; }
     public List<BrisaRaProductAttribute> Attributes { get; set; } = new List<BrisaRaProductAttribute>();
 }
 
@@ -204,8 +199,6 @@ internal sealed class BrisaRaDesignPriceRequest
 internal sealed class BrisaRaDesignPriceResult
 {
     public decimal UnitPrice { get; set; }
-    public decimal Quantity { get; set; }
-    public decimal TotalPrice { get; set; }
 }
 
 internal sealed class BrisaRaProductCreateRequest
@@ -294,7 +287,6 @@ internal sealed class BrisaRaSalesDocumentLineRequest
 
 internal sealed class BrisaRaSalesDocumentResult
 {
-    public Guid DocumentId { get; set; }
     public string VoucherNo { get; set; }
     public string Message { get; set; }
 }
