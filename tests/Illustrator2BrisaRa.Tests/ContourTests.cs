@@ -1,6 +1,6 @@
 /*
  * Contour tracing (AlphaContourTracer) on BGRA images made here: the offset ring's size and place,
- * holes, the minimum area and the background-colour mode.
+ * holes and the minimum area.
  */
 using System;
 using System.Collections.Generic;
@@ -12,11 +12,10 @@ namespace Illustrator2BrisaRa.Tests
 {
     public class ContourTests
     {
-        /// <summary>A transparent image with opaque (or, for color, opaque coloured) pixel boxes [x, y, w, h].</summary>
-        internal static byte[] Image(int width, int height, bool whiteBackground, params int[][] boxes)
+        /// <summary>A transparent image with opaque pixel boxes [x, y, w, h].</summary>
+        internal static byte[] Image(int width, int height, params int[][] boxes)
         {
             var bgra = new byte[width * height * 4];
-            if (whiteBackground) for (int i = 0; i < bgra.Length; i++) bgra[i] = 255;
             foreach (int[] b in boxes)
                 for (int y = b[1]; y < b[1] + b[3]; y++)
                     for (int x = b[0]; x < b[0] + b[2]; x++)
@@ -38,7 +37,7 @@ namespace Illustrator2BrisaRa.Tests
         public void OffsetRingHasTheSizeAndPlaceOfTheSelfTest()
         {
             // 50×20 mm at x 20..70, y 60..80 on an image whose top-left is (17, 83), 8 px/mm.
-            byte[] img = Image(448, 208, false, new[] { 24, 24, 400, 160 });
+            byte[] img = Image(448, 208, new[] { 24, 24, 400, 160 });
             ContourResult r = AlphaContourTracer.Trace(img, 448, 208, 17, 83, 0.125, 0.125,
                 new ContourOptions { Mode = ContourMode.Alpha, OffsetMm = 2, SimplifyMm = 0.1, SharpenCorners = true });
             List<NestPoint> ring = Assert.Single(r.Rings);
@@ -53,7 +52,7 @@ namespace Illustrator2BrisaRa.Tests
         public void HolesAreKeptOnlyWithoutFillHoles()
         {
             // A 20 mm square with a 10 mm hole at 4 px/mm (frame 80 px, hole 40 px).
-            byte[] img = Image(100, 100, false, new[] { 10, 10, 80, 20 }, new[] { 10, 70, 80, 20 }, new[] { 10, 30, 20, 40 }, new[] { 70, 30, 20, 40 });
+            byte[] img = Image(100, 100, new[] { 10, 10, 80, 20 }, new[] { 10, 70, 80, 20 }, new[] { 10, 30, 20, 40 }, new[] { 70, 30, 20, 40 });
             Func<bool, ContourResult> trace = fill => AlphaContourTracer.Trace(img, 100, 100, 0, 100, 0.25, 0.25, new ContourOptions { FillHoles = fill });
             ContourResult open = trace(false);
             Assert.Equal(2, open.Rings.Count);
@@ -66,20 +65,10 @@ namespace Illustrator2BrisaRa.Tests
         public void RingsBelowTheMinimumAreaAreDropped()
         {
             // A 10 mm square and a 0.5 mm dot at 10 px/mm.
-            byte[] img = Image(200, 200, false, new[] { 10, 10, 100, 100 }, new[] { 150, 150, 5, 5 });
+            byte[] img = Image(200, 200, new[] { 10, 10, 100, 100 }, new[] { 150, 150, 5, 5 });
             Func<double, int> rings = min => AlphaContourTracer.Trace(img, 200, 200, 0, 20, 0.1, 0.1, new ContourOptions { MinAreaMm2 = min }).Rings.Count;
             Assert.Equal(1, rings(1));
             Assert.Equal(2, rings(0.1));
-        }
-
-        [Fact]
-        public void BackgroundColourModeTracesOpaqueImages()
-        {
-            byte[] img = Image(100, 100, true, new[] { 20, 20, 40, 40 });
-            Func<ContourMode, int> rings = mode => AlphaContourTracer.Trace(img, 100, 100, 0, 10, 0.1, 0.1, new ContourOptions { Mode = mode }).Rings.Count;
-            Assert.Equal(1, rings(ContourMode.Auto));
-            Assert.Equal(1, rings(ContourMode.BackgroundColor));
-            Assert.Equal(0, rings(ContourMode.None));
         }
     }
 }

@@ -1,9 +1,9 @@
 /*
  * Traces the outlines of a rendered image (tightly packed BGRA, row 0 on top) into rings in
- * document mm (Y up): the inside pixels are found by alpha or by background colour, holes are
- * filled on request, the edges are followed with marching squares between pixel centres, then the
- * rings are offset outwards, simplified and small ones dropped. Outlines are counter-clockwise and
- * come first, largest first; holes (kept only without FillHoles) are clockwise.
+ * document mm (Y up): a pixel is inside by its alpha, holes are filled on request, the edges are
+ * followed with marching squares between pixel centres, then the rings are offset outwards,
+ * simplified and small ones dropped. Outlines are counter-clockwise and come first, largest first;
+ * holes (kept only without FillHoles) are clockwise.
  */
 using System;
 using System.Collections.Generic;
@@ -14,6 +14,7 @@ namespace Corel2BrisaRa.Addin;
 
 internal sealed class ContourOptions
 {
+    /// <summary>Alpha, the mode every caller asks for, is the one traced; any other gives an empty result.</summary>
     public ContourMode Mode { get; set; } = ContourMode.Alpha;
     /// <summary>Outward offset of the contour in mm.</summary>
     public double OffsetMm { get; set; }
@@ -45,32 +46,14 @@ internal static class AlphaContourTracer
         double mmPerPxX, double mmPerPxY, ContourOptions options)
     {
         var result = new ContourResult();
-        ContourMode mode = options.Mode;
-        if (mode == ContourMode.Auto)
-        {
-            mode = ContourMode.BackgroundColor;
-            for (int i = 3; i < bgra.Length; i += 4) if (bgra[i] < 128) { mode = ContourMode.Alpha; break; }
-        }
-        if (mode == ContourMode.None || width <= 0 || height <= 0) return result;
+        if (options.Mode != ContourMode.Alpha || width <= 0 || height <= 0) return result;
 
         // The field has a one-pixel empty border so that every outline closes.
         int w = width + 2, h = height + 2;
         var field = new byte[w * h];
-        int bgB = 0, bgG = 0, bgR = 0;
-        if (mode == ContourMode.BackgroundColor) OverWhite(bgra, 0, out bgB, out bgG, out bgR);
         for (int y = 0; y < height; y++)
             for (int x = 0; x < width; x++)
-            {
-                int i = (y * width + x) * 4;
-                byte v;
-                if (mode == ContourMode.Alpha) v = bgra[i + 3];
-                else
-                {
-                    OverWhite(bgra, i, out int b, out int g, out int r);
-                    v = Math.Abs(b - bgB) + Math.Abs(g - bgG) + Math.Abs(r - bgR) > 48 ? (byte)255 : (byte)0;
-                }
-                field[(y + 1) * w + x + 1] = v;
-            }
+                field[(y + 1) * w + x + 1] = bgra[(y * width + x) * 4 + 3];
         if (options.FillHoles) FillHoles(field, w, h);
 
         // Marching squares; field point (u, v) is the centre of pixel (u − 1, v − 1).
@@ -127,15 +110,6 @@ internal static class AlphaContourTracer
     }
 
     private static double Dist(PointD a, PointD b) { return Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y)); }
-
-    /// <summary>A pixel's colour laid over white, so that transparent pixels count as white.</summary>
-    private static void OverWhite(byte[] bgra, int i, out int b, out int g, out int r)
-    {
-        int a = bgra[i + 3];
-        b = (bgra[i] * a + 255 * (255 - a)) / 255;
-        g = (bgra[i + 1] * a + 255 * (255 - a)) / 255;
-        r = (bgra[i + 2] * a + 255 * (255 - a)) / 255;
-    }
 
     /// <summary>Outside pixels that the border cannot reach (holes) become inside.</summary>
     private static void FillHoles(byte[] field, int w, int h)
