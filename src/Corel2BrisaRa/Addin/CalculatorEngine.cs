@@ -103,13 +103,11 @@ internal sealed class CalculatorEngine
         return TryParseNumber(eq >= 0 ? text.Substring(eq + 1) : text, out value);
     }
 
-    /// <summary>The shop's number rule: spaces dropped, the last ',' or '.' is the decimal point, the others grouping.</summary>
+    /// <summary>Ui.ParseNumber's rule (either separator, the last one decimal) without the exception.</summary>
     internal static bool TryParseNumber(string text, out decimal value)
     {
-        string s = (text ?? "").Trim().Replace(" ", "");
-        int sep = Math.Max(s.LastIndexOf(','), s.LastIndexOf('.'));
-        if (sep >= 0) s = s.Substring(0, sep).Replace(",", "").Replace(".", "") + "." + s.Substring(sep + 1);
-        return decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
+        try { value = Illustrator2BrisaRa.App.Ui.ParseNumber(text); return true; }
+        catch (InvalidOperationException) { value = 0; return false; }
     }
 
     private static decimal Apply(decimal a, string op, decimal b) =>

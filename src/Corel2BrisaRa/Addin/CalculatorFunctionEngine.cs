@@ -39,8 +39,7 @@ internal static class CalculatorFunctionEngine
                 if (!askForMissing || prompt == null) throw new InvalidOperationException("Tanımsız değişken: {" + name + "}");
                 string answer = prompt("{" + name + "} değeri", true);
                 if (answer == null) throw new OperationCanceledException("Hesap iptal edildi.");
-                if (!CalculatorEngine.TryParseNumber(answer, out v)) throw new InvalidOperationException("Geçersiz sayı: " + answer);
-                return vars[name] = v;
+                return vars[name] = Illustrator2BrisaRa.App.Ui.ParseNumber(answer);
             }, true).Run(out string target);
             if (target != null) vars[target] = last;
             any = true;
