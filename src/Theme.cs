@@ -1,7 +1,7 @@
 /*
  * The window's look: shared brushes, the window style, the primary button style, and the
  * application-wide styles (the tab styles that the label form looks up by key, and the default
- * button, text box and tab looks). Brushes are frozen, so every window and thread may share them.
+ * button and tab looks). Brushes are frozen, so every window and thread may share them.
  */
 using System.Windows;
 using System.Windows.Controls;
