@@ -3,7 +3,7 @@
  * not the real service. An HttpListener on 127.0.0.1 answers /api/v1/... with JSON, keeps its data
  * in memory (seeded from seed.json) and changes it on create, copy, update, delete and upload. The
  * licence status always refuses, as for a shop without a licence.
- * Start: BrisaRaApiStub.exe PORT [SEED.json]
+ * Start: BrisaRaApiStub.exe PORT
  */
 using System;
 using System.Collections.Generic;
@@ -74,8 +74,8 @@ namespace BrisaRaApiStub
 
         public static void Main(string[] args)
         {
-            if (args.Length < 1) { Console.WriteLine("Kullanım: BrisaRaApiStub PORT [seed.json]"); return; }
-            var server = new StubServer(args.Length > 1 ? File.ReadAllText(args[1]) : null);
+            if (args.Length < 1) { Console.WriteLine("Kullanım: BrisaRaApiStub PORT"); return; }
+            var server = new StubServer();
             server.Start(int.Parse(args[0]));
             Console.WriteLine("BrisaRa API yedeği: " + server.BaseUrl + "  (X-Api-Key: " + server.ApiKey + ")  Durdurmak için Enter.");
             // Without a console (started in the background) it runs until the process is ended.
@@ -83,12 +83,11 @@ namespace BrisaRaApiStub
             server.Stop();
         }
 
-        /// <summary>seedJson null loads the embedded seed.json.</summary>
-        public StubServer(string seedJson = null)
+        /// <summary>Fresh data from the embedded seed.json.</summary>
+        public StubServer()
         {
-            if (seedJson == null)
-                using (var r = new StreamReader(typeof(StubServer).Assembly.GetManifestResourceStream("seed.json"), Encoding.UTF8)) seedJson = r.ReadToEnd();
-            _d = _json.Deserialize<Seed>(seedJson);
+            using (var r = new StreamReader(typeof(StubServer).Assembly.GetManifestResourceStream("seed.json"), Encoding.UTF8))
+                _d = _json.Deserialize<Seed>(r.ReadToEnd());
             foreach (var doc in _d.Documents) doc.Date = DateTime.Today.AddDays(-doc.DaysAgo);
         }
 
