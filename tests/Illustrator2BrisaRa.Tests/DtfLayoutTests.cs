@@ -80,7 +80,7 @@ namespace Illustrator2BrisaRa.Tests
         }
 
         [Fact]
-        public void FreeMode_PlacesEveryCopyOnOneBand()
+        public void FreeModePlacesEveryCopyOnOneBand()
         {
             var items = new List<DtfMultiItem> { Box(100, 50, 6), Box(60, 40, 4, 200, 100) };
             var s = Mode("free", 580, 5, 0, false, Quarter);
@@ -95,7 +95,7 @@ namespace Illustrator2BrisaRa.Tests
         }
 
         [Fact]
-        public void FrameAndSheet_CutIntoBatchesWithinTheirLimits()
+        public void FrameAndSheetCutIntoBatchesWithinTheirLimits()
         {
             // 60 copies of 100×50 on 560 mm: 11 rows of 50 + gaps, about 620 mm: one frame batch.
             var small = new List<DtfMultiItem> { Box(100, 50, 60) };
@@ -117,7 +117,7 @@ namespace Illustrator2BrisaRa.Tests
         }
 
         [Fact]
-        public void Nesting_BeatsRowsForCirclesAndKeepsTheGap()
+        public void NestingBeatsRowsForCirclesAndKeepsTheGap()
         {
             // Test_H_Dtf's shape case: 12 circles of 60 mm, no rotation; rows would take 145 mm.
             var items = new List<DtfMultiItem> { Circle(60, 12) };
@@ -147,7 +147,7 @@ namespace Illustrator2BrisaRa.Tests
         }
 
         [Fact]
-        public void TooWideDesign_IsUnplacedAndOthersStillGo()
+        public void TooWideDesignIsUnplacedAndOthersStillGo()
         {
             var items = new List<DtfMultiItem> { Box(700, 650, 3), Box(100, 50, 4) };
             foreach (var nest in new[] { false, true })
@@ -161,7 +161,7 @@ namespace Illustrator2BrisaRa.Tests
         }
 
         [Fact]
-        public void WithoutInterleave_EachRowHoldsOneDesign()
+        public void WithoutInterleaveEachRowHoldsOneDesign()
         {
             var items = new List<DtfMultiItem> { Box(100, 50, 3), Box(100, 50, 3, 0, 0) };
             var s = Mode("free", 580, 5, 0, false, new double[] { 0 });

@@ -49,7 +49,7 @@ namespace Illustrator2BrisaRa.Tests
         }
 
         [Fact]
-        public void Families_a_design_uses_are_found_in_the_library()
+        public void FamiliesADesignUsesAreFoundInTheLibrary()
         {
             string root = NewDir(), design = Path.Combine(NewDir(), "tasarim.ai");
             File.WriteAllText(design, "%PDF-1.6 ... <xmpTPg:Fonts><rdf:Bag><rdf:li rdf:parseType=\"Resource\"><stFnt:fontName>ArialMT</stFnt:fontName>"
@@ -71,7 +71,7 @@ namespace Illustrator2BrisaRa.Tests
         }
 
         [Fact]
-        public void Google_download_saves_each_face_into_the_library()
+        public void GoogleDownloadSavesEachFaceIntoTheLibrary()
         {
             int port;
             var probe = new TcpListener(IPAddress.Loopback, 0);

@@ -48,7 +48,7 @@ namespace Illustrator2BrisaRa.Tests
         }
 
         [Fact]
-        public void Analyze_counts_pages_and_reports_an_unembedded_font()
+        public void AnalyzeCountsPagesAndReportsAnUnembeddedFont()
         {
             string pdf = Write("uc sayfa.pdf", Pages(3));
             PdfReport r = PdfTools.Analyze(pdf);
@@ -62,7 +62,7 @@ namespace Illustrator2BrisaRa.Tests
         }
 
         [Fact]
-        public void Broken_file_is_diagnosed_and_its_repaired_copy_reads_clean()
+        public void BrokenFileIsDiagnosedAndItsRepairedCopyReadsClean()
         {
             string pdf = Write("bozuk.pdf", Raw("%kaydirma\n",
                 "<< /Type /Catalog /Pages 2 0 R >>",
@@ -96,7 +96,7 @@ namespace Illustrator2BrisaRa.Tests
         }
 
         [Fact]
-        public void OpenCall_passes_the_page_count_only_for_several_pages()
+        public void OpenCallPassesThePageCountOnlyForSeveralPages()
         {
             string one = Write("tek.pdf", Pages(1)), three = Write("cok.pdf", Pages(3)), bad = Write("bozuk.pdf", Encoding.ASCII.GetBytes("PDF degil"));
             Assert.Equal("openFile(" + IllustratorBridge.JsString(one) + ")", PdfTools.OpenCall(one));
@@ -106,7 +106,7 @@ namespace Illustrator2BrisaRa.Tests
         }
 
         [Fact]
-        public void Print_file_name_takes_company_word_product_stem_code_and_quantity()
+        public void PrintFileNameTakesCompanyWordProductStemCodeAndQuantity()
         {
             Assert.Equal("ORNEK_Hyundai_BMV01_250_Adet", PdfExportDialog.PrintFileName("ORNEK TASARIM AJANSI", "Hyundai 14 x 14 mm ebatında", "BMV01", "250"));
             Assert.Equal("Acme_Kartvizit Sık", PdfExportDialog.PrintFileName(" Acme ", "Kartvizit Şık", null, " "));

@@ -10,7 +10,7 @@ namespace Illustrator2BrisaRa.Tests
     public class ProductDefaultsTests
     {
         [Fact]
-        public void Sizes_round_to_hundredths_and_VAT_20_is_preferred()
+        public void SizesRoundToHundredthsAndVAT20IsPreferred()
         {
             Assert.Equal(50m, DesignProductDefaults.RoundMm(50.00000001));
             Assert.Equal(210.46m, DesignProductDefaults.RoundMm(210.455));
@@ -20,7 +20,7 @@ namespace Illustrator2BrisaRa.Tests
         }
 
         [Fact]
-        public void Only_size_attributes_take_the_measured_size()
+        public void OnlySizeAttributesTakeTheMeasuredSize()
         {
             Assert.Equal("50", DesignProductDefaults.DimensionValue("WidthMm", "En", 50m, 30m));
             Assert.Equal("30", DesignProductDefaults.DimensionValue(null, "YÜKSEKLİK", 50m, 30m));
