@@ -193,12 +193,15 @@ namespace Illustrator2BrisaRa.App
                                 DesignProductDefaults.PreferredOptionIndex(attr.Name,
                                     attr.Options.Select(x => x.Name).ToList());
                             if (pref >= 0) list.SelectedIndex = pref;
-                            else
+                            else if (attr.AllowMultipleSelection)
                             {
                                 // Used when there is no preferred option; every option flagged as
                                 // default is selected.
                                 foreach (var d in attr.Options.Where(o => o.IsDefault)) list.SelectedItems.Add(d);
                             }
+                            // A single-select list refuses changes to SelectedItems, so it takes its
+                            // first default option through SelectedItem.
+                            else list.SelectedItem = attr.Options.FirstOrDefault(o => o.IsDefault);
                             // A single-select attribute always ends with one option selected, even
                             // if no preference or default applied.
                             if (!attr.AllowMultipleSelection && list.SelectedItem == null) list.SelectedIndex = 0;

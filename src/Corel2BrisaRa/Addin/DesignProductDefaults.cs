@@ -44,7 +44,9 @@ namespace Corel2BrisaRa.Addin
 
         /// <summary>
         /// No attribute has a known preferred option, so -1: the form then selects the options the
-        /// server marks as default.
+        /// server marks as default (a single-select list its first default, through SelectedItem;
+        /// a multi-select list all of them), and a single-select list with no default its first
+        /// option.
         /// </summary>
         public static int PreferredOptionIndex(string attributeName, IList<string> optionNames)
         {
