@@ -6,15 +6,25 @@
  * named "Etiket Çoğalt". Lengths are mm in document coordinates (Y up).
  */
 
-// The selected designs: each top-level item holding a CutContour path starts one, and every other
-// item joins the first design whose cut box it overlaps (else the first design). With no cut line
-// the whole selection is one design. Each is {items (selection order), cut: {l,b,r,t} or null}.
+// The selected designs: each top-level item holding a CutContour path starts one, unless its cut
+// box lies inside or overlaps an earlier design's cut box (an inner window cut): it then joins that
+// design, whose cut box grows to hold it. Every other item joins the first design whose cut box it
+// overlaps (else the first design). With no cut line the whole selection is one design. Each is
+// {items (selection order), cut: {l,b,r,t} or null}.
 MUHA.labelDesigns = function (sel) {
     var ds = [], owner = [], i, k, c, b, x;
     for (i = 0; i < sel.length; i++) {
         c = MUHA.cutPaths([sel[i]]);
         owner[i] = -1;
-        if (c.length) { owner[i] = ds.length; ds.push({ items: [], cut: MUHA.boundsOf(c, true) }); }
+        if (!c.length) continue;
+        b = MUHA.boundsOf(c, true);
+        for (k = 0; k < ds.length; k++) {
+            x = ds[k].cut;
+            if (b.l < x.r && b.r > x.l && b.b < x.t && b.t > x.b) break;
+        }
+        owner[i] = k;
+        if (k === ds.length) { ds.push({ items: [], cut: b }); continue; }
+        x.l = Math.min(x.l, b.l); x.b = Math.min(x.b, b.b); x.r = Math.max(x.r, b.r); x.t = Math.max(x.t, b.t);
     }
     if (!ds.length) return [{ items: sel, cut: null }];
     for (i = 0; i < sel.length; i++) {
@@ -149,6 +159,7 @@ MUHA.labelLayout2 = function (layoutJson) {
         function two(v) { return (v < 10 ? '0' : '') + v; }
         if (p.addInfo) text = (p.info ? p.info + ' - ' : '') + p.widthText + 'x' + p.heightText + ' mm. ' + total + ' Adet' + (p.productLabel ? '_' + p.productLabel : '');
         if (p.separate) for (i = 0; i < ds.length; i++) runs.push([ds[i]]);
+        else if (ds.length > n[0] * n[1]) MUHA.fail('Tasarım sayısı (' + ds.length + ') bir tahtadaki etiket sayısından (' + n[0] * n[1] + ') fazla; sütun ya da satır sayısını artırın veya "Hepsini Dizilime Başla" ile her tasarımı ayrı dizin.');
         else runs.push(ds);
         for (i = 0; i < runs.length; i++) {
             g = sel[0].layer.groupItems.add();
