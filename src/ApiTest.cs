@@ -1,7 +1,8 @@
 /*
  * --apitest [data folder]: runs the business API's read calls one by one with the saved settings
  * (api-settings.dat in the program's data folder, or in the folder given) and logs a pass or fail
- * line for each, as --selftest does. Returns 0 when every call passed, 1 otherwise.
+ * line for each, as --selftest does, to the console and to illustrator2brisara-apitest.txt in the
+ * temp folder. Returns 0 when every call passed, 1 otherwise.
  */
 using System;
 using System.Linq;
@@ -16,6 +17,7 @@ namespace Illustrator2BrisaRa.App
         {
             var settings = BrisaRaApiSettings.Load(args.Length > 0 ? args[0] : DataDir());
             var api = new BrisaRaApiClient(settings);
+            SelfTest.StartLog("illustrator2brisara-apitest.txt");
             SelfTest.Log("BrisaRa API: " + settings.BaseUrl);
             int failed = 0;
             // Every step runs even after a failure; one whose input an earlier step did not give

@@ -48,11 +48,20 @@ namespace Illustrator2BrisaRa.App
         /// </summary>
         private static int _passed;
         /// <summary>
-        /// Path of the log file, assigned and emptied by Run before the first test. Until then
-        /// File.AppendAllText receives a null path, its exception is swallowed, and lines reach
-        /// only the console.
+        /// Path of the log file, assigned and emptied by StartLog (Run calls it before the first
+        /// test, ApiTest.Run before its first call). Until then File.AppendAllText receives a null
+        /// path, its exception is swallowed, and lines reach only the console.
         /// </summary>
         private static string _log;
+
+        /// <summary>Points Log at a file of that name in the temp folder, emptied first.</summary>
+        internal static void StartLog(string fileName)
+        {
+            _log = Path.Combine(Path.GetTempPath(), fileName);
+            // Truncating here means the log holds only this run. The UTF-8 encoder created with
+            // false writes no byte-order mark, so the file begins with the first log line.
+            File.WriteAllText(_log, "", new UTF8Encoding(false));
+        }
 
         /// <summary>
         /// Each output has its own try, so a missing or redirected console cannot stop file logging
@@ -162,10 +171,7 @@ doc.selection = null; frame.selected = true; t1.selected = true; t2.selected = t
             // Setting the console encoding throws when the process has no console. The log file is
             // written as UTF-8 regardless, so the failure is ignored.
             try { Console.OutputEncoding = new UTF8Encoding(false); } catch { }
-            _log = Path.Combine(Path.GetTempPath(), "illustrator2brisara-selftest.txt");
-            // Truncating here means the log holds only this run. The UTF-8 encoder created with
-            // false writes no byte-order mark, so the file begins with the first log line.
-            File.WriteAllText(_log, "", new UTF8Encoding(false));
+            StartLog("illustrator2brisara-selftest.txt");
             // The filter is matched case-insensitively anywhere in the method name. For example,
             // "Dtf" selects both Test_H_Dtf and Test_H_DtfCorel, and "W_" selects all four Test_W_
             // methods.

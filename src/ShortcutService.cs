@@ -166,10 +166,15 @@ namespace Illustrator2BrisaRa.App
     /// </summary>
     internal static class ShortcutFile
     {
-        /// <summary>A chord needs at least one modifier and a key that is not itself a modifier.</summary>
+        /// <summary>
+        /// A chord needs at least one modifier and a key that is not itself a modifier; as
+        /// KeyGesture requires, both are defined values and Shift alone takes no letter or digit.
+        /// </summary>
         internal static bool IsValid(Key key, ModifierKeys modifiers)
         {
-            if (modifiers == ModifierKeys.None || key == Key.None) return false;
+            const ModifierKeys all = ModifierKeys.Alt | ModifierKeys.Control | ModifierKeys.Shift | ModifierKeys.Windows;
+            if (modifiers == ModifierKeys.None || key == Key.None || (modifiers & ~all) != 0 || !Enum.IsDefined(typeof(Key), key)) return false;
+            if (modifiers == ModifierKeys.Shift && (key >= Key.A && key <= Key.Z || key >= Key.D0 && key <= Key.D9)) return false;
             switch (key)
             {
                 case Key.LeftCtrl: case Key.RightCtrl: case Key.LeftAlt: case Key.RightAlt:

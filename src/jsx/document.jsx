@@ -6,7 +6,7 @@
  */
 
 // Summary of the active document and the selection; {hasDocument:false} without a document.
-// wantTrueArea adds trueAreaMm2 (holes subtracted), wantCut adds cutLengthMm (CutContour paths).
+// areaMm2 counts each path by its own size; wantTrueArea adds trueAreaMm2 (holes subtracted), wantCut adds cutLengthMm (CutContour paths).
 MUHA.metrics = function (wantTrueArea, wantCut) {
     return MUHA.run(function () {
         if (!MUHA.hasDoc()) return { hasDocument: false, name: '' };
@@ -20,7 +20,7 @@ MUHA.metrics = function (wantTrueArea, wantCut) {
             var b = MUHA.boundsOf(sel), area = 0, len = 0;
             MUHA.walk(sel, function (it) {
                 if (it.typename !== 'PathItem') return;
-                area += it.area;
+                area += Math.abs(it.area);
                 len += it.length;
             });
             r.widthMm = b.r - b.l;

@@ -42,10 +42,12 @@ MUHA.serialClearTemplate = function () {
 };
 
 // Adds count artboards of w × h mm named "Seri 1…", gapMm apart, to the right of the existing
-// ones (rows of at most 2.5 m, later rows below); {pages: [{left, top}]} in document mm.
+// ones (rows of at most 2.5 m, later rows below); {pages: [{left, top}]} in document mm. Fails
+// before adding any when the old and new artboards together pass Illustrator's canvas (16383 pt,
+// about 5779 mm, each way).
 MUHA.serialPages = function (count, w, h, gapMm) {
     return MUHA.run(function () {
-        var doc = MUHA.doc(), n = Math.floor(MUHA.num(count)), gap = MUHA.num(gapMm), pages = [], right = null, top = null, i, a, perRow, l, t;
+        var doc = MUHA.doc(), n = Math.floor(MUHA.num(count)), gap = MUHA.num(gapMm), pages = [], right = null, top = null, left = null, bottom = null, i, a, perRow, l, t, ew, eh, canvas = MUHA.toMm(16383);
         w = MUHA.num(w); h = MUHA.num(h);
         if (w <= 0 || h <= 0) MUHA.fail('Sayfa ölçüsü geçersiz.');
         if (doc.artboards.length + n > 1000) MUHA.fail('Illustrator bir belgede en çok 1000 artboard açar; ' + n + ' yeni sayfa sığmıyor.');
@@ -53,8 +55,13 @@ MUHA.serialPages = function (count, w, h, gapMm) {
             a = MUHA.artboard(doc, i);
             if (right === null || a.r > right) right = a.r;
             if (top === null || a.t > top) top = a.t;
+            if (left === null || a.l < left) left = a.l;
+            if (bottom === null || a.b < bottom) bottom = a.b;
         }
         perRow = Math.max(1, Math.floor((2500 + gap) / (w + gap)));
+        ew = right + gap + Math.min(n, perRow) * (w + gap) - gap - left;
+        eh = top - Math.min(bottom, top - Math.ceil(n / perRow) * (h + gap) + gap);
+        if (ew > canvas || eh > canvas) MUHA.fail('Sayfalar Illustrator tuvaline (en çok ' + Math.floor(canvas) + ' × ' + Math.floor(canvas) + ' mm) sığmıyor: ' + Math.ceil(ew) + ' × ' + Math.ceil(eh) + ' mm gerekiyor. Adedi azaltın ya da işi birkaç belgeye bölün.');
         for (i = 0; i < n; i++) {
             l = right + gap + (i % perRow) * (w + gap);
             t = top - Math.floor(i / perRow) * (h + gap);

@@ -43,7 +43,8 @@ MUHA.setSize = function (mode, w, h, proportional) {
 };
 
 // Draws an unfilled black rectangle around the selection, gapMm outside its visible bounds, with a
-// strokeMm wide line, in front of everything. {widthMm, heightMm}
+// strokeMm wide line, on top of the active layer (a layer above it still covers it).
+// {widthMm, heightMm}
 MUHA.drawFrame = function (gapMm, strokeMm) {
     return MUHA.run(function () {
         var doc = MUHA.doc(), b = MUHA.boundsOf(MUHA.needSelection(doc)), gap = MUHA.num(gapMm);

@@ -223,6 +223,7 @@ namespace Illustrator2BrisaRa.Tests
                 Assert.Equal(1, code);
                 Assert.StartsWith("[KALDI] Kullanım hakkı", Assert.Single(lines, l => l.StartsWith("[KALDI]")));
                 Assert.Equal(12, lines.Count(l => l.StartsWith("[GEÇTİ]")));
+                Assert.Equal(output.ToString(), File.ReadAllText(Path.Combine(Path.GetTempPath(), "illustrator2brisara-apitest.txt")));
             }
             finally { Console.SetOut(console); Directory.Delete(dir, true); }
         }

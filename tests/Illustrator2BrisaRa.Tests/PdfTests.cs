@@ -1,6 +1,6 @@
 /*
  * PDF analysis, the repaired copy and the open call, through PdfTools, and the print PDF's file name, on PDFs the tests write:
- * one from PdfPig's builder and one written by hand with a spot colour, transparency, an embedded
+ * one from PdfPig's builder and one written by hand with spot colours, transparency, an embedded
  * font, a wrong page count and shifted xref offsets.
  */
 using System;
@@ -68,7 +68,7 @@ namespace Illustrator2BrisaRa.Tests
                 "<< /Type /Catalog /Pages 2 0 R >>",
                 "<< /Type /Pages /Kids [3 0 R] /Count 2 >>",
                 "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 100 100] /Contents 4 0 R /Group << /S /Transparency >> /Resources << "
-                    + "/ColorSpace << /CS0 [/Separation /CutContour /DeviceCMYK 5 0 R] >> /ExtGState << /G0 << /SMask << /S /Luminosity /G 6 0 R >> >> >> "
+                    + "/ColorSpace << /CS0 [/Separation /CutContour /DeviceCMYK 5 0 R] /CS1 [/DeviceN [/Cyan /Promoter] /DeviceCMYK 5 0 R] >> /ExtGState << /G0 << /SMask << /S /Luminosity /G 6 0 R >> >> >> "
                     + "/Font << /F1 7 0 R >> >> >>",
                 "<< /Length 26 >>\nstream\n/CS0 cs 1 scn 0 0 9 9 re f\nendstream",
                 "<< /FunctionType 2 /Domain [0 1] /C0 [0 0 0 0] /C1 [0 1 0 0] /N 1 >>",
@@ -78,7 +78,8 @@ namespace Illustrator2BrisaRa.Tests
                 "<< /Length 0 >>\nstream\n\nendstream"));
             PdfReport r = PdfTools.Analyze(pdf);
             Assert.Equal(1, r.PageCount);
-            Assert.Equal(new[] { "CutContour" }, r.SpotColors);
+            // A DeviceN's process colourant (Cyan) is no spot colour.
+            Assert.Equal(new[] { "CutContour", "Promoter" }, r.SpotColors.OrderBy(s => s));
             Assert.Equal(2, r.TransparencyGroups);
             Assert.Equal(1, r.SoftMasks);
             PdfFontInfo font = Assert.Single(r.Fonts);
@@ -92,7 +93,7 @@ namespace Illustrator2BrisaRa.Tests
             PdfReport fixedReport = PdfTools.Analyze(copy);
             Assert.Equal(1, fixedReport.PageCount);
             Assert.False(fixedReport.NeedsRepair, PdfTools.Describe(fixedReport));
-            Assert.Equal(new[] { "CutContour" }, fixedReport.SpotColors);
+            Assert.Equal(new[] { "CutContour", "Promoter" }, fixedReport.SpotColors.OrderBy(s => s));
         }
 
         [Fact]

@@ -1,6 +1,6 @@
 /*
  * The tab-shortcut file: lines `Title|Key|Modifiers`, read back as they were written, and lines
- * with a broken layout or an invalid chord skipped.
+ * with a broken layout or an invalid chord (one that KeyGesture would refuse) skipped.
  */
 using System.Windows.Input;
 using Illustrator2BrisaRa.App;
@@ -21,6 +21,10 @@ namespace Illustrator2BrisaRa.Tests
             Assert.False(ShortcutFile.TryParseLine("DTF|LeftCtrl|Control", out _, out _, out _));
             Assert.False(ShortcutFile.TryParseLine("DTF|F2", out _, out _, out _));
             Assert.False(ShortcutFile.TryParseLine("DTF|Nokey|Control", out _, out _, out _));
+            // Chords that KeyGesture refuses: Shift alone with a letter or digit, undefined numbers.
+            Assert.False(ShortcutFile.TryParseLine("Araçlar|A|Shift", out _, out _, out _));
+            Assert.False(ShortcutFile.TryParseLine("Ek|9999|Control", out _, out _, out _));
+            Assert.False(ShortcutFile.TryParseLine("Ek|F2|16", out _, out _, out _));
         }
     }
 }

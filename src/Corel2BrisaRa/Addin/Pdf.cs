@@ -211,12 +211,17 @@ namespace Corel2BrisaRa.Addin
             else known.Missing |= missing;
         }
 
-        /// <summary>Colourant names of a [/Separation name ...] or [/DeviceN [names] ...] colour space, All and None left out.</summary>
+        /// <summary>
+        /// Colourant names of a [/Separation name ...] or [/DeviceN [names] ...] colour space, All
+        /// and None left out, and a DeviceN's process colourants (Cyan, Magenta, Yellow, Black).
+        /// </summary>
         private static void SpotNames(PdfDocument doc, ArrayToken a, List<string> spots)
         {
             if (a.Data.Count < 2 || !(a.Data[0] is NameToken kind)) return;
+            var process = new[] { "Cyan", "Magenta", "Yellow", "Black" };
             IEnumerable<IToken> names = kind.Data == "Separation" ? new[] { a.Data[1] }
-                : kind.Data == "DeviceN" && doc.Resolve(a.Data[1]) is ArrayToken list ? list.Data : Enumerable.Empty<IToken>();
+                : kind.Data == "DeviceN" && doc.Resolve(a.Data[1]) is ArrayToken list
+                    ? list.Data.Where(n => !(doc.Resolve(n) is NameToken c && process.Contains(c.Data))) : Enumerable.Empty<IToken>();
             foreach (IToken n in names)
                 if (doc.Resolve(n) is NameToken spot && spot.Data != "All" && spot.Data != "None" && !spots.Contains(spot.Data)) spots.Add(spot.Data);
         }
