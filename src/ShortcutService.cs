@@ -173,7 +173,7 @@ namespace Illustrator2BrisaRa.App
         internal static bool IsValid(Key key, ModifierKeys modifiers)
         {
             const ModifierKeys all = ModifierKeys.Alt | ModifierKeys.Control | ModifierKeys.Shift | ModifierKeys.Windows;
-            if (modifiers == ModifierKeys.None || key == Key.None || (modifiers & ~all) != 0 || !Enum.IsDefined(typeof(Key), key)) return false;
+            if (modifiers == ModifierKeys.None || key <= Key.None || key > Key.OemClear || (modifiers & ~all) != 0) return false;
             if (modifiers == ModifierKeys.Shift && (key >= Key.A && key <= Key.Z || key >= Key.D0 && key <= Key.D9)) return false;
             switch (key)
             {
