@@ -9,15 +9,19 @@
 // Tag value of the nesting container.
 MUHA.NEST_CONTAINER = 'nest:container';
 
-// The paths that give item its nesting outline: its CutContour paths when it has any, else itself.
+// The paths that give item its nesting outline: its CutContour paths (a compound one whole, so its
+// holes stay) when it has any, else itself.
 MUHA.nestSource = function (item) {
-    var cuts = MUHA.cutPaths([item]);
+    var cuts = [];
+    MUHA.walk([item], function (it) { if (MUHA.isCut(it) && it.parent.typename !== 'CompoundPathItem') cuts.push(it); });
     return cuts.length ? cuts : [item];
 };
 
 // Adds the outline of item to out {rings, open} as flat mm lists, curves flattened to tolMm: a
 // closed or filled path is a ring, an open stroked one an open path; a clipped group gives its
-// clipping path; anything without paths (text, images, symbols) its bounds rectangle.
+// clipping path; anything without paths (text, images, symbols) its bounds rectangle. Rings add up
+// (nonzero), so a group's members unite: each ring is counter-clockwise (Y up), except that a
+// compound path's sub-path inside an odd number of its other sub-paths is a hole and turns clockwise.
 MUHA.nestGeometry = function (item, tolMm, out) {
     var t = item.typename, i, kids, pts, b;
     if (t === 'GroupItem') {
@@ -31,18 +35,43 @@ MUHA.nestGeometry = function (item, tolMm, out) {
     }
     if (t === 'CompoundPathItem') {
         kids = MUHA.list(item.pathItems);
+        b = out.rings.length;
         for (i = 0; i < kids.length; i++) MUHA.nestGeometry(kids[i], tolMm, out);
+        for (i = b; i < out.rings.length; i++) if (MUHA.nestDepth(out.rings, b, i) % 2) out.rings[i] = MUHA.nestWind(out.rings[i], false);
         return;
     }
     if (t === 'PathItem') {
         if (item.guides) return;
         pts = MUHA.pathPoints(item, tolMm);
-        if ((item.closed || item.filled || item.clipping) && pts.length >= 6) out.rings.push(pts);
+        if ((item.closed || item.filled || item.clipping) && pts.length >= 6) out.rings.push(MUHA.nestWind(pts, true));
         else if (pts.length >= 4 && (item.stroked || item.closed)) out.open.push(pts);
         return;
     }
     b = MUHA.bounds(item, true);
     out.rings.push([b.l, b.b, b.r, b.b, b.r, b.t, b.l, b.t]);
+};
+
+// The flat ring counter-clockwise (Y up) when ccw, else clockwise: ring itself or a reversed copy.
+MUHA.nestWind = function (ring, ccw) {
+    var a = 0, n = ring.length, i, out = [];
+    for (i = 0; i < n; i += 2) a += ring[i] * ring[(i + 3) % n] - ring[(i + 2) % n] * ring[i + 1];
+    if ((a > 0) === ccw) return ring;
+    for (i = n - 2; i >= 0; i -= 2) out.push(ring[i], ring[i + 1]);
+    return out;
+};
+
+// How many of rings[first..] other than rings[k] enclose it: larger ones holding its first point.
+MUHA.nestDepth = function (rings, first, k) {
+    var r = rings[k], x = r[0], y = r[1], d = 0, i, j, q, n, inside;
+    for (i = first; i < rings.length; i++) {
+        q = rings[i]; n = q.length; inside = false;
+        if (i === k || MUHA.ringArea(q) <= MUHA.ringArea(r)) continue;
+        for (j = 0; j < n; j += 2)
+            if ((q[j + 1] > y) !== (q[(j + 3) % n] > y) &&
+                x < q[j] + (y - q[j + 1]) * (q[(j + 2) % n] - q[j]) / (q[(j + 3) % n] - q[j + 1])) inside = !inside;
+        if (inside) d++;
+    }
+    return d;
 };
 
 // {rings, open, box} of item; box is [x, y, w, h] (bottom-left and size, mm) of its outline.

@@ -79,22 +79,34 @@ namespace Illustrator2BrisaRa.Tests
         [Fact]
         public void SmallPartGoesIntoAHoleOnlyWhenAllowed()
         {
-            // A 40 mm frame with a 30 mm hole fills a 42 mm container; the 10 mm part fits only in the hole.
+            // A 40 mm frame with a 30 mm hole (wound the other way, as a compound path gives it) fills a
+            // 42 mm container; the 10 mm part fits only in the hole.
             Func<bool, NestResult> run = inside => ShapeNestEngine.Nest(new List<NestRegion> { Region(Rect(0, 0, 42, 42)) },
-                new List<NestPart> { Part(1, Rect(0, 0, 40, 40), Rect(5, 5, 30, 30)), Part(1, Rect(0, 0, 10, 10)) },
+                new List<NestPart> { Part(1, Rect(0, 0, 40, 40), Enumerable.Reverse(Rect(5, 5, 30, 30)).ToList()), Part(1, Rect(0, 0, 10, 10)) },
                 new NestSettings { AllowInside = inside, TimeBudgetMs = 50 });
             Assert.Equal(2, run(true).Placements.Count);
             Assert.Equal(new Dictionary<int, int> { { 1, 1 } }, run(false).Unplaced);
         }
 
         [Fact]
+        public void OverlappingRingsWoundAlikeAddUp()
+        {
+            // A group's 24 mm logo on its 40 mm background: no hole, so the 8 mm part finds no room.
+            NestResult r = ShapeNestEngine.Nest(new List<NestRegion> { Region(Rect(0, 0, 42, 42)) },
+                new List<NestPart> { Part(1, Rect(0, 0, 40, 40), Rect(8, 8, 24, 24)), Part(1, Rect(0, 0, 8, 8)) }, new NestSettings { TimeBudgetMs = 50 });
+            Assert.Equal(new Dictionary<int, int> { { 1, 1 } }, r.Unplaced);
+        }
+
+        [Fact]
         public void ExactFitTouchesTheEdgeUnlessAMarginIsAsked()
         {
-            // Two 14.5 mm squares 1 mm apart fill 30 mm exactly.
-            Func<double, int> placed = margin => ShapeNestEngine.Nest(new List<NestRegion> { Region(Rect(3, 7, 30, 14.5)) },
-                new List<NestPart> { Part(2, Rect(0, 0, 14.5, 14.5)) }, new NestSettings { MarginMm = margin, TimeBudgetMs = 20 }).Placements.Count;
-            Assert.Equal(2, placed(0));
-            Assert.Equal(0, placed(0.1));
+            // Two 14.5 mm squares 1 mm apart fill 30 mm exactly; when nothing fits, one run is made.
+            Func<double, NestResult> run = margin => ShapeNestEngine.Nest(new List<NestRegion> { Region(Rect(3, 7, 30, 14.5)) },
+                new List<NestPart> { Part(2, Rect(0, 0, 14.5, 14.5)) }, new NestSettings { MarginMm = margin, TimeBudgetMs = 20 });
+            Assert.Equal(2, run(0).Placements.Count);
+            NestResult none = run(0.1);
+            Assert.Empty(none.Placements);
+            Assert.Equal(1, none.Runs);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 /*
  * Shared geometry of the layout engines: a point in document millimetres (Y up) and a region made
- * of closed rings (the first is the outline, later ones holes or islands, even-odd) and open paths.
+ * of closed rings (the first is the outline, later ones holes or islands, even-odd; shape nesting
+ * adds them up nonzero instead, so there a hole is wound against its outline) and open paths.
  */
 using System.Collections.Generic;
 

@@ -135,8 +135,9 @@ internal static class ShapeNestEngine
             if (run == null) break; // ran out of time midway
             result.Runs++;
             if (best == null || Better(run, best, area)) best = run;
-            // One copy, or nothing that can fit, has nothing to gain from reordering.
-            if (totalCopies <= 1 || gw == 0) break;
+            // One copy has nothing to gain from reordering, nor has a run that placed nothing:
+            // every part then failed on the empty container, as it does in any order.
+            if (totalCopies <= 1 || run.Count == 0) break;
         } while (watch.ElapsedMilliseconds < s.TimeBudgetMs);
 
         var placedPerPart = new int[parts.Count];
@@ -377,15 +378,16 @@ internal static class ShapeNestEngine
     }
 
     /// <summary>
-    /// The area of regions as Clipper paths, outlines positive: each region's rings even-odd, the
-    /// regions united; holes dropped unless keepHoles; open paths widened to 0.5 mm when withOpen.
+    /// The area of regions as Clipper paths, outlines positive: each region's rings nonzero (a ring
+    /// wound against the others cuts a hole), the regions united; holes dropped unless keepHoles;
+    /// open paths widened to 0.5 mm when withOpen.
     /// </summary>
     internal static PathsD Solid(IEnumerable<NestRegion> regions, bool keepHoles, bool withOpen)
     {
         var all = new PathsD();
         foreach (NestRegion region in regions)
         {
-            PathsD rings = Unite(ToPaths(region.Rings.Where(r => r.Count >= 3)), FillRule.EvenOdd);
+            PathsD rings = Unite(ToPaths(region.Rings.Where(r => r.Count >= 3)), FillRule.NonZero);
             foreach (PathD ring in rings) if (keepHoles || Clipper.Area(ring) > 0) all.Add(ring);
             if (withOpen)
             {
