@@ -3,7 +3,8 @@
  * CellMm cells. The container's free cells lie wholly inside it (less the margin, plus half the
  * spacing); each part at each rotation is widened by half the spacing and covers every cell it
  * touches, so copies keep the spacing apart and stay inside. Copies go bottom-left first; further
- * runs with shuffled orders run until the time budget is spent and the best run is kept.
+ * runs with shuffled orders run until the time budget is spent and the best run is kept (none
+ * when there is one copy only, or after a run that placed nothing).
  */
 using System;
 using System.Collections.Generic;
