@@ -170,5 +170,18 @@ namespace Illustrator2BrisaRa.Tests
             Assert.All(r.Placements.GroupBy(p => Math.Round(p.BoxMinY, 3)), row => Assert.Single(row.Select(p => p.ItemIndex).Distinct()));
             Assert.Equal(105, r.LengthMm, 6);
         }
+
+        [Fact]
+        public void FiftyMetresOfASmallDesignFillFullRows()
+        {
+            // The quantity dialog's count for 50 m of 20×20 in free mode: 22 a row on 560 mm
+            // (22×25 − 5 = 545), and 1999 rows take 10 + 1999×25 − 5 + 10 = 49 990 mm; one copy
+            // more opens row 2000 and passes 50 m.
+            var s = Mode("free", 580, 5, 10, false, Quarter);
+            var r = DtfMultiLayoutEngine.Layout(new List<DtfMultiItem> { Box(20, 20, 22 * 1999) }, s);
+            Assert.Equal(22 * 1999, r.Placements.Count);
+            Assert.Equal(49990, r.LengthMm, 6);
+            Assert.Equal(50015, DtfMultiLayoutEngine.Layout(new List<DtfMultiItem> { Box(20, 20, 22 * 1999 + 1) }, s).LengthMm, 6);
+        }
     }
 }

@@ -247,19 +247,21 @@ internal static class DtfMultiLayoutEngine
         foreach (int i in order)
         {
             var poses = new[] { pref[i] }.Concat(geos[i].Poses.Where(p => p != pref[i]).OrderBy(p => p.W)).ToList();
+            // Shelves only fill up, so a shelf that a copy of this design passed over takes no later
+            // copy of it: each search starts at the shelf the copy before went on.
+            int from = s.Interleave ? 0 : Math.Max(0, shelves.Count - 1);
             for (int n = 0; n < geos[i].Qty; n++)
             {
                 Shelf target = null; Pose pose = null;
-                int from = s.Interleave ? 0 : Math.Max(0, shelves.Count - 1);
                 for (int k = from; k < shelves.Count && target == null; k++)
                 {
                     var sh = shelves[k];
                     if (!s.Interleave && sh.Owner != i) break;
                     double x = sh.Used > 0 ? sh.Used + gap : 0;
                     foreach (var p in poses)
-                        if (p.H <= sh.H + Eps && x + p.W <= width + Eps) { target = sh; pose = p; break; }
+                        if (p.H <= sh.H + Eps && x + p.W <= width + Eps) { target = sh; pose = p; from = k; break; }
                 }
-                if (target == null) { target = new Shelf { Owner = i, H = pref[i].H }; pose = pref[i]; shelves.Add(target); }
+                if (target == null) { target = new Shelf { Owner = i, H = pref[i].H }; pose = pref[i]; from = shelves.Count; shelves.Add(target); }
                 double at = target.Used > 0 ? target.Used + gap : 0;
                 target.Spots.Add(new Spot { Geo = geos[i], Pose = pose, X = at });
                 target.Used = at + pose.W;
