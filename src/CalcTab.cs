@@ -107,9 +107,14 @@ namespace Illustrator2BrisaRa.App
             var saved = new ListBox { Height = 90, DisplayMemberPath = "Name" };
             var functions = new List<CalculatorFunctionDefinition>();
             var file = Path.Combine(ctx.Dir, "calculator-functions.json");
+            // Set when the file exists but could not be loaded: the first write copies it to
+            // ".bozuk" beside it, so the formulas it holds are not lost.
+            bool unreadable = false;
             Action persist = () =>
             {
                 Directory.CreateDirectory(ctx.Dir);
+                if (unreadable && File.Exists(file)) File.Copy(file, file + ".bozuk", true);
+                unreadable = false;
                 // The whole list is written as UTF-8 without a byte-order mark, and the folder is
                 // created first in case it does not exist yet.
                 File.WriteAllText(file, new JavaScriptSerializer().Serialize(functions), new UTF8Encoding(false));
@@ -126,7 +131,7 @@ namespace Illustrator2BrisaRa.App
                     // formula are dropped.
                     if (loaded != null) functions.AddRange(loaded.Where(f => f != null && !string.IsNullOrWhiteSpace(f.Name) && !string.IsNullOrWhiteSpace(f.Formula)));
                 }
-                catch { /* bozuk dosya sekmeyi düşürmez */ }
+                catch { unreadable = true; /* bozuk dosya sekmeyi düşürmez */ }
             };
             if (File.Exists(file)) load(file);
             show();

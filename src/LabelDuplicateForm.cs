@@ -229,13 +229,13 @@ namespace Illustrator2BrisaRa.App
         }
 
         /// <summary>
-        /// Replaces the listed Turkish capitals and ğ/ş with ASCII letters, and strips combining
+        /// Replaces the listed Turkish capitals and ç/ğ/ş with ASCII letters, and strips combining
         /// dot-above and cedilla marks, before calling LocalPaths.SanitizeFileName. This way
         /// decomposed letters also lose their marks.
         /// </summary>
         private static string BaskiFileNameText(string value)
         {
-            return LocalPaths.SanitizeFileName((value ?? string.Empty).Replace("Ç", "C").Replace('ğ', 'g').Replace('ş', 's').Replace('Ş', 'S').Replace('Ğ', 'G').Replace('İ', 'I').Replace('Ç', 'C').Replace("\u0307", string.Empty).Replace("\u0327", string.Empty)).Trim();
+            return LocalPaths.SanitizeFileName((value ?? string.Empty).Replace("ç", "c").Replace('ğ', 'g').Replace('ş', 's').Replace('Ş', 'S').Replace('Ğ', 'G').Replace('İ', 'I').Replace('Ç', 'C').Replace("\u0307", string.Empty).Replace("\u0327", string.Empty)).Trim();
         }
 
         /// <summary>
@@ -880,8 +880,9 @@ double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80
                 }catch(Exception ex){updating=false;status.Text=ex.Message;}
             };
             // Unticking rotates back by -90, so the box tracks the net rotation applied to the
-            // selection.
-            rotate.Checked += delegate{rotateAndRecalculate(90);}; rotate.Unchecked += delegate{rotateAndRecalculate(-90);};
+            // selection. A tick written while updating (restored state, a preset) only sets the
+            // box and rotates nothing.
+            rotate.Checked += delegate{if(!updating)rotateAndRecalculate(90);}; rotate.Unchecked += delegate{if(!updating)rotateAndRecalculate(-90);};
             RoutedEventHandler beginDuplication=delegate{Duplicate(false);};
             start.Click += beginDuplication;
             RoutedEventHandler beginAllDuplication=delegate{Duplicate(true);};

@@ -147,8 +147,12 @@ namespace Illustrator2BrisaRa.App
 
             // Rebuilding on every template change clears the old attribute controls and their
             // readers first. This keeps both lists in step with the current template's attributes.
+            // Each change takes a new load number, and a configuration that arrives after a later
+            // change adds nothing.
+            int configurationLoad = 0;
             template.SelectionChanged += async (s, e) =>
             {
+                int load = ++configurationLoad;
                 try
                 {
                     attributePanel.Children.Clear();
@@ -168,6 +172,7 @@ namespace Illustrator2BrisaRa.App
                     // The template's configuration defines which attributes are shown. Each
                     // attribute becomes either an option list or a free-text box.
                     var cfg = await ctx.Api.GetProductConfigurationAsync(((BrisaRaLookupItem)template.SelectedItem).Id);
+                    if (load != configurationLoad) return;
                     foreach (var a in cfg.Attributes ?? new List<BrisaRaProductAttribute>())
                     {
                         // Local copy so each reader closure keeps its own attribute.
@@ -217,16 +222,20 @@ namespace Illustrator2BrisaRa.App
                         }
                         else
                         {
-                            // The width and height are read once, when this attribute list is
-                            // built. A non-null prefill makes the box read-only, so dimension
-                            // attributes follow the size fields rather than typed text.
+                            // A non-null prefill makes the box read-only, so dimension attributes
+                            // follow the size fields rather than typed text: the reader takes the
+                            // size boxes' current values and shows them in the box.
                             string prefill = DesignProductDefaults.DimensionValue(
                                 attr.SystemName, attr.Name,
                                 Ui.ParseNumber(w.Text),
                                 Ui.ParseNumber(hbox.Text));
                             var box = new TextBox { Height = 26, Width = 300, Text = prefill ?? "", IsReadOnly = prefill != null };
                             attributePanel.Children.Add(box);
-                            attributeReaders.Add(() => new BrisaRaAttributeSelection { AttributeId = attr.AttributeId, Value = box.Text });
+                            attributeReaders.Add(() =>
+                            {
+                                if (prefill != null) box.Text = DesignProductDefaults.DimensionValue(attr.SystemName, attr.Name, Ui.ParseNumber(w.Text), Ui.ParseNumber(hbox.Text));
+                                return new BrisaRaAttributeSelection { AttributeId = attr.AttributeId, Value = box.Text };
+                            });
                         }
                     }
                     status.Text = "Nitelikleri seçip 'Fiyatı Hesapla'ya basın.";
