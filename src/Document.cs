@@ -48,7 +48,7 @@ namespace Illustrator2BrisaRa.App
         internal static string FileNameText(string value)
         {
             return SanitizeFileName((value ?? string.Empty)
-                .Replace("Ç", "C").Replace('ğ', 'g').Replace('ş', 's')
+                .Replace("ç", "c").Replace('ğ', 'g').Replace('ş', 's')
                 .Replace('Ş', 'S').Replace('Ğ', 'G').Replace('İ', 'I')
                 .Replace('Ç', 'C').Replace("̇", string.Empty).Replace("̧", string.Empty)).Trim();
         }

@@ -205,16 +205,18 @@ namespace Illustrator2BrisaRa.App
                 };
                 // If the user refuses elevation, Process.Start throws Win32Exception and no status
                 // line is written.
-                Process process = Process.Start(info);
-                // WaitForExit blocks the interface thread until the elevated process ends.
-                process.WaitForExit();
-                // Exit code 0 means the menu entry was added, 3 means the scripts folder was
-                // missing or not writable, and any other code is shown as a number.
-                ctx.Status(process.ExitCode == 0
-                    ? "Eklendi: Illustrator'u yeniden başlatın, Dosya > Betikler > BrisaRa Ac."
-                    : process.ExitCode == 3
-                    ? "Illustrator'un Scripts klasörü bulunamadı ya da yazılamadı."
-                    : "Eklenemedi (kod " + process.ExitCode + ").", false);
+                using (Process process = Process.Start(info))
+                {
+                    // WaitForExit blocks the interface thread until the elevated process ends.
+                    process.WaitForExit();
+                    // Exit code 0 means the menu entry was added, 3 means the scripts folder was
+                    // missing or not writable, and any other code is shown as a number.
+                    ctx.Status(process.ExitCode == 0
+                        ? "Eklendi: Illustrator'u yeniden başlatın, Dosya > Betikler > BrisaRa Ac."
+                        : process.ExitCode == 3
+                        ? "Illustrator'un Scripts klasörü bulunamadı ya da yazılamadı."
+                        : "Eklenemedi (kod " + process.ExitCode + ").", false);
+                }
             }); }, "Illustrator'un Dosya > Betikler menüsüne 'BrisaRa Ac' ekler (Windows yönetici onayı ister; bir kez yapılır).");
             panel.Children.Add(Ui.Wrap(save, import, test, menu));
             panel.Children.Add(Ui.Note("Yerel tasarım klasörü Corel eklentisiyle aynı olabilir: dosyalar Şirket\\Cari\\Ürün klasörlerinde .cdr ile .ai yan yana durur."));
@@ -273,6 +275,8 @@ namespace Illustrator2BrisaRa.App
                 ctx.Status("Ürünler yükleniyor…", false);
                 Corel2BrisaRa.Addin.BrisaRaPage<Corel2BrisaRa.Addin.BrisaRaCustomerProduct> page =
                     await ctx.Api.GetCustomerProductsAsync(customer.CustomerId, 1, 60, productSearch.Text, false);
+                // A reply that arrives after another customer was chosen is dropped.
+                if (customers.SelectedItem != customer) return;
                 suppress = true;
                 products.ItemsSource = page.Items;
                 lines.ItemsSource = null;
@@ -297,6 +301,8 @@ namespace Illustrator2BrisaRa.App
                 { lines.ItemsSource = null; return; }
                 System.Collections.Generic.List<Corel2BrisaRa.Addin.BrisaRaOrderLine> history =
                     await ctx.Api.GetCustomerProductOrderLinesAsync(customer.CustomerId, product.ProductId, false);
+                // A reply that arrives after another product was chosen is dropped.
+                if (products.SelectedItem != product) return;
                 // Sorts the lines newest first by Date.
                 lines.ItemsSource = history.OrderByDescending(delegate(
                     Corel2BrisaRa.Addin.BrisaRaOrderLine l) { return l.Date; }).ToList();
@@ -304,13 +310,14 @@ namespace Illustrator2BrisaRa.App
             };
             customers.DisplayMemberPath = "Name";
             products.DisplayMemberPath = "DisplayText";
-            // The load runs asynchronously while publish runs at once, so the first publish still
-            // sees the previous product list; loadProducts publishes again when it finishes.
-            customers.SelectionChanged += delegate { if (!suppress) { ctx.GuardAsync(loadProducts); publish(); } };
-            // Publishes right away and again after the lines have loaded, so the shown choice
-            // never waits on the network.
-            products.SelectionChanged += delegate { if (!suppress) { ctx.GuardAsync(async delegate
-            { await loadLines(); publish(); }); publish(); } };
+            // The previous customer's products and lines are cleared first, so the publish that
+            // runs at once sends the customer alone; loadProducts publishes again when it finishes.
+            customers.SelectionChanged += delegate { if (!suppress) { suppress = true; products.ItemsSource = null;
+                lines.ItemsSource = null; suppress = false; ctx.GuardAsync(loadProducts); publish(); } };
+            // Publishes right away, without the previous product's lines, and again after the
+            // lines have loaded, so the shown choice never waits on the network.
+            products.SelectionChanged += delegate { if (!suppress) { suppress = true; lines.ItemsSource = null; suppress = false;
+                ctx.GuardAsync(async delegate { await loadLines(); publish(); }); publish(); } };
             // Not guarded by suppress in the handler itself, but publish checks the flag.
             lines.SelectionChanged += delegate { publish(); };
             StackPanel panel = new StackPanel { Margin = new Thickness(18, 10, 18, 18) };

@@ -28,7 +28,7 @@ namespace Illustrator2BrisaRa.App
         /// marks, turns each character the file system rejects into an underscore and trims; null
         /// gives an empty string.
         /// </summary>
-        internal static string FileNameText(string value) { var clean = (value ?? string.Empty).Replace("Ç", "C").Replace('ğ', 'g').Replace('ş', 's').Replace('Ş', 'S').Replace('Ğ', 'G').Replace('İ', 'I').Replace('Ç', 'C').Replace("\u0307", string.Empty).Replace("\u0327", string.Empty); foreach (var invalid in System.IO.Path.GetInvalidFileNameChars()) clean = clean.Replace(invalid, '_'); return clean.Trim(); }
+        internal static string FileNameText(string value) { var clean = (value ?? string.Empty).Replace("ç", "c").Replace('ğ', 'g').Replace('ş', 's').Replace('Ş', 'S').Replace('Ğ', 'G').Replace('İ', 'I').Replace('Ç', 'C').Replace("\u0307", string.Empty).Replace("\u0327", string.Empty); foreach (var invalid in System.IO.Path.GetInvalidFileNameChars()) clean = clean.Replace(invalid, '_'); return clean.Trim(); }
         /// <summary>
         /// Parts that clean to blank are dropped, and a non-blank quantity adds itself plus the
         /// word Adet, so parts "Acme" and "Kartvizit" with "500" give "Acme_Kartvizit_500_Adet".

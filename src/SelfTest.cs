@@ -956,9 +956,10 @@ doc.selection = null; r.selected = true; 'ok'");
             // remain 50 × 20 within 0.02 mm.
             Check("dış ölçü 50×20 korundu", Near(Num(ai, "var b = app.activeDocument.pathItems[0].geometricBounds; (b[2]-b[0])/MM"), 50, 0.02) &&
                 Near(Num(ai, "var c = app.activeDocument.pathItems[0].geometricBounds; (c[1]-c[3])/MM"), 20, 0.02));
-            // Lists the anchors in mm, rounded to one decimal, for the detail text.
+            // Lists the anchors in mm, rounded to one decimal. The top-left corner (10, 90) must
+            // give way to the tangent points (13, 90) and (10, 87), three millimetres along its edges.
             string pts = Js(ai, "var q = app.activeDocument.pathItems[0].pathPoints, o = []; for (var i = 0; i < q.length; i++) o.push(Math.round(q[i].anchor[0]/MM*10)/10 + ':' + Math.round(q[i].anchor[1]/MM*10)/10); o.join(' ')");
-            Check("ilk köşe teğet noktaları kenar üzerinde (13/10 ve 10/87)", pts.Contains("13:") || pts.Contains("10:"), pts);
+            Check("ilk köşe teğet noktaları kenar üzerinde (13:90 ve 10:87)", pts.Split(' ').Contains("13:90") && pts.Split(' ').Contains("10:87"), pts);
             CloseAll(ai);
 
             // Uçları birleştir: başı ve sonu çakışan açık yol kapanır.

@@ -179,14 +179,16 @@ namespace Illustrator2BrisaRa.App
                 pageText.Text = page + " / " + totalPages + "  (" + result.TotalCount + ")";
                 ctx.Status(result.Items.Count + " belge.");
             };
-            // Clears the list and resets to page 1 whenever the selected customer changes, so
-            // documents from the previous customer are not left on screen.
+            // Clears the list and resets to page 1 of 1 whenever the selected customer changes, so
+            // documents from the previous customer are not left on screen and "next" waits for a
+            // new listing.
             ctx.BusinessSelectionChanged += delegate
             {
                 who.Text = ctx.Customer == null ? "Önce BrisaRa sekmesinde müşteri seçin." : "Müşteri: " + ctx.Customer.Name;
                 list.ItemsSource = null;
                 pageText.Text = "";
                 page = 1;
+                totalPages = 1;
             };
             // Fetches the full detail before showing the window. If the list item has no Kind, the
             // kind currently chosen in the combo is used.
