@@ -1776,7 +1776,7 @@ out.join(';')");
                 Near(CalculatorKeys.Number(tpl, "widthMm"), 50m, 0.5m) && Near(CalculatorKeys.Number(tpl, "heightMm"), 30m, 0.5m),
                 Convert.ToString(tpl["placeholders"]) + "/" + tpl["qr"] + "/" + tpl["widthMm"]);
             // Prefix "S-", values 1 to 10, three digits: S-001 … S-010.
-            var spec = new SerialSpec { First = "S-", Start = 1, End = 10, Digits = 3 };
+            var spec = new SerialSpec { Prefix = "S-", Start = 1, End = 10, Digits = 3 };
             // 2 × 3 = 6 labels per page, so 10 labels need two pages: 6 + 4.
             var sheet = new SheetGridSettings { LabelWidthMm = 50, LabelHeightMm = 30, GapXMm = 2, GapYMm = 2, CountX = 2, CountY = 3 };
             var res = SerialRunner.RunAsync(ai, spec, sheet, BarcodeKind.PlainText, QrEcc.Medium, 0, true, _ => { }).GetAwaiter().GetResult();
@@ -1829,7 +1829,7 @@ var ab = doc.artboards[1].artboardRect;
             Js(ai, SerialTemplateSetup.Replace("'ID: @'", "'#'"));
             ai.Call("serialTemplate()");
             // Empty prefix, start and end both 5, four digits: the single value "0005".
-            var res3 = SerialRunner.RunAsync(ai, new SerialSpec { First = "", Start = 5, End = 5, Digits = 4 }, new SheetGridSettings { LabelWidthMm = 50, LabelHeightMm = 30 }, BarcodeKind.Code128, QrEcc.Low, 0, true, _ => { }).GetAwaiter().GetResult();
+            var res3 = SerialRunner.RunAsync(ai, new SerialSpec { Prefix = "", Start = 5, End = 5, Digits = 4 }, new SheetGridSettings { LabelWidthMm = 50, LabelHeightMm = 30 }, BarcodeKind.Code128, QrEcc.Low, 0, true, _ => { }).GetAwaiter().GetResult();
             // The expected text comes from the same encoder, so the check compares against its
             // exact output.
             string expected = BarcodeText.Encode(BarcodeKind.Code128, "0005");
@@ -1847,7 +1847,7 @@ var ab = doc.artboards[1].artboardRect;
             NewDoc(ai, 100, 100);
             // Runs with no template, on a 2 × 1 grid of 20 mm labels, producing the values Q01 and
             // Q02.
-            var res4 = SerialRunner.RunAsync(ai, new SerialSpec { First = "Q", Start = 1, End = 2, Digits = 2 }, new SheetGridSettings { LabelWidthMm = 20, LabelHeightMm = 20, GapXMm = 2, GapYMm = 2, CountX = 2, CountY = 1 }, BarcodeKind.PlainText, QrEcc.Medium, 0, false, _ => { }).GetAwaiter().GetResult();
+            var res4 = SerialRunner.RunAsync(ai, new SerialSpec { Prefix = "Q", Start = 1, End = 2, Digits = 2 }, new SheetGridSettings { LabelWidthMm = 20, LabelHeightMm = 20, GapXMm = 2, GapYMm = 2, CountX = 2, CountY = 1 }, BarcodeKind.PlainText, QrEcc.Medium, 0, false, _ => { }).GetAwaiter().GetResult();
             // Group 'Seri Q01' must be exactly the label width, 20 mm.
             double w0 = Num(ai, "var q = null; for (var i = 0; i < app.activeDocument.groupItems.length; i++) if (app.activeDocument.groupItems[i].name === 'Seri Q01') q = app.activeDocument.groupItems[i]; (q.geometricBounds[2] - q.geometricBounds[0]) / MM");
             Check("yalnız QR: 2 etiket, her biri 20 mm", res4.Made == 2 && Near(w0, 20, 0.1), w0.ToString("0.##", CultureInfo.InvariantCulture));

@@ -130,8 +130,8 @@ namespace Illustrator2BrisaRa.App
         {
             RadioButton serial = new RadioButton { Content = "Seri numara", IsChecked = true, Margin = new Thickness(0, 2, 12, 0) };
             RadioButton fromFile = new RadioButton { Content = "Dosyadan (TXT / CSV / XLSX)", Margin = new Thickness(0, 2, 12, 0) };
-            TextBox first = Ui.Box("", 70);
-            TextBox start = Ui.Box("1", 70), end = Ui.Box("100", 70), format = Ui.Box("000000", 70), last = Ui.Box("", 70);
+            TextBox prefix = Ui.Box("", 70);
+            TextBox start = Ui.Box("1", 70), end = Ui.Box("100", 70), format = Ui.Box("000000", 70), suffix = Ui.Box("", 70);
             TextBox filePath = Ui.Box("", 230);
             TextBox column = Ui.Box("1", 40);
             CheckBox skipHeader = new CheckBox { Content = "İlk satır başlık", IsChecked = true, VerticalAlignment = VerticalAlignment.Center };
@@ -181,7 +181,7 @@ namespace Illustrator2BrisaRa.App
                 // Start 1 and end 100 give 100 labels. Start 1 and end 100000 is accepted, but end
                 // 100001 is rejected.
                 if (endVal - startVal + 1 > 100000) throw new InvalidOperationException("Tek seferde en çok 100.000 etiket üretilebilir.");
-                return new SerialSpec { First = first.Text, Start = startVal, End = endVal, Digits = SerialSpec.DigitsFromFormat(format.Text), Last = last.Text };
+                return new SerialSpec { Prefix = prefix.Text, Start = startVal, End = endVal, Digits = SerialSpec.DigitsFromFormat(format.Text), Suffix = suffix.Text };
             };
 
             Button chooseTemplate = Ui.Btn("Şablonu Seç (seçili etiket)", delegate
@@ -257,7 +257,7 @@ namespace Illustrator2BrisaRa.App
             panel.Children.Add(templateInfo);
             panel.Children.Add(Ui.Head("2) Değerler"));
             panel.Children.Add(Ui.Wrap(serial, fromFile));
-            panel.Children.Add(Ui.Row(Ui.Lbl("Ön"), first, Ui.Lbl("Başlangıç"), start, Ui.Lbl("Bitiş"), end, Ui.Lbl("Biçim"), format, Ui.Lbl("Son"), last));
+            panel.Children.Add(Ui.Row(Ui.Lbl("Ön"), prefix, Ui.Lbl("Başlangıç"), start, Ui.Lbl("Bitiş"), end, Ui.Lbl("Biçim"), format, Ui.Lbl("Son"), suffix));
             panel.Children.Add(Ui.Row(filePath, browse, Ui.Lbl("Sütun"), column, skipHeader));
             panel.Children.Add(Ui.Row(Ui.Lbl("Barkod"), kind, Ui.Lbl("QR düzeltme"), ecc, Ui.Lbl("QR boşluk (modül)"), quiet));
             panel.Children.Add(Ui.Head("3) Dizilim"));

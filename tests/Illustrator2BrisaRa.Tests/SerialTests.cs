@@ -33,10 +33,10 @@ namespace Illustrator2BrisaRa.Tests
         [Fact]
         public void SerialSpecPadsAndHasOneColumn()
         {
-            IValueSource s = new SerialSpec { First = "S-", Start = 1, End = 10, Digits = SerialSpec.DigitsFromFormat("000") };
+            IValueSource s = new SerialSpec { Prefix = "S-", Start = 1, End = 10, Digits = SerialSpec.DigitsFromFormat("000") };
             Assert.Equal((10L, "S-001", "S-010"), (s.Count, s.ValueAt(0), s.ValueAt(9)));
             Assert.Equal(new[] { "S-001" }, s.ColumnsAt(0));
-            Assert.Equal("0005mm", new SerialSpec { Start = 5, End = 5, Digits = 4, Last = "mm" }.ValueAt(0));
+            Assert.Equal("0005mm", new SerialSpec { Start = 5, End = 5, Digits = 4, Suffix = "mm" }.ValueAt(0));
         }
 
         [Fact]

@@ -12,9 +12,9 @@ namespace Corel2BrisaRa.Addin;
 internal sealed class SerialSpec : IValueSource
 {
     /// <summary>Text before the number (Ön).</summary>
-    public string First { get; set; }
+    public string Prefix { get; set; }
     /// <summary>Text after the number (Son).</summary>
-    public string Last { get; set; }
+    public string Suffix { get; set; }
     public long Start { get; set; }
     public long End { get; set; }
     /// <summary>Width the number is padded to with leading zeros.</summary>
@@ -25,7 +25,7 @@ internal sealed class SerialSpec : IValueSource
 
     public long Count => End >= Start ? End - Start + 1 : 0;
 
-    public string ValueAt(long index) => First + (Start + index).ToString(CultureInfo.InvariantCulture).PadLeft(Digits, '0') + Last;
+    public string ValueAt(long index) => Prefix + (Start + index).ToString(CultureInfo.InvariantCulture).PadLeft(Digits, '0') + Suffix;
 
     /// <summary>A serial has one column: the value itself.</summary>
     public string[] ColumnsAt(long index) => new[] { ValueAt(index) };
