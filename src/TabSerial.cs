@@ -190,13 +190,13 @@ namespace Illustrator2BrisaRa.App
                 {
                     // The reply must contain widthMm, heightMm, items, placeholders and qr. If the
                     // call throws, Guard shows the error and the flag keeps its old value.
-                    Dictionary<string, object> info2 = ctx.Ai.Call("serialTemplate()");
+                    Dictionary<string, object> template = ctx.Ai.Call("serialTemplate()");
                     hasTemplate = true;
                     // The label size is written in the current culture with at most two decimals.
                     // For example, 50.0 becomes "50" and 29.876 becomes "29.88".
-                    labelW.Text = CalculatorKeys.Number(info2, "widthMm").ToString("0.##", CultureInfo.CurrentCulture);
-                    labelH.Text = CalculatorKeys.Number(info2, "heightMm").ToString("0.##", CultureInfo.CurrentCulture);
-                    templateInfo.Text = "Şablon: " + info2["items"] + " nesne, " + labelW.Text + " × " + labelH.Text + " mm, " + info2["placeholders"] + " yer tutucu metin" + (Convert.ToInt32(info2["qr"]) > 0 ? " (" + info2["qr"] + " QR)" : "");
+                    labelW.Text = CalculatorKeys.Number(template, "widthMm").ToString("0.##", CultureInfo.CurrentCulture);
+                    labelH.Text = CalculatorKeys.Number(template, "heightMm").ToString("0.##", CultureInfo.CurrentCulture);
+                    templateInfo.Text = "Şablon: " + template["items"] + " nesne, " + labelW.Text + " × " + labelH.Text + " mm, " + template["placeholders"] + " yer tutucu metin" + (Convert.ToInt32(template["qr"]) > 0 ? " (" + template["qr"] + " QR)" : "");
                 });
             }, "Etiket tasarımını seçip basın. Metinlerde: {1} {2}… dosya sütunu • # barkod • @ düz seri değeri • $ QR kod.");
             Button clearTemplate = Ui.Btn("Şablonu Bırak", delegate
