@@ -36,7 +36,7 @@ namespace Illustrator2BrisaRa.App
         {
             // Stroke height times 128π, scaled by density and divided by 1000: z 1 and density 1.1
             // give 402.12 × 1.1 / 1000, shown as 0.44 g.
-            return ((z * 8.0 * 8.0 * Math.PI * 2.0) * density / 1000.0).ToString("0.00", CultureInfo.CurrentCulture) + " g";
+            return ((z * DamlaFillEngine.PumpMm3PerMm) * density / 1000.0).ToString("0.00", CultureInfo.CurrentCulture) + " g";
         }
 
         internal static async Task<Tuple<DamlaFillResult, string>> RunAsync(IllustratorBridge ai, FillOptions o, Action<string> status)
