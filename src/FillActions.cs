@@ -126,8 +126,8 @@ namespace Illustrator2BrisaRa.App
                     // Each point stores its straight distance from the previous one, and the last
                     // is marked as the ending: pts [0,0,3,4] gives distances 0 and 5; an odd
                     // trailing value is ignored.
-                    double dx = i == 0 ? 0 : Math.Sqrt(Math.Pow(pts[i] - pts[i - 2], 2) + Math.Pow(pts[i + 1] - pts[i - 1], 2));
-                    p.Points.Add(new DamlaPoint { X = pts[i], Y = pts[i + 1], DistanceFromPrevious = dx, IsEnding = i + 2 >= pts.Count });
+                    double distance = i == 0 ? 0 : Math.Sqrt(Math.Pow(pts[i] - pts[i - 2], 2) + Math.Pow(pts[i + 1] - pts[i - 1], 2));
+                    p.Points.Add(new DamlaPoint { X = pts[i], Y = pts[i + 1], DistanceFromPrevious = distance, IsEnding = i + 2 >= pts.Count });
                 }
                 paths.Add(p);
             }
