@@ -164,10 +164,10 @@ namespace Illustrator2BrisaRa.App
                     if (f == null) { return; }
                     ctx.Guard(delegate
                     {
-                        double inf = (double)Ui.ParseNumber(f[0]);
+                        double marginMm = (double)Ui.ParseNumber(f[0]);
                         // Zero or negative margins are rejected before any document change.
-                        if (inf <= 0) { throw new InvalidOperationException("Pay sıfırdan büyük olmalı."); }
-                        var rep = BleedTool.Run(ctx.Ai, inf, 8);
+                        if (marginMm <= 0) { throw new InvalidOperationException("Pay sıfırdan büyük olmalı."); }
+                        var rep = BleedTool.Run(ctx.Ai, marginMm, 8);
                         // The no-fill and skipped counts are appended only when non-zero, so a
                         // clean run reports just the bleed count and the cut line note.
                         ctx.Status(rep.Bleeds + " nesne şişirildi" + (rep.NoFill > 0 ? ", " + rep.NoFill + " dolgusuz (yalnız kesim)" : "")
