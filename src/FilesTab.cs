@@ -83,7 +83,7 @@ namespace Illustrator2BrisaRa.App
                 "Açık belge (kayıtlı .ai) ürünün tasarım dosyaları arasına yüklenir.");
             // Lists the server design files for the selected customer and product and reports
             // their count.
-            var download = Ui.Btn("Sunucudaki Dosyalar", () => ctx.GuardAsync(async () =>
+            var listRemote = Ui.Btn("Sunucudaki Dosyalar", () => ctx.GuardAsync(async () =>
             {
                 Require(ctx);
                 remote.ItemsSource = await ctx.Api.GetProductDesignFilesAsync(ctx.Customer.CustomerId, ctx.Product.ProductId);
@@ -102,7 +102,7 @@ namespace Illustrator2BrisaRa.App
             panel.Children.Add(target);
             panel.Children.Add(Ui.Wrap(save, openLocal, upload, pdf));
             panel.Children.Add(Ui.Head("Sunucu"));
-            panel.Children.Add(Ui.Wrap(download, fetch));
+            panel.Children.Add(Ui.Wrap(listRemote, fetch));
             panel.Children.Add(remote);
             panel.Children.Add(Ui.Note("Corel'in .cdr dosyaları Illustrator'da açılmaz; bu sekme .ai ile çalışır. " +
                 "Dosya adı ve klasör düzeni Corel eklentisiyle aynıdır."));
