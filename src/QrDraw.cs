@@ -18,16 +18,16 @@ namespace Illustrator2BrisaRa.App {
             using (var stream = typeof(SpotPalette).Assembly.GetManifestResourceStream("spots.xml"))
             using (var reader = new System.IO.StreamReader(stream, System.Text.Encoding.UTF8))
                 xml = reader.ReadToEnd();
-            var names = new List<Dictionary<string, object>>();
+            var swatches = new List<Dictionary<string, object>>();
             foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(
                 xml, "<cs name=\"([^\"]+)\"[^>]*><color cs=\"CMYK\" tints=\"([^\"]+)\"")) {
                 // Tints are scaled by 100, so "0.25" becomes 25.
                 var tints = m.Groups[2].Value.Split(',').Select(delegate(string v) { return double.Parse(v, System.Globalization.CultureInfo.InvariantCulture) * 100.0; }).ToArray();
                 // Only entries with exactly four tints are kept, and names are HTML-decoded so
                 // entities like `&amp;` become plain characters.
-                if (tints.Length == 4) names.Add(new Dictionary<string, object> { { "name", System.Net.WebUtility.HtmlDecode(m.Groups[1].Value) }, { "c", tints[0] }, { "m", tints[1] }, { "y", tints[2] }, { "k", tints[3] } });
+                if (tints.Length == 4) swatches.Add(new Dictionary<string, object> { { "name", System.Net.WebUtility.HtmlDecode(m.Groups[1].Value) }, { "c", tints[0] }, { "m", tints[1] }, { "y", tints[2] }, { "k", tints[3] } });
             }
-            return names;
+            return swatches;
         }
 
         internal static string Json() {
