@@ -125,11 +125,11 @@ namespace Illustrator2BrisaRa.App
         // The result is discarded here.
         ctx.Ai.Call("sizeOfSelection()");
         // Each key matches its caption, so a remembered choice is tied to that caption text.
-        CheckBox width=Check("En","En",true),height=Check("Boy","Boy",true),ow=Check("Çizgi kalınlığı","Çizgi kalınlığı",true),oc=Check("Çizgi rengi","Çizgi rengi",true),fc=Check("Dolgu rengi","Dolgu rengi",true),type=Check("Obje türü","Obje türü",true);
+        CheckBox width=Check("En","En",true),height=Check("Boy","Boy",true),outlineWidth=Check("Çizgi kalınlığı","Çizgi kalınlığı",true),outlineColor=Check("Çizgi rengi","Çizgi rengi",true),fillColor=Check("Dolgu rengi","Dolgu rengi",true),type=Check("Obje türü","Obje türü",true);
         CheckBox text=Check("Metin içeriği","Metin içeriği",false),curve=Check("Eğri yapısı","Eğri yapısı",false),group=Check("Grup yapısı","Grup yapısı",false),deep=Check("Grupların içinde","Grupların içinde de aransın mı?",false,new Thickness(0,8,0,3));
         // The deep option is left out of this array, so it does not count toward the at-least-one
         // rule and is passed to the host as a separate second argument.
-        var checks=new[]{width,height,ow,oc,fc,type,text,curve,group};
+        var checks=new[]{width,height,outlineWidth,outlineColor,fillColor,type,text,curve,group};
         var grid=new UniformGrid{Columns=2,Margin=new Thickness(0,8,0,8)};
         foreach(var c in checks)grid.Children.Add(c);
         var stack=new StackPanel{Margin=new Thickness(18)};
@@ -148,7 +148,7 @@ namespace Illustrator2BrisaRa.App
             // Builds a JavaScript object literal listing every trait. With only width and height
             // ticked, it reads {width:true,height:true,outlineWidth:false,...,group:false}.
             // IllustratorBridge.JsString then wraps it as a string argument for selectSame.
-            string fingerprint="{width:"+js(width)+",height:"+js(height)+",outlineWidth:"+js(ow)+",outlineColor:"+js(oc)+",fillColor:"+js(fc)+",type:"+js(type)+",text:"+js(text)+",curve:"+js(curve)+",group:"+js(group)+"}";
+            string fingerprint="{width:"+js(width)+",height:"+js(height)+",outlineWidth:"+js(outlineWidth)+",outlineColor:"+js(outlineColor)+",fillColor:"+js(fillColor)+",type:"+js(type)+",text:"+js(text)+",curve:"+js(curve)+",group:"+js(group)+"}";
             var result=ctx.Ai.Call("selectSame("+IllustratorBridge.JsString(fingerprint)+","+js(deep)+")");
             // If the call throws, the catch below shows the message and the dialog stays open so
             // the user can change the options and try again.
