@@ -681,7 +681,7 @@ var n = 0; for (var i = 0; i < app.activeDocument.pageItems.length; i++) { var i
 
         #endregion
 
-        #region Araçlar 2 (spot paleti, QR, PDF analizi)
+        #region Ek Araçlar (spot paleti, QR, PDF analizi)
 
         /// <summary>
         /// Checks the spot colour palette against a new document, draws a QR symbol and exports it
@@ -1238,7 +1238,7 @@ doc.selection = null; doc.pathItems.getByName('ETK').selected = true; cp.selecte
 
         #endregion
 
-        #region Etiket çoğaltma 2 (sayfa adı, çerçeve, bilgi etiketi)
+        #region Etiket yerleşim betiği (sayfa adı, çerçeve, bilgi etiketi)
 
         /// <summary>
         /// Drives the layout script directly with a JSON option set. It checks that the originals
