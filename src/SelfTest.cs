@@ -1869,14 +1869,14 @@ var ab = doc.artboards[1].artboardRect;
             string kurulu = Path.Combine(root, "kurulu");
             // The first path is in the Start menu Programs folder and the second on the desktop; a
             // shortcut of the same name is checked in each.
-            string desktop = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Illustrator2BrisaRa.lnk");
-            string desktop2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Illustrator2BrisaRa.lnk");
+            string startMenuLink = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Illustrator2BrisaRa.lnk");
+            string desktopLink = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Illustrator2BrisaRa.lnk");
             // Existing shortcuts or an existing uninstall entry mean a real installation, so the
             // test returns before touching anything.
-            bool dokunma1 = File.Exists(desktop), dokunma2 = File.Exists(desktop2);
+            bool hadStartMenuLink = File.Exists(startMenuLink), hadDesktopLink = File.Exists(desktopLink);
             bool kayitliydi;
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(UninstallKeyPath)) { kayitliydi = key != null; }
-            if (dokunma1 || dokunma2 || kayitliydi) { Log("   (atlandı: bu kullanıcıda gerçek bir kurulum var; test onu bozmasın)"); return; }
+            if (hadStartMenuLink || hadDesktopLink || kayitliydi) { Log("   (atlandı: bu kullanıcıda gerçek bir kurulum var; test onu bozmasın)"); return; }
             try
             {
                 // 1) sessiz kurulum (/S), hedef klasör (/D)
@@ -1891,8 +1891,8 @@ var ab = doc.artboards[1].artboardRect;
                     Check("kurulu dosya: " + f, File.Exists(Path.Combine(kurulu, f)));
                 // The install folder must contain no .ps1 file.
                 Check("PowerShell betiği YOK (tek exe)", !Directory.GetFiles(kurulu, "*.ps1").Any());
-                Check("Başlat menüsü kısayolu oluştu", File.Exists(desktop));
-                Check("masaüstü kısayolu oluştu", File.Exists(desktop2));
+                Check("Başlat menüsü kısayolu oluştu", File.Exists(startMenuLink));
+                Check("masaüstü kısayolu oluştu", File.Exists(desktopLink));
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(UninstallKeyPath))
                 {
                     // DisplayName and InstallLocation must match, with the location exactly the
@@ -1928,7 +1928,7 @@ var ab = doc.artboards[1].artboardRect;
                 // the uninstall command returns.
                 for (int i = 0; i < 20 && Directory.Exists(kurulu); i++) Thread.Sleep(500);
                 Check("kaldırma: kurulum klasörü silindi", !Directory.Exists(kurulu));
-                Check("kaldırma: Başlat menüsü ve masaüstü kısayolları silindi", !File.Exists(desktop) && !File.Exists(desktop2));
+                Check("kaldırma: Başlat menüsü ve masaüstü kısayolları silindi", !File.Exists(startMenuLink) && !File.Exists(desktopLink));
                 // The uninstall entry must be gone.
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(UninstallKeyPath)) { Check("kaldırma: Uygulamalar kaydı silindi", key == null); }
             }
@@ -1941,8 +1941,8 @@ var ab = doc.artboards[1].artboardRect;
                 // absent.
                 try { Registry.CurrentUser.DeleteSubKeyTree(UninstallKeyPath, false); } catch { }
                 // Each shortcut is deleted only if it did not exist before the test.
-                if (!dokunma1) try { File.Delete(desktop); } catch { }
-                if (!dokunma2) try { File.Delete(desktop2); } catch { }
+                if (!hadStartMenuLink) try { File.Delete(startMenuLink); } catch { }
+                if (!hadDesktopLink) try { File.Delete(desktopLink); } catch { }
                 // Waits briefly after killing processes, so any files they held are released
                 // before the folder is deleted.
                 Thread.Sleep(1500);
