@@ -2229,12 +2229,12 @@ for (var i = 0; i < cells.length; i++) { var p = doc.pathItems.rectangle(cells[i
             // Expects three groups, and the document must hold exactly three.
             Check("3 grup oluştu ve 2 sütuna dizildi", Convert.ToInt32(group["groups"]) == 3 && Js(ai, "app.activeDocument.groupItems.length + ''") == "3");
             // üst kenarlar: ikinci satır ilkinden 15 mm aşağıda
-            double satir1 = Num(ai, "var gs = app.activeDocument.groupItems, t = []; for (var i = 0; i < gs.length; i++) t.push(gs[i].geometricBounds[1]); t.sort(function(a,b){return b-a;}); t[2] / MM");
+            double secondRowTop = Num(ai, "var gs = app.activeDocument.groupItems, t = []; for (var i = 0; i < gs.length; i++) t.push(gs[i].geometricBounds[1]); t.sort(function(a,b){return b-a;}); t[2] / MM");
             // The tops are sorted in descending order, so index 0 is in the first row and index 2,
             // the lowest, is the group in the second row. The difference must be the 10 mm height
             // plus the 5 mm gap, 15 mm.
-            double satir2 = Num(ai, "var gs2 = app.activeDocument.groupItems, t2 = []; for (var i = 0; i < gs2.length; i++) t2.push(gs2[i].geometricBounds[1]); t2.sort(function(a,b){return b-a;}); t2[0] / MM");
-            Check("3. grup ikinci satıra indi (boy 10 + aralık 5)", Near(satir2 - satir1, 15, 0.1), (satir2 - satir1).ToString("0.###", CultureInfo.InvariantCulture));
+            double firstRowTop = Num(ai, "var gs2 = app.activeDocument.groupItems, t2 = []; for (var i = 0; i < gs2.length; i++) t2.push(gs2[i].geometricBounds[1]); t2.sort(function(a,b){return b-a;}); t2[0] / MM");
+            Check("3. grup ikinci satıra indi (boy 10 + aralık 5)", Near(firstRowTop - secondRowTop, 15, 0.1), (firstRowTop - secondRowTop).ToString("0.###", CultureInfo.InvariantCulture));
             CloseAll(ai);
 
             // Numaralandırma: '#' 7'den başlayan 4 haneli sayıyla 2×2 ızgarada dolar
