@@ -2495,9 +2495,9 @@ doc.selection = null; r.selected = true; 'ok'");
                 listener = new HttpListener();
                 listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
                 listener.Start();
-                // goodHashV is captured by the server lambda, so assigning it later changes what
+                // manifestHash is captured by the server lambda, so assigning it later changes what
                 // the next manifest request returns.
-                string goodHashV = goodHash, manifestVersion = "9.9.9";
+                string manifestHash = goodHash, manifestVersion = "9.9.9";
                 // Serves requests until the listener stops. GetContext then throws, the catch ends
                 // the loop, and because the thread is a background thread it cannot keep the
                 // process alive.
@@ -2518,7 +2518,7 @@ doc.selection = null; r.selected = true; 'ok'");
                                 {
                                     Version = manifestVersion,
                                     DownloadUrl = "http://127.0.0.1:" + port + "/paket.zip",
-                                    Sha256 = goodHashV
+                                    Sha256 = manifestHash
                                 }));
                             }
                             else body = File.ReadAllBytes(zip);
@@ -2547,7 +2547,7 @@ doc.selection = null; r.selected = true; 'ok'");
                 // After a hash match the returned path must exist.
                 Check("zip indirildi ve SHA-256 doğrulandı", File.Exists(saved));
                 // yanlış hash: indirme reddedilir
-                goodHashV = new string('0', 64);
+                manifestHash = new string('0', 64);
                 // The new manifest carries a 64-character hash that does not match the zip.
                 var man2 = Updater.CheckAsync(url, new Version(0, 1)).GetAwaiter().GetResult();
                 string hataMesaji = null;
