@@ -866,13 +866,13 @@ var r3 = doc.pathItems.rectangle(0 - 5 * MM, 310 * MM, 40 * MM, 10 * MM); 'ok'")
         {
             // Script paths use forward slashes and .NET file checks use backslashes; this converts
             // back for File.Exists and FileInfo.
-            string w(string p) => p.Replace('/', '\\');
+            string WindowsPath(string p) => p.Replace('/', '\\');
 
             // tasarım iç içe yeni klasöre .ai olarak kaydedilir, bağlantı XMP'ye yazılır
             string dir = Path.Combine(Path.GetTempPath(), "i2m-files-" + Guid.NewGuid().ToString("N"));
             // The nested folder does not exist yet and the file name is non-ASCII, so saveDesign
             // must create the folders and keep the name intact.
-            string ai2 = Path.Combine(dir, "alt klasör", "Deneme Ç.ai").Replace('\\', '/');
+            string aiPath = Path.Combine(dir, "alt klasör", "Deneme Ç.ai").Replace('\\', '/');
             try
             {
                 // The font is looked up by its PostScript name and must be installed, so the font
@@ -885,31 +885,31 @@ doc.pathItems.rectangle(40 * MM, 5 * MM, 20 * MM, 10 * MM); 'ok'");
                 string link = CalcTab.SampleLinkJson();
                 // saveDesign receives the path and the link JSON in one call; the returned path
                 // goes into the detail.
-                var saved = ai.Call("saveDesign(" + IllustratorBridge.JsString(ai2) + "," + IllustratorBridge.JsString(link) + ")");
-                Check("saveDesign: iç içe klasör oluşturuldu, .ai yazıldı", File.Exists(w(ai2)), Convert.ToString(saved["path"]));
+                var saved = ai.Call("saveDesign(" + IllustratorBridge.JsString(aiPath) + "," + IllustratorBridge.JsString(link) + ")");
+                Check("saveDesign: iç içe klasör oluşturuldu, .ai yazıldı", File.Exists(WindowsPath(aiPath)), Convert.ToString(saved["path"]));
                 // fileInfo reports the active document's file name, which must now be the .ai.
                 Check("belge artık .ai'ye bağlı", Convert.ToString(ai.Call("fileInfo()")["name"]) == "Deneme Ç.ai");
                 Check("bağlantı XMP'ye yazıldı", Convert.ToString(ai.Call("getLink()")["link"]) == link);
 
                 // AiFontReader: kullanılan yazı tipleri dosya açılmadan okunur
-                var used = AiFontReader.UsedFamilies(w(ai2));
+                var used = AiFontReader.UsedFamilies(WindowsPath(aiPath));
                 // UsedFamilies reads the saved file directly, without the editor, and must report
                 // the family of the font set above.
                 Check("AiFontReader dosyayı açmadan 'Arial' buldu", used.Contains("Arial"), string.Join(",", used));
 
                 // PDF dışa aktarımından sonra belge yine .ai dosyasına bağlı kalır
-                string pdfAi = ai2.Replace(".ai", ".pdf");
+                string pdfAi = aiPath.Replace(".ai", ".pdf");
                 // The "restored" flag must be true, and the active document must point back at the
                 // .ai afterwards so later saves go to the design file.
                 var pdfResult = ai.Call("exportPdf(" + IllustratorBridge.JsString(pdfAi) + ",\"\",true)");
-                Check("PDF yazıldı", File.Exists(w(pdfAi)) && new FileInfo(w(pdfAi)).Length > 1000);
+                Check("PDF yazıldı", File.Exists(WindowsPath(pdfAi)) && new FileInfo(WindowsPath(pdfAi)).Length > 1000);
                 Check("PDF sonrası belge özgün .ai'ye geri bağlandı", (bool)pdfResult["restored"] && Convert.ToString(ai.Call("fileInfo()")["name"]) == "Deneme Ç.ai", Convert.ToString(ai.Call("fileInfo()")["name"]));
 
                 // aç: aynı yolu yeniden açınca bağlantı bilgisi geri okunur
                 CloseAll(ai);
                 // Everything is closed first, so the file has to be opened from disk and its link
                 // read back from the saved metadata.
-                var reopened = ai.Call("openFile(" + IllustratorBridge.JsString(ai2) + ")");
+                var reopened = ai.Call("openFile(" + IllustratorBridge.JsString(aiPath) + ")");
                 Check("openFile: yeniden açıldı", Convert.ToString(reopened["name"]) == "Deneme Ç.ai");
                 Check("açılan belgede bağlantı korunmuş", Convert.ToString(ai.Call("getLink()")["link"]) == link);
 
@@ -1101,8 +1101,8 @@ doc.selection = null; r.selected = true; 'ok'");
             Check("keskin köşede yarıçap yoksa açıklayıcı hata", kose != null && kose.Contains("keskin köşe"), kose);
             // With a 2 mm radius the corners are rounded first, and the fill must yield at least
             // one object.
-            var rr3 = FillRunner.RunAsync(ai, new FillOptions { FilletMm = 2.0, MinDiameter = 2.0, MaxDiameter = 5.0 }, _ => { }).GetAwaiter().GetResult();
-            Check("yarıçap verilince köşeler yuvarlanıp döküm üretildi", rr3.Item1.Drops.Count + rr3.Item1.Lines.Count > 0, rr3.Item2);
+            var filleted = FillRunner.RunAsync(ai, new FillOptions { FilletMm = 2.0, MinDiameter = 2.0, MaxDiameter = 5.0 }, _ => { }).GetAwaiter().GetResult();
+            Check("yarıçap verilince köşeler yuvarlanıp döküm üretildi", filleted.Item1.Drops.Count + filleted.Item1.Lines.Count > 0, filleted.Item2);
         }
 
         #endregion
@@ -1355,7 +1355,7 @@ var r2 = b.pathItems.rectangle(60 * MM, 30 * MM, 40 * MM, 25 * MM); r2.fillColor
             var made = BaskiRunner.Build(ai, pages);
             Check("yeni belge: 8 kopya", Convert.ToInt32(made["placed"]) == 8 && Convert.ToInt32(made["pages"]) == pages.Count, Convert.ToString(made["placed"]));
             // yerleşen grupların kutuları ilk artboard'a göre mm olarak okunur
-            string ow = Js(ai, @"
+            string boxCsv = Js(ai, @"
 var P = 25.4 / 72, doc = app.activeDocument, out = [], ab = doc.artboards[0].artboardRect;
 var lg = doc.layers[0].groupItems; for (var i = 0; i < lg.length; i++) { var b = lg[i].geometricBounds; out.push([(b[0]-ab[0])*P, (b[3]-ab[3])*P, (b[2]-ab[0])*P, (b[1]-ab[3])*P].join(',')); }
 out.join(';')");
@@ -1364,7 +1364,7 @@ out.join(';')");
             var adlar = Js(ai, @"var n = []; var lg2 = app.activeDocument.layers[0].groupItems; for (var i = 0; i < lg2.length; i++) n.push(lg2[i].name + '[' + lg2[i].pageItems.length + ']'); n.join(' | ')");
             Log("   adlar: " + adlar + " • artboard=" + Js(ai, "app.activeDocument.artboards[0].artboardRect.join(',')"));
             // Box values are relative to the first artboard's left and bottom edges, in mm.
-            var boxes = ow.Split(';').Select(row => row.Split(',').Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray()).ToList();
+            var boxes = boxCsv.Split(';').Select(row => row.Split(',').Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray()).ToList();
             Log("   planlanan: " + string.Join(" | ", pages.SelectMany(pg => pg.Placements).Select(pl => pl.X.ToString("0.#") + "," + pl.Y.ToString("0.#") + (pl.Rotated ? "R" : ""))));
             Log("   gerçek   : " + string.Join(" | ", boxes.Select(bx => bx[0].ToString("0.#") + "," + bx[1].ToString("0.#") + "→" + bx[2].ToString("0.#") + "," + bx[3].ToString("0.#"))));
             int overlaps = 0;
@@ -1618,8 +1618,8 @@ doc.selection = null; a.selected = true; b.selected = true; 'ok'");
             CloseAll(ai);
 
             rows = TagTwoDesigns(ai, 6, 4);
-            string m2 = DtfRunner.ArrangeAsync(ai, rows, "frame", araArgs, _ => { }).GetAwaiter().GetResult();
-            Check("kesim çizgili: çerçeve bildirildi", m2.Contains("çerçeve"), m2);
+            string frameMessage = DtfRunner.ArrangeAsync(ai, rows, "frame", araArgs, _ => { }).GetAwaiter().GetResult();
+            Check("kesim çizgili: çerçeve bildirildi", frameMessage.Contains("çerçeve"), frameMessage);
             // Counts frames, corner marks, and corner marks with fill overprint, in the form
             // frames|marks|overprinted.
             string geo = Js(ai, @"var g = app.activeDocument.groupItems.getByName('DTF Kesim Çizgili Dizim'); var f = 0, m = 0, ov = 0; for (var i = 0; i < g.pathItems.length; i++) { var p = g.pathItems[i]; if (p.name === 'DTF Çerçeve') f++; if (p.name === 'DTF Köşe İşareti') { m++; if (p.fillOverprint) ov++; } } f + '|' + m + '|' + ov");
@@ -1629,9 +1629,9 @@ doc.selection = null; a.selected = true; b.selected = true; 'ok'");
             CloseAll(ai);
 
             rows = TagTwoDesigns(ai, 6, 4);
-            string m3 = DtfRunner.ArrangeAsync(ai, rows, "sheet", araArgs, _ => { }).GetAwaiter().GetResult();
+            string sheetMessage = DtfRunner.ArrangeAsync(ai, rows, "sheet", araArgs, _ => { }).GetAwaiter().GetResult();
             // Takes the sheet count from the "• N tabaka" part of the summary; it must be even.
-            Check("tabakalı: tabaka sayısı çift", Regex.IsMatch(m3, @"• (\d+) tabaka") && int.Parse(Regex.Match(m3, @"• (\d+) tabaka").Groups[1].Value) % 2 == 0, m3);
+            Check("tabakalı: tabaka sayısı çift", Regex.IsMatch(sheetMessage, @"• (\d+) tabaka") && int.Parse(Regex.Match(sheetMessage, @"• (\d+) tabaka").Groups[1].Value) % 2 == 0, sheetMessage);
             // The result group must contain at least one 'DTF CutContour' sheet border.
             Check("tabakalı: CutContour sınırları var", int.Parse(Js(ai, @"var g = app.activeDocument.groupItems.getByName('DTF Tabakalı Dizim'); var n = 0; for (var i = 0; i < g.pathItems.length; i++) if (g.pathItems[i].name === 'DTF CutContour') n++; n + ''")) >= 1);
             CloseAll(ai);
@@ -2109,9 +2109,9 @@ doc.selection = null; a.selected = true; b.selected = true; 'ok'");
             var r5 = ai.Call("selectCutContour()");
             Check("CutContour Seç: 1 nesne", Convert.ToInt32(r5["count"]) == 1);
             Js(ai, "app.activeDocument.selection = null; app.activeDocument.pathItems[2].selected = true; 'ok'");
-            var peTop = ai.Call("pickColor()");
+            var picked = ai.Call("pickColor()");
             // Only the presence of a cmyk entry is checked.
-            Check("pickColor: seçimden CMYK alındı", peTop.ContainsKey("cmyk"));
+            Check("pickColor: seçimden CMYK alındı", picked.ContainsKey("cmyk"));
         }
 
         /// <summary>
@@ -2386,10 +2386,10 @@ doc.selection = null; a.selected = true; c.selected = true; 'ok'");
             // 100.
             var sa = ai.Call("setColor2(\"{cmyk:false,v:[10,200,30]}\",\"{cmyk:true,v:[0,0,0,100]}\")");
             string setc = Js(ai, "var p = app.activeDocument.pathItems[1]; Math.round(p.fillColor.cyan) + '/' + Math.round(p.fillColor.magenta) + '/' + Math.round(p.strokeColor.black)");
-            int[] sc2 = setc.Split('/').Select(int.Parse).ToArray();
+            int[] setValues = setc.Split('/').Select(int.Parse).ToArray();
             // The green converts to CMYK with cyan above 50 and magenta below 30, and the stroke
             // black must be exactly 100.
-            Check("Renk Ayarla: RGB yesil dolgu (belge CMYK) + siyah cizgi", sc2[0] > 50 && sc2[1] < 30 && sc2[2] == 100, setc);
+            Check("Renk Ayarla: RGB yesil dolgu (belge CMYK) + siyah cizgi", setValues[0] > 50 && setValues[1] < 30 && setValues[2] == 100, setc);
             // The name joins with underscores the first word of the company, the product text
             // before its first digit, the code, the quantity and "Adet".
             Check("dosya adı kuralı", PdfExportDialog.PrintFileName("ORNEK TASARIM AJANSI", "Hyundai 14 x 14 mm ebatında", "BMV01", "250") == "ORNEK_Hyundai_BMV01_250_Adet",
