@@ -2096,10 +2096,10 @@ doc.selection = null; a.selected = true; b.selected = true; 'ok'");
             var r2 = ai.Call("replaceColor([20,30,25,50],[0,100,0,0],1)");
             Check("Rengi Dönüştür: tek renk eşleşti", Convert.ToInt32(r2["changed"]) == 1, Convert.ToString(r2["changed"]));
             // Sets only strokes, to 5,5,5,5; cyan and black then read back as 5,5.
-            var r3 = ai.Call("setColor(5,5,5,5,\"stroke\")");
+            ai.Call("setColor(5,5,5,5,\"stroke\")");
             string strk = Js(ai, "var s = app.activeDocument.pathItems[2].strokeColor; Math.round(s.cyan) + ',' + Math.round(s.black)");
             Check("Renk Ayarla (yalnız çizgi)", strk == "5,5", strk);
-            var r4 = ai.Call("outlineFromFill()");
+            ai.Call("outlineFromFill()");
             // After the fill is copied to the stroke, their magenta values must match.
             Check("Çizgi=Dolgu: çizgi rengi dolguyla aynı",
                 Js(ai, "var p = app.activeDocument.pathItems[2]; (p.strokeColor.magenta === p.fillColor.magenta) + ''") == "true");
@@ -2180,7 +2180,7 @@ doc.selection = null; g.selected = true; 'ok'");
 var doc = app.documents.add(DocumentColorSpace.CMYK, 200 * MM, 100 * MM);
 var g = doc.groupItems.add(); var mask = g.pathItems.ellipse(90 * MM, 10 * MM, 30 * MM, 30 * MM); var inner = g.pathItems.rectangle(85 * MM, 5 * MM, 40 * MM, 20 * MM);
 mask.moveToBeginning(g); g.clipped = true; doc.selection = null; g.selected = true; 'ok'");
-            br = ai.Call("releaseClip()");
+            ai.Call("releaseClip()");
             // No group may remain clipped.
             Check("Maske çıkar: clipped grup çözüldü", Js(ai, @"var any = false; for (var i = 0; i < app.activeDocument.groupItems.length; i++) if (app.activeDocument.groupItems[i].clipped) any = true; any + ''") == "false");
             CloseAll(ai);
@@ -2242,7 +2242,7 @@ for (var i = 0; i < cells.length; i++) { var p = doc.pathItems.rectangle(cells[i
 var doc = app.documents.add(DocumentColorSpace.CMYK, 200 * MM, 100 * MM);
 var t = doc.textFrames.add(); t.contents = 'No #'; t.position = [10 * MM, 90 * MM]; t.selected = true; 'ok'");
             // Start 7, four digits, 2 × 2 copies: '#' is replaced by 0007, 0008, 0009 and 0010.
-            var nr = ai.Call("numbering(7,4,2,2,40,20,false)");
+            ai.Call("numbering(7,4,2,2,40,20,false)");
             // Contents are sorted so the check does not depend on creation order.
             string texts = Js(ai, "var c = []; for (var i = 0; i < app.activeDocument.textFrames.length; i++) c.push(app.activeDocument.textFrames[i].contents); c.sort(); c.join('|')");
             Check("Numaralandırma 2×2: No 0007…No 0010", texts == "No 0007|No 0008|No 0009|No 0010", texts);
@@ -2253,7 +2253,7 @@ var t = doc.textFrames.add(); t.contents = 'No #'; t.position = [10 * MM, 90 * M
 var doc = app.documents.add(DocumentColorSpace.CMYK, 200 * MM, 100 * MM);
 var p = doc.pathItems.rectangle(90 * MM, 10 * MM, 10 * MM, 10 * MM); p.stroked = false; p.selected = true; 'ok'");
             // 3 columns by 2 rows with 2 mm gaps gives 6 paths, counting the original.
-            var dup = ai.Call("duplicateGrid(3,2,2,2)");
+            ai.Call("duplicateGrid(3,2,2,2)");
             Check("Çoğalt 3×2 = 6 nesne", Js(ai, "app.activeDocument.pathItems.length + ''") == "6");
             double sag = Num(ai, "var mx = -1e9; for (var i = 0; i < app.activeDocument.pathItems.length; i++) mx = Math.max(mx, app.activeDocument.pathItems[i].geometricBounds[2]); mx / MM");
             // Left edge 10, three 10 mm squares and two 2 mm gaps: 10 + 30 + 4 = 44 mm.
@@ -2271,7 +2271,7 @@ doc.selection = null; b.selected = true; 'ok'");
             // the visible selected rectangle is not counted.
             var ce = ai.Call("cleanInactive(false)");
             Check("Etkisiz nesneler önizlemede bulundu (saydam yol + boş grup = 2)", Convert.ToInt32(ce["found"]) == 2, Convert.ToString(ce["found"]));
-            ce = ai.Call("cleanInactive(true)");
+            ai.Call("cleanInactive(true)");
             // With true both are removed, leaving only the visible path.
             Check("silindi, geriye 1 yol", Js(ai, "app.activeDocument.pathItems.length + ''") == "1");
             // boşluk dolgusu ve artboard dizimi
@@ -2384,7 +2384,7 @@ doc.selection = null; a.selected = true; c.selected = true; 'ok'");
             Js(ai, "var d = app.activeDocument; d.selection = null; d.pathItems[1].selected = true; 'ok'");
             // Sets the fill from RGB (10,200,30) in a CMYK document and the stroke from CMYK black
             // 100.
-            var sa = ai.Call("setColor2(\"{cmyk:false,v:[10,200,30]}\",\"{cmyk:true,v:[0,0,0,100]}\")");
+            ai.Call("setColor2(\"{cmyk:false,v:[10,200,30]}\",\"{cmyk:true,v:[0,0,0,100]}\")");
             string setc = Js(ai, "var p = app.activeDocument.pathItems[1]; Math.round(p.fillColor.cyan) + '/' + Math.round(p.fillColor.magenta) + '/' + Math.round(p.strokeColor.black)");
             int[] setValues = setc.Split('/').Select(int.Parse).ToArray();
             // The green converts to CMYK with cyan above 50 and magenta below 30, and the stroke
