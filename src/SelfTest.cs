@@ -612,7 +612,7 @@ var n = 0; for (var i = 0; i < app.activeDocument.pageItems.length; i++) { var i
             // Gül.ai".
             var op = DocumentLines.OrderLineFrom(detail, detail.Lines[1], 2);
             Check("özelleştirilebilir satır: SIP_2026-77-2 Gül.ai",
-                op != null && LocalPaths.OrderLineFileName(op) == "SIP_2026-77-2 Gül.ai".Replace("ü", "ü"), op == null ? "null" : LocalPaths.OrderLineFileName(op));
+                op != null && LocalPaths.OrderLineFileName(op) == "SIP_2026-77-2 Gül.ai", op == null ? "null" : LocalPaths.OrderLineFileName(op));
 
             // 2) yerel dosya konumu: ürün düzeyi ve satır düzeyi dosyalar bulunur
             string dataDir = Path.Combine(Path.GetTempPath(), "i2m-docs-" + Guid.NewGuid().ToString("N"));
@@ -826,7 +826,7 @@ var n = 0; for (var i = 0; i < app.activeDocument.pageItems.length; i++) { var i
                 Js(ai, @"
 var doc = app.documents.add(DocumentColorSpace.CMYK, 100 * MM, 50 * MM);
 doc.pathItems.rectangle(40 * MM, 5 * MM, 20 * MM, 10 * MM);
-var a2 = doc.artboards.add([150 * MM, 0 - 0, 250 * MM, 0 - 50 * MM]);
+var a2 = doc.artboards.add([150 * MM, 0, 250 * MM, 0 - 50 * MM]);
 var a3 = doc.artboards.add([300 * MM, 0, 400 * MM, 0 - 50 * MM]);
 var r2 = doc.pathItems.rectangle(0 - 5 * MM, 160 * MM, 30 * MM, 10 * MM);
 var r3 = doc.pathItems.rectangle(0 - 5 * MM, 310 * MM, 40 * MM, 10 * MM); 'ok'");
@@ -2128,7 +2128,7 @@ doc.selection = null; a.selected = true; 'ok'");
             // Width 100 with proportions kept: 50 × 20 becomes 100 × 40.
             ai.Call("setSize(\"width\",100,0,true)");
             Check("Aynı genişlik + oran: 100×40", Near(Num(ai, "var b = app.activeDocument.pathItems[0].visibleBounds; (b[2]-b[0])/MM"), 100, 0.05) &&
-                Near(Num(ai, "var b2 = app.activeDocument.pathItems[0].visibleBounds; (b[2]-b[0])/MM*0 + (b2[1]-b2[3])/MM"), 40, 0.05));
+                Near(Num(ai, "var b2 = app.activeDocument.pathItems[0].visibleBounds; (b2[1]-b2[3])/MM"), 40, 0.05));
             // Height 10 without keeping proportions gives 100 × 10.
             ai.Call("setSize(\"height\",0,10,false)");
             Check("Aynı yükseklik, oran kapalı: genişlik 100 kalır, boy 10", Near(Num(ai, "var c = app.activeDocument.pathItems[0].visibleBounds; (c[2]-c[0])/MM"), 100, 0.05) &&
