@@ -612,7 +612,7 @@ var n = 0; for (var i = 0; i < app.activeDocument.pageItems.length; i++) { var i
             // Gül.ai".
             var op = DocumentLines.OrderLineFrom(detail, detail.Lines[1], 2);
             Check("özelleştirilebilir satır: SIP_2026-77-2 Gül.ai",
-                op != null && LocalPaths.OrderLineFileName(op) == "SIP_2026-77-2 Gül.ai".Replace("ü", "ü"), op == null ? "null" : LocalPaths.OrderLineFileName(op));
+                op != null && LocalPaths.OrderLineFileName(op) == "SIP_2026-77-2 Gül.ai", op == null ? "null" : LocalPaths.OrderLineFileName(op));
 
             // 2) yerel dosya konumu: ürün düzeyi ve satır düzeyi dosyalar bulunur
             string dataDir = Path.Combine(Path.GetTempPath(), "i2m-docs-" + Guid.NewGuid().ToString("N"));
@@ -681,7 +681,7 @@ var n = 0; for (var i = 0; i < app.activeDocument.pageItems.length; i++) { var i
 
         #endregion
 
-        #region Araçlar 2 (spot paleti, QR, PDF analizi)
+        #region Ek Araçlar (spot paleti, QR, PDF analizi)
 
         /// <summary>
         /// Checks the spot colour palette against a new document, draws a QR symbol and exports it
@@ -826,7 +826,7 @@ var n = 0; for (var i = 0; i < app.activeDocument.pageItems.length; i++) { var i
                 Js(ai, @"
 var doc = app.documents.add(DocumentColorSpace.CMYK, 100 * MM, 50 * MM);
 doc.pathItems.rectangle(40 * MM, 5 * MM, 20 * MM, 10 * MM);
-var a2 = doc.artboards.add([150 * MM, 0 - 0, 250 * MM, 0 - 50 * MM]);
+var a2 = doc.artboards.add([150 * MM, 0, 250 * MM, 0 - 50 * MM]);
 var a3 = doc.artboards.add([300 * MM, 0, 400 * MM, 0 - 50 * MM]);
 var r2 = doc.pathItems.rectangle(0 - 5 * MM, 160 * MM, 30 * MM, 10 * MM);
 var r3 = doc.pathItems.rectangle(0 - 5 * MM, 310 * MM, 40 * MM, 10 * MM); 'ok'");
@@ -866,13 +866,13 @@ var r3 = doc.pathItems.rectangle(0 - 5 * MM, 310 * MM, 40 * MM, 10 * MM); 'ok'")
         {
             // Script paths use forward slashes and .NET file checks use backslashes; this converts
             // back for File.Exists and FileInfo.
-            string w(string p) => p.Replace('/', '\\');
+            string WindowsPath(string p) => p.Replace('/', '\\');
 
             // tasarım iç içe yeni klasöre .ai olarak kaydedilir, bağlantı XMP'ye yazılır
             string dir = Path.Combine(Path.GetTempPath(), "i2m-files-" + Guid.NewGuid().ToString("N"));
             // The nested folder does not exist yet and the file name is non-ASCII, so saveDesign
             // must create the folders and keep the name intact.
-            string ai2 = Path.Combine(dir, "alt klasör", "Deneme Ç.ai").Replace('\\', '/');
+            string aiPath = Path.Combine(dir, "alt klasör", "Deneme Ç.ai").Replace('\\', '/');
             try
             {
                 // The font is looked up by its PostScript name and must be installed, so the font
@@ -885,31 +885,31 @@ doc.pathItems.rectangle(40 * MM, 5 * MM, 20 * MM, 10 * MM); 'ok'");
                 string link = CalcTab.SampleLinkJson();
                 // saveDesign receives the path and the link JSON in one call; the returned path
                 // goes into the detail.
-                var saved = ai.Call("saveDesign(" + IllustratorBridge.JsString(ai2) + "," + IllustratorBridge.JsString(link) + ")");
-                Check("saveDesign: iç içe klasör oluşturuldu, .ai yazıldı", File.Exists(w(ai2)), Convert.ToString(saved["path"]));
+                var saved = ai.Call("saveDesign(" + IllustratorBridge.JsString(aiPath) + "," + IllustratorBridge.JsString(link) + ")");
+                Check("saveDesign: iç içe klasör oluşturuldu, .ai yazıldı", File.Exists(WindowsPath(aiPath)), Convert.ToString(saved["path"]));
                 // fileInfo reports the active document's file name, which must now be the .ai.
                 Check("belge artık .ai'ye bağlı", Convert.ToString(ai.Call("fileInfo()")["name"]) == "Deneme Ç.ai");
                 Check("bağlantı XMP'ye yazıldı", Convert.ToString(ai.Call("getLink()")["link"]) == link);
 
                 // AiFontReader: kullanılan yazı tipleri dosya açılmadan okunur
-                var used = AiFontReader.UsedFamilies(w(ai2));
+                var used = AiFontReader.UsedFamilies(WindowsPath(aiPath));
                 // UsedFamilies reads the saved file directly, without the editor, and must report
                 // the family of the font set above.
                 Check("AiFontReader dosyayı açmadan 'Arial' buldu", used.Contains("Arial"), string.Join(",", used));
 
                 // PDF dışa aktarımından sonra belge yine .ai dosyasına bağlı kalır
-                string pdfAi = ai2.Replace(".ai", ".pdf");
+                string pdfAi = aiPath.Replace(".ai", ".pdf");
                 // The "restored" flag must be true, and the active document must point back at the
                 // .ai afterwards so later saves go to the design file.
                 var pdfResult = ai.Call("exportPdf(" + IllustratorBridge.JsString(pdfAi) + ",\"\",true)");
-                Check("PDF yazıldı", File.Exists(w(pdfAi)) && new FileInfo(w(pdfAi)).Length > 1000);
+                Check("PDF yazıldı", File.Exists(WindowsPath(pdfAi)) && new FileInfo(WindowsPath(pdfAi)).Length > 1000);
                 Check("PDF sonrası belge özgün .ai'ye geri bağlandı", (bool)pdfResult["restored"] && Convert.ToString(ai.Call("fileInfo()")["name"]) == "Deneme Ç.ai", Convert.ToString(ai.Call("fileInfo()")["name"]));
 
                 // aç: aynı yolu yeniden açınca bağlantı bilgisi geri okunur
                 CloseAll(ai);
                 // Everything is closed first, so the file has to be opened from disk and its link
                 // read back from the saved metadata.
-                var reopened = ai.Call("openFile(" + IllustratorBridge.JsString(ai2) + ")");
+                var reopened = ai.Call("openFile(" + IllustratorBridge.JsString(aiPath) + ")");
                 Check("openFile: yeniden açıldı", Convert.ToString(reopened["name"]) == "Deneme Ç.ai");
                 Check("açılan belgede bağlantı korunmuş", Convert.ToString(ai.Call("getLink()")["link"]) == link);
 
@@ -1101,8 +1101,8 @@ doc.selection = null; r.selected = true; 'ok'");
             Check("keskin köşede yarıçap yoksa açıklayıcı hata", kose != null && kose.Contains("keskin köşe"), kose);
             // With a 2 mm radius the corners are rounded first, and the fill must yield at least
             // one object.
-            var rr3 = FillRunner.RunAsync(ai, new FillOptions { FilletMm = 2.0, MinDiameter = 2.0, MaxDiameter = 5.0 }, _ => { }).GetAwaiter().GetResult();
-            Check("yarıçap verilince köşeler yuvarlanıp döküm üretildi", rr3.Item1.Drops.Count + rr3.Item1.Lines.Count > 0, rr3.Item2);
+            var filleted = FillRunner.RunAsync(ai, new FillOptions { FilletMm = 2.0, MinDiameter = 2.0, MaxDiameter = 5.0 }, _ => { }).GetAwaiter().GetResult();
+            Check("yarıçap verilince köşeler yuvarlanıp döküm üretildi", filleted.Item1.Drops.Count + filleted.Item1.Lines.Count > 0, filleted.Item2);
         }
 
         #endregion
@@ -1238,7 +1238,7 @@ doc.selection = null; doc.pathItems.getByName('ETK').selected = true; cp.selecte
 
         #endregion
 
-        #region Etiket çoğaltma 2 (sayfa adı, çerçeve, bilgi etiketi)
+        #region Etiket yerleşim betiği (sayfa adı, çerçeve, bilgi etiketi)
 
         /// <summary>
         /// Drives the layout script directly with a JSON option set. It checks that the originals
@@ -1355,7 +1355,7 @@ var r2 = b.pathItems.rectangle(60 * MM, 30 * MM, 40 * MM, 25 * MM); r2.fillColor
             var made = BaskiRunner.Build(ai, pages);
             Check("yeni belge: 8 kopya", Convert.ToInt32(made["placed"]) == 8 && Convert.ToInt32(made["pages"]) == pages.Count, Convert.ToString(made["placed"]));
             // yerleşen grupların kutuları ilk artboard'a göre mm olarak okunur
-            string ow = Js(ai, @"
+            string boxCsv = Js(ai, @"
 var P = 25.4 / 72, doc = app.activeDocument, out = [], ab = doc.artboards[0].artboardRect;
 var lg = doc.layers[0].groupItems; for (var i = 0; i < lg.length; i++) { var b = lg[i].geometricBounds; out.push([(b[0]-ab[0])*P, (b[3]-ab[3])*P, (b[2]-ab[0])*P, (b[1]-ab[3])*P].join(',')); }
 out.join(';')");
@@ -1364,7 +1364,7 @@ out.join(';')");
             var adlar = Js(ai, @"var n = []; var lg2 = app.activeDocument.layers[0].groupItems; for (var i = 0; i < lg2.length; i++) n.push(lg2[i].name + '[' + lg2[i].pageItems.length + ']'); n.join(' | ')");
             Log("   adlar: " + adlar + " • artboard=" + Js(ai, "app.activeDocument.artboards[0].artboardRect.join(',')"));
             // Box values are relative to the first artboard's left and bottom edges, in mm.
-            var boxes = ow.Split(';').Select(row => row.Split(',').Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray()).ToList();
+            var boxes = boxCsv.Split(';').Select(row => row.Split(',').Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray()).ToList();
             Log("   planlanan: " + string.Join(" | ", pages.SelectMany(pg => pg.Placements).Select(pl => pl.X.ToString("0.#") + "," + pl.Y.ToString("0.#") + (pl.Rotated ? "R" : ""))));
             Log("   gerçek   : " + string.Join(" | ", boxes.Select(bx => bx[0].ToString("0.#") + "," + bx[1].ToString("0.#") + "→" + bx[2].ToString("0.#") + "," + bx[3].ToString("0.#"))));
             int overlaps = 0;
@@ -1618,8 +1618,8 @@ doc.selection = null; a.selected = true; b.selected = true; 'ok'");
             CloseAll(ai);
 
             rows = TagTwoDesigns(ai, 6, 4);
-            string m2 = DtfRunner.ArrangeAsync(ai, rows, "frame", araArgs, _ => { }).GetAwaiter().GetResult();
-            Check("kesim çizgili: çerçeve bildirildi", m2.Contains("çerçeve"), m2);
+            string frameMessage = DtfRunner.ArrangeAsync(ai, rows, "frame", araArgs, _ => { }).GetAwaiter().GetResult();
+            Check("kesim çizgili: çerçeve bildirildi", frameMessage.Contains("çerçeve"), frameMessage);
             // Counts frames, corner marks, and corner marks with fill overprint, in the form
             // frames|marks|overprinted.
             string geo = Js(ai, @"var g = app.activeDocument.groupItems.getByName('DTF Kesim Çizgili Dizim'); var f = 0, m = 0, ov = 0; for (var i = 0; i < g.pathItems.length; i++) { var p = g.pathItems[i]; if (p.name === 'DTF Çerçeve') f++; if (p.name === 'DTF Köşe İşareti') { m++; if (p.fillOverprint) ov++; } } f + '|' + m + '|' + ov");
@@ -1629,9 +1629,9 @@ doc.selection = null; a.selected = true; b.selected = true; 'ok'");
             CloseAll(ai);
 
             rows = TagTwoDesigns(ai, 6, 4);
-            string m3 = DtfRunner.ArrangeAsync(ai, rows, "sheet", araArgs, _ => { }).GetAwaiter().GetResult();
+            string sheetMessage = DtfRunner.ArrangeAsync(ai, rows, "sheet", araArgs, _ => { }).GetAwaiter().GetResult();
             // Takes the sheet count from the "• N tabaka" part of the summary; it must be even.
-            Check("tabakalı: tabaka sayısı çift", Regex.IsMatch(m3, @"• (\d+) tabaka") && int.Parse(Regex.Match(m3, @"• (\d+) tabaka").Groups[1].Value) % 2 == 0, m3);
+            Check("tabakalı: tabaka sayısı çift", Regex.IsMatch(sheetMessage, @"• (\d+) tabaka") && int.Parse(Regex.Match(sheetMessage, @"• (\d+) tabaka").Groups[1].Value) % 2 == 0, sheetMessage);
             // The result group must contain at least one 'DTF CutContour' sheet border.
             Check("tabakalı: CutContour sınırları var", int.Parse(Js(ai, @"var g = app.activeDocument.groupItems.getByName('DTF Tabakalı Dizim'); var n = 0; for (var i = 0; i < g.pathItems.length; i++) if (g.pathItems[i].name === 'DTF CutContour') n++; n + ''")) >= 1);
             CloseAll(ai);
@@ -1869,14 +1869,14 @@ var ab = doc.artboards[1].artboardRect;
             string kurulu = Path.Combine(root, "kurulu");
             // The first path is in the Start menu Programs folder and the second on the desktop; a
             // shortcut of the same name is checked in each.
-            string desktop = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Illustrator2BrisaRa.lnk");
-            string desktop2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Illustrator2BrisaRa.lnk");
+            string startMenuLink = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Illustrator2BrisaRa.lnk");
+            string desktopLink = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Illustrator2BrisaRa.lnk");
             // Existing shortcuts or an existing uninstall entry mean a real installation, so the
             // test returns before touching anything.
-            bool dokunma1 = File.Exists(desktop), dokunma2 = File.Exists(desktop2);
+            bool hadStartMenuLink = File.Exists(startMenuLink), hadDesktopLink = File.Exists(desktopLink);
             bool kayitliydi;
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(UninstallKeyPath)) { kayitliydi = key != null; }
-            if (dokunma1 || dokunma2 || kayitliydi) { Log("   (atlandı: bu kullanıcıda gerçek bir kurulum var; test onu bozmasın)"); return; }
+            if (hadStartMenuLink || hadDesktopLink || kayitliydi) { Log("   (atlandı: bu kullanıcıda gerçek bir kurulum var; test onu bozmasın)"); return; }
             try
             {
                 // 1) sessiz kurulum (/S), hedef klasör (/D)
@@ -1891,8 +1891,8 @@ var ab = doc.artboards[1].artboardRect;
                     Check("kurulu dosya: " + f, File.Exists(Path.Combine(kurulu, f)));
                 // The install folder must contain no .ps1 file.
                 Check("PowerShell betiği YOK (tek exe)", !Directory.GetFiles(kurulu, "*.ps1").Any());
-                Check("Başlat menüsü kısayolu oluştu", File.Exists(desktop));
-                Check("masaüstü kısayolu oluştu", File.Exists(desktop2));
+                Check("Başlat menüsü kısayolu oluştu", File.Exists(startMenuLink));
+                Check("masaüstü kısayolu oluştu", File.Exists(desktopLink));
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(UninstallKeyPath))
                 {
                     // DisplayName and InstallLocation must match, with the location exactly the
@@ -1928,7 +1928,7 @@ var ab = doc.artboards[1].artboardRect;
                 // the uninstall command returns.
                 for (int i = 0; i < 20 && Directory.Exists(kurulu); i++) Thread.Sleep(500);
                 Check("kaldırma: kurulum klasörü silindi", !Directory.Exists(kurulu));
-                Check("kaldırma: Başlat menüsü ve masaüstü kısayolları silindi", !File.Exists(desktop) && !File.Exists(desktop2));
+                Check("kaldırma: Başlat menüsü ve masaüstü kısayolları silindi", !File.Exists(startMenuLink) && !File.Exists(desktopLink));
                 // The uninstall entry must be gone.
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(UninstallKeyPath)) { Check("kaldırma: Uygulamalar kaydı silindi", key == null); }
             }
@@ -1941,8 +1941,8 @@ var ab = doc.artboards[1].artboardRect;
                 // absent.
                 try { Registry.CurrentUser.DeleteSubKeyTree(UninstallKeyPath, false); } catch { }
                 // Each shortcut is deleted only if it did not exist before the test.
-                if (!dokunma1) try { File.Delete(desktop); } catch { }
-                if (!dokunma2) try { File.Delete(desktop2); } catch { }
+                if (!hadStartMenuLink) try { File.Delete(startMenuLink); } catch { }
+                if (!hadDesktopLink) try { File.Delete(desktopLink); } catch { }
                 // Waits briefly after killing processes, so any files they held are released
                 // before the folder is deleted.
                 Thread.Sleep(1500);
@@ -2096,10 +2096,10 @@ doc.selection = null; a.selected = true; b.selected = true; 'ok'");
             var r2 = ai.Call("replaceColor([20,30,25,50],[0,100,0,0],1)");
             Check("Rengi Dönüştür: tek renk eşleşti", Convert.ToInt32(r2["changed"]) == 1, Convert.ToString(r2["changed"]));
             // Sets only strokes, to 5,5,5,5; cyan and black then read back as 5,5.
-            var r3 = ai.Call("setColor(5,5,5,5,\"stroke\")");
+            ai.Call("setColor(5,5,5,5,\"stroke\")");
             string strk = Js(ai, "var s = app.activeDocument.pathItems[2].strokeColor; Math.round(s.cyan) + ',' + Math.round(s.black)");
             Check("Renk Ayarla (yalnız çizgi)", strk == "5,5", strk);
-            var r4 = ai.Call("outlineFromFill()");
+            ai.Call("outlineFromFill()");
             // After the fill is copied to the stroke, their magenta values must match.
             Check("Çizgi=Dolgu: çizgi rengi dolguyla aynı",
                 Js(ai, "var p = app.activeDocument.pathItems[2]; (p.strokeColor.magenta === p.fillColor.magenta) + ''") == "true");
@@ -2109,9 +2109,9 @@ doc.selection = null; a.selected = true; b.selected = true; 'ok'");
             var r5 = ai.Call("selectCutContour()");
             Check("CutContour Seç: 1 nesne", Convert.ToInt32(r5["count"]) == 1);
             Js(ai, "app.activeDocument.selection = null; app.activeDocument.pathItems[2].selected = true; 'ok'");
-            var peTop = ai.Call("pickColor()");
+            var picked = ai.Call("pickColor()");
             // Only the presence of a cmyk entry is checked.
-            Check("pickColor: seçimden CMYK alındı", peTop.ContainsKey("cmyk"));
+            Check("pickColor: seçimden CMYK alındı", picked.ContainsKey("cmyk"));
         }
 
         /// <summary>
@@ -2128,7 +2128,7 @@ doc.selection = null; a.selected = true; 'ok'");
             // Width 100 with proportions kept: 50 × 20 becomes 100 × 40.
             ai.Call("setSize(\"width\",100,0,true)");
             Check("Aynı genişlik + oran: 100×40", Near(Num(ai, "var b = app.activeDocument.pathItems[0].visibleBounds; (b[2]-b[0])/MM"), 100, 0.05) &&
-                Near(Num(ai, "var b2 = app.activeDocument.pathItems[0].visibleBounds; (b[2]-b[0])/MM*0 + (b2[1]-b2[3])/MM"), 40, 0.05));
+                Near(Num(ai, "var b2 = app.activeDocument.pathItems[0].visibleBounds; (b2[1]-b2[3])/MM"), 40, 0.05));
             // Height 10 without keeping proportions gives 100 × 10.
             ai.Call("setSize(\"height\",0,10,false)");
             Check("Aynı yükseklik, oran kapalı: genişlik 100 kalır, boy 10", Near(Num(ai, "var c = app.activeDocument.pathItems[0].visibleBounds; (c[2]-c[0])/MM"), 100, 0.05) &&
@@ -2180,7 +2180,7 @@ doc.selection = null; g.selected = true; 'ok'");
 var doc = app.documents.add(DocumentColorSpace.CMYK, 200 * MM, 100 * MM);
 var g = doc.groupItems.add(); var mask = g.pathItems.ellipse(90 * MM, 10 * MM, 30 * MM, 30 * MM); var inner = g.pathItems.rectangle(85 * MM, 5 * MM, 40 * MM, 20 * MM);
 mask.moveToBeginning(g); g.clipped = true; doc.selection = null; g.selected = true; 'ok'");
-            br = ai.Call("releaseClip()");
+            ai.Call("releaseClip()");
             // No group may remain clipped.
             Check("Maske çıkar: clipped grup çözüldü", Js(ai, @"var any = false; for (var i = 0; i < app.activeDocument.groupItems.length; i++) if (app.activeDocument.groupItems[i].clipped) any = true; any + ''") == "false");
             CloseAll(ai);
@@ -2229,12 +2229,12 @@ for (var i = 0; i < cells.length; i++) { var p = doc.pathItems.rectangle(cells[i
             // Expects three groups, and the document must hold exactly three.
             Check("3 grup oluştu ve 2 sütuna dizildi", Convert.ToInt32(group["groups"]) == 3 && Js(ai, "app.activeDocument.groupItems.length + ''") == "3");
             // üst kenarlar: ikinci satır ilkinden 15 mm aşağıda
-            double satir1 = Num(ai, "var gs = app.activeDocument.groupItems, t = []; for (var i = 0; i < gs.length; i++) t.push(gs[i].geometricBounds[1]); t.sort(function(a,b){return b-a;}); t[2] / MM");
+            double secondRowTop = Num(ai, "var gs = app.activeDocument.groupItems, t = []; for (var i = 0; i < gs.length; i++) t.push(gs[i].geometricBounds[1]); t.sort(function(a,b){return b-a;}); t[2] / MM");
             // The tops are sorted in descending order, so index 0 is in the first row and index 2,
             // the lowest, is the group in the second row. The difference must be the 10 mm height
             // plus the 5 mm gap, 15 mm.
-            double satir2 = Num(ai, "var gs2 = app.activeDocument.groupItems, t2 = []; for (var i = 0; i < gs2.length; i++) t2.push(gs2[i].geometricBounds[1]); t2.sort(function(a,b){return b-a;}); t2[0] / MM");
-            Check("3. grup ikinci satıra indi (boy 10 + aralık 5)", Near(satir2 - satir1, 15, 0.1), (satir2 - satir1).ToString("0.###", CultureInfo.InvariantCulture));
+            double firstRowTop = Num(ai, "var gs2 = app.activeDocument.groupItems, t2 = []; for (var i = 0; i < gs2.length; i++) t2.push(gs2[i].geometricBounds[1]); t2.sort(function(a,b){return b-a;}); t2[0] / MM");
+            Check("3. grup ikinci satıra indi (boy 10 + aralık 5)", Near(firstRowTop - secondRowTop, 15, 0.1), (firstRowTop - secondRowTop).ToString("0.###", CultureInfo.InvariantCulture));
             CloseAll(ai);
 
             // Numaralandırma: '#' 7'den başlayan 4 haneli sayıyla 2×2 ızgarada dolar
@@ -2242,7 +2242,7 @@ for (var i = 0; i < cells.length; i++) { var p = doc.pathItems.rectangle(cells[i
 var doc = app.documents.add(DocumentColorSpace.CMYK, 200 * MM, 100 * MM);
 var t = doc.textFrames.add(); t.contents = 'No #'; t.position = [10 * MM, 90 * MM]; t.selected = true; 'ok'");
             // Start 7, four digits, 2 × 2 copies: '#' is replaced by 0007, 0008, 0009 and 0010.
-            var nr = ai.Call("numbering(7,4,2,2,40,20,false)");
+            ai.Call("numbering(7,4,2,2,40,20,false)");
             // Contents are sorted so the check does not depend on creation order.
             string texts = Js(ai, "var c = []; for (var i = 0; i < app.activeDocument.textFrames.length; i++) c.push(app.activeDocument.textFrames[i].contents); c.sort(); c.join('|')");
             Check("Numaralandırma 2×2: No 0007…No 0010", texts == "No 0007|No 0008|No 0009|No 0010", texts);
@@ -2253,7 +2253,7 @@ var t = doc.textFrames.add(); t.contents = 'No #'; t.position = [10 * MM, 90 * M
 var doc = app.documents.add(DocumentColorSpace.CMYK, 200 * MM, 100 * MM);
 var p = doc.pathItems.rectangle(90 * MM, 10 * MM, 10 * MM, 10 * MM); p.stroked = false; p.selected = true; 'ok'");
             // 3 columns by 2 rows with 2 mm gaps gives 6 paths, counting the original.
-            var dup = ai.Call("duplicateGrid(3,2,2,2)");
+            ai.Call("duplicateGrid(3,2,2,2)");
             Check("Çoğalt 3×2 = 6 nesne", Js(ai, "app.activeDocument.pathItems.length + ''") == "6");
             double sag = Num(ai, "var mx = -1e9; for (var i = 0; i < app.activeDocument.pathItems.length; i++) mx = Math.max(mx, app.activeDocument.pathItems[i].geometricBounds[2]); mx / MM");
             // Left edge 10, three 10 mm squares and two 2 mm gaps: 10 + 30 + 4 = 44 mm.
@@ -2271,7 +2271,7 @@ doc.selection = null; b.selected = true; 'ok'");
             // the visible selected rectangle is not counted.
             var ce = ai.Call("cleanInactive(false)");
             Check("Etkisiz nesneler önizlemede bulundu (saydam yol + boş grup = 2)", Convert.ToInt32(ce["found"]) == 2, Convert.ToString(ce["found"]));
-            ce = ai.Call("cleanInactive(true)");
+            ai.Call("cleanInactive(true)");
             // With true both are removed, leaving only the visible path.
             Check("silindi, geriye 1 yol", Js(ai, "app.activeDocument.pathItems.length + ''") == "1");
             // boşluk dolgusu ve artboard dizimi
@@ -2384,12 +2384,12 @@ doc.selection = null; a.selected = true; c.selected = true; 'ok'");
             Js(ai, "var d = app.activeDocument; d.selection = null; d.pathItems[1].selected = true; 'ok'");
             // Sets the fill from RGB (10,200,30) in a CMYK document and the stroke from CMYK black
             // 100.
-            var sa = ai.Call("setColor2(\"{cmyk:false,v:[10,200,30]}\",\"{cmyk:true,v:[0,0,0,100]}\")");
+            ai.Call("setColor2(\"{cmyk:false,v:[10,200,30]}\",\"{cmyk:true,v:[0,0,0,100]}\")");
             string setc = Js(ai, "var p = app.activeDocument.pathItems[1]; Math.round(p.fillColor.cyan) + '/' + Math.round(p.fillColor.magenta) + '/' + Math.round(p.strokeColor.black)");
-            int[] sc2 = setc.Split('/').Select(int.Parse).ToArray();
+            int[] setValues = setc.Split('/').Select(int.Parse).ToArray();
             // The green converts to CMYK with cyan above 50 and magenta below 30, and the stroke
             // black must be exactly 100.
-            Check("Renk Ayarla: RGB yesil dolgu (belge CMYK) + siyah cizgi", sc2[0] > 50 && sc2[1] < 30 && sc2[2] == 100, setc);
+            Check("Renk Ayarla: RGB yesil dolgu (belge CMYK) + siyah cizgi", setValues[0] > 50 && setValues[1] < 30 && setValues[2] == 100, setc);
             // The name joins with underscores the first word of the company, the product text
             // before its first digit, the code, the quantity and "Adet".
             Check("dosya adı kuralı", PdfExportDialog.PrintFileName("ORNEK TASARIM AJANSI", "Hyundai 14 x 14 mm ebatında", "BMV01", "250") == "ORNEK_Hyundai_BMV01_250_Adet",
@@ -2495,9 +2495,9 @@ doc.selection = null; r.selected = true; 'ok'");
                 listener = new HttpListener();
                 listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
                 listener.Start();
-                // goodHashV is captured by the server lambda, so assigning it later changes what
+                // manifestHash is captured by the server lambda, so assigning it later changes what
                 // the next manifest request returns.
-                string goodHashV = goodHash, manifestVersion = "9.9.9";
+                string manifestHash = goodHash, manifestVersion = "9.9.9";
                 // Serves requests until the listener stops. GetContext then throws, the catch ends
                 // the loop, and because the thread is a background thread it cannot keep the
                 // process alive.
@@ -2518,7 +2518,7 @@ doc.selection = null; r.selected = true; 'ok'");
                                 {
                                     Version = manifestVersion,
                                     DownloadUrl = "http://127.0.0.1:" + port + "/paket.zip",
-                                    Sha256 = goodHashV
+                                    Sha256 = manifestHash
                                 }));
                             }
                             else body = File.ReadAllBytes(zip);
@@ -2547,7 +2547,7 @@ doc.selection = null; r.selected = true; 'ok'");
                 // After a hash match the returned path must exist.
                 Check("zip indirildi ve SHA-256 doğrulandı", File.Exists(saved));
                 // yanlış hash: indirme reddedilir
-                goodHashV = new string('0', 64);
+                manifestHash = new string('0', 64);
                 // The new manifest carries a 64-character hash that does not match the zip.
                 var man2 = Updater.CheckAsync(url, new Version(0, 1)).GetAwaiter().GetResult();
                 string hataMesaji = null;
