@@ -502,7 +502,7 @@ double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80
 
             // Reads any registered field as text. Check boxes map to '1' or '0', the same encoding
             // used in saved state and presets.
-            string CalculatorValue(string key)
+            string FieldValue(string key)
             {
                 if (fields[key] is TextBox box) return box.Text;
                 if (fields[key] is ComboBox combo) return combo.Text;
@@ -512,7 +512,7 @@ double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80
             // Writes a value back using the same encoding; a check box is ticked only for exactly
             // '1'. Writing to text and combo fields raises change events, so callers set updating
             // first when they don't want a recalculation.
-            void CalculatorSetValue(string key, string value)
+            void SetFieldValue(string key, string value)
             {
                 if (fields[key] is TextBox box) { box.Text = value; return; }
                 if (fields[key] is ComboBox combo) { combo.Text = value; return; }
@@ -563,8 +563,8 @@ double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80
             double ReadNumber(string key)
             {
                 double value;
-                if (!LabelDuplicateForm.TryDouble(CalculatorValue(key), out value))
-                    throw new InvalidOperationException("Geçersiz sayı: " + key + " = " + CalculatorValue(key));
+                if (!LabelDuplicateForm.TryDouble(FieldValue(key), out value))
+                    throw new InvalidOperationException("Geçersiz sayı: " + key + " = " + FieldValue(key));
                 return value;
             }
 
@@ -598,25 +598,25 @@ double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80
             // calculations.
             void ShowResult(Corel2BrisaRa.Addin.LabelDuplicateSettings s, Corel2BrisaRa.Addin.LabelDuplicateResult result)
             {
-                CalculatorSetValue("Columns", s.Columns.ToString());
-                CalculatorSetValue("Rows", s.Rows.ToString());
-                CalculatorSetValue("SheetWidth", LabelDuplicateForm.Format(s.SheetWidth));
-                CalculatorSetValue("SheetHeight", LabelDuplicateForm.Format(s.SheetHeight));
-                CalculatorSetValue("SheetsX", s.SheetsX.ToString());
-                CalculatorSetValue("SheetsY", s.SheetsY.ToString());
-                CalculatorSetValue("HalfBoardLabels", result.HalfBoardLabels.ToString());
-                CalculatorSetValue("BoardLabels", result.BoardLabels.ToString());
-                CalculatorSetValue("SheetLabels", result.SheetLabels.ToString());
+                SetFieldValue("Columns", s.Columns.ToString());
+                SetFieldValue("Rows", s.Rows.ToString());
+                SetFieldValue("SheetWidth", LabelDuplicateForm.Format(s.SheetWidth));
+                SetFieldValue("SheetHeight", LabelDuplicateForm.Format(s.SheetHeight));
+                SetFieldValue("SheetsX", s.SheetsX.ToString());
+                SetFieldValue("SheetsY", s.SheetsY.ToString());
+                SetFieldValue("HalfBoardLabels", result.HalfBoardLabels.ToString());
+                SetFieldValue("BoardLabels", result.BoardLabels.ToString());
+                SetFieldValue("SheetLabels", result.SheetLabels.ToString());
                 // The used sheet size is pitch times count; for example, 120 mm × 3 boards = 360
                 // mm.
-                CalculatorSetValue("UsedWidth", LabelDuplicateForm.Format(s.SheetWidth * s.SheetsX));
-                CalculatorSetValue("UsedHeight", LabelDuplicateForm.Format(s.SheetHeight * s.SheetsY));
-                CalculatorSetValue("GramsPerLabel", LabelDuplicateForm.Format(result.GramsPerLabel));
-                CalculatorSetValue("MaterialGrams", LabelDuplicateForm.Format(result.MaterialGrams));
-                CalculatorSetValue("MaterialCost", LabelDuplicateForm.Format(result.MaterialCost));
-                CalculatorSetValue("PrintArea", LabelDuplicateForm.Format(result.PrintArea));
-                CalculatorSetValue("PrintCost", LabelDuplicateForm.Format(result.PrintCost));
-                CalculatorSetValue("TotalCost", LabelDuplicateForm.Format(result.TotalCost));
+                SetFieldValue("UsedWidth", LabelDuplicateForm.Format(s.SheetWidth * s.SheetsX));
+                SetFieldValue("UsedHeight", LabelDuplicateForm.Format(s.SheetHeight * s.SheetsY));
+                SetFieldValue("GramsPerLabel", LabelDuplicateForm.Format(result.GramsPerLabel));
+                SetFieldValue("MaterialGrams", LabelDuplicateForm.Format(result.MaterialGrams));
+                SetFieldValue("MaterialCost", LabelDuplicateForm.Format(result.MaterialCost));
+                SetFieldValue("PrintArea", LabelDuplicateForm.Format(result.PrintArea));
+                SetFieldValue("PrintCost", LabelDuplicateForm.Format(result.PrintCost));
+                SetFieldValue("TotalCost", LabelDuplicateForm.Format(result.TotalCost));
                 // At least one design is passed, so the feedback never shows a zero-design
                 // multiplier.
                 var feedback = LabelDuplicateForm.BuildQuantityFeedback(s.Quantity, result.SheetLabels, quantityManuallyEdited, Math.Max(1, designTotal));
@@ -659,7 +659,7 @@ double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80
                     if (mode != "values" && !quantityManuallyEdited)
                     {
                         current.Quantity = result.SheetLabels;
-                        CalculatorSetValue("Quantity", current.Quantity.ToString(CultureInfo.CurrentCulture));
+                        SetFieldValue("Quantity", current.Quantity.ToString(CultureInfo.CurrentCulture));
                         result = LabelDuplicateEngine.Calculate(current);
                     }
                     ShowResult(current, result);
@@ -686,7 +686,7 @@ double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80
             void Save()
             {
                 Directory.CreateDirectory(ctx.Dir);
-                var state = editableKeys.ToDictionary(key => key, CalculatorValue);
+                var state = editableKeys.ToDictionary(key => key, FieldValue);
                 state["MaterialCurrency"] = CurrencyCode("MaterialCurrency");
                 state["PrintCurrency"] = CurrencyCode("PrintCurrency");
                 state["Info"] = info.Text;
@@ -738,9 +738,9 @@ double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80
                         { "boardCopyX", (double)LabelDuplicateEngine.VbaInteger(ReadNumber("SheetWidth")) }, { "boardCopyY", (double)LabelDuplicateEngine.VbaInteger(ReadNumber("SheetHeight")) },
                         { "margin", ReadNumber("Margin") }, { "total", settings.Quantity },
                         { "width", width }, { "height", height },
-                        { "widthText", CalculatorValue("Width") }, { "heightText", CalculatorValue("Height") },
+                        { "widthText", FieldValue("Width") }, { "heightText", FieldValue("Height") },
                         { "info", info.Text ?? "" }, { "addInfo", addPageInfo.IsChecked.GetValueOrDefault() },
-                        { "appendHorizontal", CalculatorValue("Direction") == "Yatay" }, { "separate", allSeparately },
+                        { "appendHorizontal", FieldValue("Direction") == "Yatay" }, { "separate", allSeparately },
                         { "asSymbol", asSymbol.IsChecked.GetValueOrDefault() }, { "productLabel", LabelDuplicateForm.ProductLabel(ctx) }
                     };
                     // This check runs after the payload is built but before the host call, so no
@@ -783,7 +783,7 @@ double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80
             // given, it also lets the user pick the default currency.
             Action<string,string,string> promptDefault = delegate(string key,string caption,string currencyKey)
             {
-                var input=LabelDuplicateForm.FormBox(CalculatorValue(key),false); input.Margin=new Thickness(12,6,12,12);   input.SelectAll();
+                var input=LabelDuplicateForm.FormBox(FieldValue(key),false); input.Margin=new Thickness(12,6,12,12);   input.SelectAll();
                 var currencyInput = new ComboBox { ItemsSource = currencies, DisplayMemberPath = "Code", Height=34, Margin=new Thickness(12,0,12,10) };
                 // The currency picker starts on the field's current currency, or on TL when that
                 // code is not in the list.
@@ -820,7 +820,7 @@ double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80
                     Directory.CreateDirectory(ctx.Dir); File.WriteAllText(defaultsPath, new JavaScriptSerializer().Serialize(defaults));
                     // The field is written while updating is false, so its change handler
                     // recalculates with the new default.
-                    CalculatorSetValue(key, formatted); editor.DialogResult = true;
+                    SetFieldValue(key, formatted); editor.DialogResult = true;
                 };
                 editor.Loaded += delegate { input.Focus(); Keyboard.Focus(input); input.SelectAll(); };
                 Modal.Show(editor, dialog, null);
@@ -864,8 +864,8 @@ double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80
                 updating=true;
                 try {
                     LabelDuplicateForm.GetLabelCutSizeMm(ctx, out sourceWidth, out sourceHeight, out _);
-                    CalculatorSetValue("Width",LabelDuplicateForm.Format(sourceWidth)); CalculatorSetValue("Height",LabelDuplicateForm.Format(sourceHeight));
-                    CalculatorSetValue("Margin",defaultValue("Margin","10"));CalculatorSetValue("Gap",defaultValue("Gap","2"));CalculatorSetValue("Film","980");CalculatorSetValue("Length","595");
+                    SetFieldValue("Width",LabelDuplicateForm.Format(sourceWidth)); SetFieldValue("Height",LabelDuplicateForm.Format(sourceHeight));
+                    SetFieldValue("Margin",defaultValue("Margin","10"));SetFieldValue("Gap",defaultValue("Gap","2"));SetFieldValue("Film","980");SetFieldValue("Length","595");
                 } catch(Exception ex){status.Text=ex.Message;} finally{updating=false;} Calculate("automatic");
             };
             // Rotates the selection in the host, re-reads its size and redoes the automatic
@@ -875,7 +875,7 @@ double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80
                 try{ctx.Ai.Call("rotateSelection("+degrees.ToString(CultureInfo.InvariantCulture)+")");LabelDuplicateForm.GetLabelCutSizeMm(ctx,out sourceWidth,out sourceHeight,out _);
                     // updating is held only around the two size writes, so they don't trigger a
                     // 'counts' recalculation before the automatic one.
-                    updating=true;CalculatorSetValue("Width",LabelDuplicateForm.Format(sourceWidth));CalculatorSetValue("Height",LabelDuplicateForm.Format(sourceHeight));updating=false;
+                    updating=true;SetFieldValue("Width",LabelDuplicateForm.Format(sourceWidth));SetFieldValue("Height",LabelDuplicateForm.Format(sourceHeight));updating=false;
                     Calculate("automatic");
                 }catch(Exception ex){updating=false;status.Text=ex.Message;}
             };
@@ -892,7 +892,7 @@ double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80
             addQuote.Click += delegate
             {
                 if(!Calculate("values"))return;
-                quote.AppendText((quote.Text.Length==0?"":Environment.NewLine)+settings.Quantity+" Adet\t"+CalculatorValue("Width")+"mm x "+CalculatorValue("Height")+"mm\t"+LabelDuplicateForm.Format(calculated.PrintArea)+" m²\t"+LabelDuplicateForm.Format(calculated.PrintCost)+" TL");
+                quote.AppendText((quote.Text.Length==0?"":Environment.NewLine)+settings.Quantity+" Adet\t"+FieldValue("Width")+"mm x "+FieldValue("Height")+"mm\t"+LabelDuplicateForm.Format(calculated.PrintArea)+" m²\t"+LabelDuplicateForm.Format(calculated.PrintCost)+" TL");
                 Save();
             };
             clearQuote.Click += delegate{quote.Clear();Save();};
@@ -920,15 +920,15 @@ double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80
                 // A preset that carries a quantity marks it manual, so later recalculations keep
                 // that quantity.
                 if(preset.ContainsKey("Quantity")) quantityManuallyEdited=true;
-                updating=true; try{foreach(var value in preset){if(fields.ContainsKey(value.Key)&&presetKeys.Contains(value.Key)) CalculatorSetValue(value.Key,value.Value);}}finally{updating=false;}
+                updating=true; try{foreach(var value in preset){if(fields.ContainsKey(value.Key)&&presetKeys.Contains(value.Key)) SetFieldValue(value.Key,value.Value);}}finally{updating=false;}
                 Calculate("values");
             };
             // Saves the current preset fields under the trimmed name, replacing any preset with
             // the same name, and shows that name in the picker.
-            newPreset.Click += delegate{string name;if(LabelDuplicateForm.PromptText(ctx,"Yeni PreSet","Ayar adını giriniz","",out name)&&!string.IsNullOrWhiteSpace(name)){var all=readPresets();all[name.Trim()]=presetKeys.ToDictionary(k=>k,k=>CalculatorValue(k));Directory.CreateDirectory(ctx.Dir);File.WriteAllText(presetPath,new JavaScriptSerializer().Serialize(all));refreshPresets(name.Trim());}};
+            newPreset.Click += delegate{string name;if(LabelDuplicateForm.PromptText(ctx,"Yeni PreSet","Ayar adını giriniz","",out name)&&!string.IsNullOrWhiteSpace(name)){var all=readPresets();all[name.Trim()]=presetKeys.ToDictionary(k=>k,k=>FieldValue(k));Directory.CreateDirectory(ctx.Dir);File.WriteAllText(presetPath,new JavaScriptSerializer().Serialize(all));refreshPresets(name.Trim());}};
             // Overwrites the preset named in the picker text, or creates it if it is missing. With
             // no name, it only shows a hint.
-            updatePreset.Click += delegate{string name=presetName.Text;if(string.IsNullOrWhiteSpace(name)){Modal.Message(dialog,"Önce bir PreSet seçin ya da \"Yeni\" ile oluşturun.","PreSet Güncelle",MessageBoxButton.OK,MessageBoxImage.Information);return;}var all=readPresets();all[name]=presetKeys.ToDictionary(k=>k,k=>CalculatorValue(k));Directory.CreateDirectory(ctx.Dir);File.WriteAllText(presetPath,new JavaScriptSerializer().Serialize(all));refreshPresets(name);};
+            updatePreset.Click += delegate{string name=presetName.Text;if(string.IsNullOrWhiteSpace(name)){Modal.Message(dialog,"Önce bir PreSet seçin ya da \"Yeni\" ile oluşturun.","PreSet Güncelle",MessageBoxButton.OK,MessageBoxImage.Information);return;}var all=readPresets();all[name]=presetKeys.ToDictionary(k=>k,k=>FieldValue(k));Directory.CreateDirectory(ctx.Dir);File.WriteAllText(presetPath,new JavaScriptSerializer().Serialize(all));refreshPresets(name);};
             // Deleting a name that is not in the file does nothing; otherwise the file is
             // rewritten and the picker cleared.
             deletePreset.Click += delegate{var name=presetName.Text;var all=readPresets();if(!all.Remove(name))return;File.WriteAllText(presetPath,new JavaScriptSerializer().Serialize(all));refreshPresets("");};
@@ -947,7 +947,7 @@ double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80
                         if(saved.TryGetValue("Width",out savedWidth)&&saved.TryGetValue("Height",out savedHeight)&&LabelDuplicateForm.TryDouble(savedWidth,out savedW)&&LabelDuplicateForm.TryDouble(savedHeight,out savedH)&&Math.Abs(savedW-sourceWidth)<.051&&Math.Abs(savedH-sourceHeight)<.051) {
                             // Only editable keys are written back; output fields are recomputed
                             // afterwards.
-                            updating=true; foreach(var item in saved) if(fields.ContainsKey(item.Key)&&editableKeys.Contains(item.Key)) CalculatorSetValue(item.Key,item.Value);
+                            updating=true; foreach(var item in saved) if(fields.ContainsKey(item.Key)&&editableKeys.Contains(item.Key)) SetFieldValue(item.Key,item.Value);
                             // An unknown saved currency code falls back to TL.
                             foreach(string currencyKey in new[]{"MaterialCurrency","PrintCurrency"}) { string code; if(saved.TryGetValue(currencyKey,out code)) ((ComboBox)fields[currencyKey]).SelectedItem=currencies.FirstOrDefault(x=>string.Equals(x.Code,code,StringComparison.OrdinalIgnoreCase))??currencies[0]; }
                             string savedInfo; if(saved.TryGetValue("Info",out savedInfo)) info.Text=savedInfo;
@@ -965,7 +965,7 @@ double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80
                 // A restored state keeps its counts and is recalculated in 'counts' mode;
                 // otherwise the automatic layout runs.
                 updating=true;try{
-                    foreach(string key in new[]{"Gap","Margin","Thickness","MaterialKgPrice","PrintPrice"}) { string value; if(defaults.TryGetValue(key,out value))CalculatorSetValue(key,value); }
+                    foreach(string key in new[]{"Gap","Margin","Thickness","MaterialKgPrice","PrintPrice"}) { string value; if(defaults.TryGetValue(key,out value))SetFieldValue(key,value); }
                     if(!string.IsNullOrWhiteSpace(linkedCustomerName)) info.Text=linkedCustomerName;
                     foreach(string currencyKey in new[]{"MaterialCurrency","PrintCurrency"}) { string code; if(defaults.TryGetValue(currencyKey,out code))((ComboBox)fields[currencyKey]).SelectedItem=currencies.FirstOrDefault(x=>string.Equals(x.Code,code,StringComparison.OrdinalIgnoreCase))??currencies[0]; }
                 }finally{updating=false;}Calculate(restored?"counts":"automatic");
