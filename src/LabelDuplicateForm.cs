@@ -147,12 +147,12 @@ namespace Illustrator2BrisaRa.App
             // With several selected designs, a suffix shows the total if each design is duplicated
             // separately, for example 3 designs × 240 = 720. The product is computed as long so
             // large counts do not overflow int.
-            string dependency = designCount > 1 ? "  (ayrı çoğaltılırsa " + designCount.ToString() + " tasarım × " + sheetLabels.ToString("N0", CultureInfo.CurrentCulture) + " = " + ((long)designCount * sheetLabels).ToString("N0", CultureInfo.CurrentCulture) + ")" : string.Empty;
+            string separateTotal = designCount > 1 ? "  (ayrı çoğaltılırsa " + designCount.ToString() + " tasarım × " + sheetLabels.ToString("N0", CultureInfo.CurrentCulture) + " = " + ((long)designCount * sheetLabels).ToString("N0", CultureInfo.CurrentCulture) + ")" : string.Empty;
             // When no quantity was typed, or either count is zero or less, only the sheet capacity
             // is shown and no warning is raised. This also keeps the division below from dividing
             // by zero.
             if (!quantityManuallyEdited || quantity <= 0 || sheetLabels <= 0)
-                return ("Dizilimden çıkan: " + sheetLabels.ToString("N0", CultureInfo.CurrentCulture) + " etiket" + dependency, false);
+                return ("Dizilimden çıkan: " + sheetLabels.ToString("N0", CultureInfo.CurrentCulture) + " etiket" + separateTotal, false);
 
             // Sheets are rounded up, so any remainder costs a full extra sheet.
             int sheets = (int)Math.Ceiling((double)quantity / sheetLabels);
@@ -164,7 +164,7 @@ namespace Illustrator2BrisaRa.App
                 "Dizilimden çıkan: " + sheets.ToString(CultureInfo.CurrentCulture) + " Tabaka (" +
                 produced.ToString("N0", CultureInfo.CurrentCulture) + " etiket, istenen " +
                 quantity.ToString("N0", CultureInfo.CurrentCulture) + ", fazlalık %" +
-                percent.ToString("0.#", CultureInfo.CurrentCulture) + ")" + dependency;
+                percent.ToString("0.#", CultureInfo.CurrentCulture) + ")" + separateTotal;
             return (text, warning);
         }
 
@@ -359,10 +359,10 @@ namespace Illustrator2BrisaRa.App
             // built; anything else counts as vertical appending.
             FormRow(sheet, 1, 0, "İlave Yön", FieldCombo("Direction", new object[]{"Yatay","Dikey"}, "Yatay", false));
             FormRow(sheet, 1, 1, "Tabaka Etiket Sayısı", FieldBox("SheetLabels", "", true));
-            var materialsAndProducts = new StackPanel();
-            materialsAndProducts.Children.Add(LabelDuplicateForm.FormGroup("Etiket", label));
-            materialsAndProducts.Children.Add(LabelDuplicateForm.FormGroup("Tahta", board));
-            materialsAndProducts.Children.Add(LabelDuplicateForm.FormGroup("Tabaka", sheet));
+            var layoutGroups = new StackPanel();
+            layoutGroups.Children.Add(LabelDuplicateForm.FormGroup("Etiket", label));
+            layoutGroups.Children.Add(LabelDuplicateForm.FormGroup("Tahta", board));
+            layoutGroups.Children.Add(LabelDuplicateForm.FormGroup("Tabaka", sheet));
             // Seven rows: five machine inputs, then two check boxes that span both columns.
             var machine = FormGrid(false, 7);
             // Film and Heads are editable combos, so values outside the list can be typed. Heads
@@ -414,7 +414,7 @@ namespace Illustrator2BrisaRa.App
             grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(250)});
             grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(300)});
             grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});
-            Grid.SetColumn(materialsAndProducts,0); grid.Children.Add(materialsAndProducts);
+            Grid.SetColumn(layoutGroups,0); grid.Children.Add(layoutGroups);
             Grid.SetColumn(controls,1); grid.Children.Add(controls);
             var effortGroup = LabelDuplicateForm.FormGroup("", effort);
             Grid.SetColumn(effortGroup,2); grid.Children.Add(effortGroup);
@@ -457,9 +457,9 @@ namespace Illustrator2BrisaRa.App
 // The window is sized to the work area within fixed bounds. A 1366×768 work area gives min(1280,
 // max(980, 1306)) = 1280 wide and min(650, max(540, 688)) = 650 high. A work area 1024 wide gives
 // 980.
-System.Windows.Rect toolbarWorkArea = SystemParameters.WorkArea;
-double preferredWidth = Math.Min(1280, Math.Max(980, toolbarWorkArea.Width - 60));
-double preferredHeight = Math.Min(650, Math.Max(540, toolbarWorkArea.Height - 80));
+System.Windows.Rect workArea = SystemParameters.WorkArea;
+double preferredWidth = Math.Min(1280, Math.Max(980, workArea.Width - 60));
+double preferredHeight = Math.Min(650, Math.Max(540, workArea.Height - 80));
             // The minimum sizes never exceed the preferred sizes, so the window can always open at
             // its computed size.
             var dialog = new Window { Title = "Etiket Çoğaltma - ZennoTec", Width = preferredWidth, Height = preferredHeight, MinWidth = Math.Min(980, preferredWidth), MinHeight = Math.Min(540, preferredHeight), Content = hostGrid };
