@@ -71,7 +71,7 @@ namespace Illustrator2BrisaRa.App
                     ? "Tabaka eni, 10 mm kenar payları için yetersiz." : "Folyo eni kenar paylarından büyük olmalıdır.");
             status("Tasarımlar okunuyor…");
             var ids = held.Select(r => r.Id).ToArray();
-            var add = ai.Call(
+            var regions = ai.Call(
                 "dtfRegions(" + IllustratorBridge.JsString(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(ids)) +
                 ",\"" + (o.Nest ? "contour" : "box") + "\",0.5)");
             var items = new List<DtfMultiItem>();
@@ -79,7 +79,7 @@ namespace Illustrator2BrisaRa.App
             int i = 0;
             // The returned records are matched to held by position, so the bridge must return one
             // record per id, in id order.
-            foreach (System.Collections.Generic.Dictionary<string, object> rec in ((System.Collections.IEnumerable)add["items"]).Cast<System.Collections.Generic.Dictionary<string, object>>())
+            foreach (System.Collections.Generic.Dictionary<string, object> rec in ((System.Collections.IEnumerable)regions["items"]).Cast<System.Collections.Generic.Dictionary<string, object>>())
             {
                 var item = new DtfMultiItem { Label = held[i].Name, Quantity = held[i].Quantity };
                 var geom = "kutu";
