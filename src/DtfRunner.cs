@@ -22,8 +22,7 @@ namespace Illustrator2BrisaRa.App
         internal const double CutMarginMm = 10;
 
         /// <summary>
-        /// In frame mode this is the engine's maximum batch length, and the summary also divides by
-        /// it to turn millimetres into metres.
+        /// In frame mode this is the engine's maximum batch length.
         /// </summary>
         internal const double FrameMaxMm = 1000;
         internal const double FrameSingleMm = 1300;
@@ -203,7 +202,7 @@ namespace Illustrator2BrisaRa.App
             // This matches sheetOffsets.Count: the even sheet count, two per band.
             int bandCount = mode == "sheet" ? result.Batches.Count + (result.Batches.Count % 2) : result.Batches.Count;
             string message = items.Count + " tasarım, " + result.Placements.Count + " adet yerleşti • sayfa " + o.FilmMm.ToString("0.##") + " × " + pageHeightMm.ToString("0.#") +
-                " mm (" + (pageHeightMm / FrameMaxMm).ToString("0.###") + " mt)";
+                " mm (" + (pageHeightMm / 1000.0).ToString("0.###") + " mt)";
             if (mode == "frame") message += " • " + result.Batches.Count + " çerçeve";
             if (mode == "sheet") message += " • " + bandCount + " tabaka (" + (bandCount / 2) + " bant)";
             if (o.Nest && result.UsedRowFallback) message += "\nSınır kutusu satır düzeni yuvalamadan kısa çıktığı için o kullanıldı.";
