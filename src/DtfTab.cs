@@ -129,11 +129,11 @@ namespace Illustrator2BrisaRa.App {
             var clear = new Button { Height = 34, Margin = new Thickness(4, 0, 0, 0), Content = "Listeyi Temizle" };
             // Asks for confirmation only when there is something to clear.
             clear.Click += delegate { if (_held.Count > 0 && Modal.Message(ctx.Owner, "Listedeki " + _held.Count + " satırın hepsi silinsin mi?", "Listeyi Temizle", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.None) != MessageBoxResult.Yes) return; _held.Clear(); status.Text = "Tutulan tasarım yok."; };
-            var noundo = new Button { Height = 34, Margin = new Thickness(4, 0, 0, 0), Content = "Son Listeyi Geri Al", ToolTip = "Dizimi Illustrator'da Ctrl+Z ile geri aldıktan sonra son dizilen listeyi geri getirir." };
+            var restoreLast = new Button { Height = 34, Margin = new Thickness(4, 0, 0, 0), Content = "Son Listeyi Geri Al", ToolTip = "Dizimi Illustrator'da Ctrl+Z ile geri aldıktan sonra son dizilen listeyi geri getirir." };
             // Puts back the same row objects that were snapshotted after the last successful
             // arrange, with the quantities they had then; the list currently held is discarded.
-            noundo.Click += delegate { if (_lastList == null || _lastList.Count == 0) { status.Text = "Geri alınacak son liste yok."; return; } _held.Clear(); foreach (var row in _lastList) _held.Add(row); status.Text = _held.Count + " tasarım listeye geri yüklendi. Illustrator'da dizimi Ctrl+Z ile geri almadıysanız yeniden dizmeden önce kontrol edin."; };
-            var toolbar = new UniformGrid { Rows = 1, Columns = 4, Margin = new Thickness(0, 0, 0, 6) }; toolbar.Children.Add(addButton); toolbar.Children.Add(remove); toolbar.Children.Add(clear); toolbar.Children.Add(noundo);
+            restoreLast.Click += delegate { if (_lastList == null || _lastList.Count == 0) { status.Text = "Geri alınacak son liste yok."; return; } _held.Clear(); foreach (var row in _lastList) _held.Add(row); status.Text = _held.Count + " tasarım listeye geri yüklendi. Illustrator'da dizimi Ctrl+Z ile geri almadıysanız yeniden dizmeden önce kontrol edin."; };
+            var toolbar = new UniformGrid { Rows = 1, Columns = 4, Margin = new Thickness(0, 0, 0, 6) }; toolbar.Children.Add(addButton); toolbar.Children.Add(remove); toolbar.Children.Add(clear); toolbar.Children.Add(restoreLast);
             // Delete is left alone while a cell TextBox has focus, so it still edits text in the
             // Adet column.
             grid.PreviewKeyDown += delegate(object s, System.Windows.Input.KeyEventArgs e) { if (e.Key == System.Windows.Input.Key.Delete && !(e.OriginalSource is TextBox)) { e.Handled = true; removeSelected(); } };
