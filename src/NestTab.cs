@@ -121,7 +121,7 @@ namespace Illustrator2BrisaRa.App
             FieldDefaults.Wire(ctx, "NestQuantityText", qty, "Adet çarpanı", "Yuvalama");
             FieldDefaults.Wire(ctx, "NestStepText", angle, "Dönme adımı °", "Yuvalama");
             FieldDefaults.Wire(ctx, "NestTimeText", seconds, "Süre sn", "Yuvalama");
-            var sample = new CheckBox { Content = "Sığdığı kadar doldur (sırayla)", Margin = new Thickness(0, 4, 0, 0) };
+            var fill = new CheckBox { Content = "Sığdığı kadar doldur (sırayla)", Margin = new Thickness(0, 4, 0, 0) };
             var inside = new CheckBox { Content = "İçeriye izin ver (küçük parçalar deliklere girebilir)", IsChecked = true, Margin = new Thickness(0, 2, 0, 0) };
 
             var attempts = new ListBox { Height = 80 };
@@ -155,7 +155,7 @@ namespace Illustrator2BrisaRa.App
                         StepDeg = (double)Ui.ParseNumber(angle.Text),
                         Seconds = (double)Ui.ParseNumber(seconds.Text),
                         Quantity = (int)Ui.ParseNumber(qty.Text),
-                        Fill = sample.IsChecked == true,
+                        Fill = fill.IsChecked == true,
                         AllowInside = inside.IsChecked == true,
                         Attempt = ++_attempt,
                     };
@@ -191,7 +191,7 @@ namespace Illustrator2BrisaRa.App
             panel.Children.Add(Ui.Head("2) Ayarlar"));
             panel.Children.Add(Ui.Row(Ui.Lbl("Hücre"), cell, Ui.Lbl("Aralık mm"), gap, Ui.Lbl("Kenar payı mm"), margin));
             panel.Children.Add(Ui.Row(Ui.Lbl("Adet çarpanı"), qty, Ui.Lbl("Dönme adımı °"), angle, Ui.Lbl("Süre sn"), seconds));
-            panel.Children.Add(sample);
+            panel.Children.Add(fill);
             panel.Children.Add(inside);
             panel.Children.Add(Ui.Note("Dönme adımı 0 = döndürme yok; 90 = dört yön; küçük adım daha sıkı ama yavaş."));
 
