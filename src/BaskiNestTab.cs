@@ -198,24 +198,24 @@ namespace Illustrator2BrisaRa.App
                 {
                     // The list selection does not limit the merge: every row with a quantity above
                     // zero takes part.
-                    List<BaskiRow> sel = lines.Where(delegate(BaskiRow r) { return r.Quantity > 0; }).ToList();
+                    List<BaskiRow> mergeRows = lines.Where(delegate(BaskiRow r) { return r.Quantity > 0; }).ToList();
                     // Denetim, plan kurmadan önce: belge değiştiyse planın kendisi geçersiz.
                     List<string> current = ((System.Collections.IEnumerable)ctx.Ai.Call("baskiSources()")["sources"]).Cast<Dictionary<string, object>>()
                         .Select(delegate(Dictionary<string, object> x) { return Convert.ToInt32(x["doc"]) + ":" + Convert.ToInt32(x["ab"]) + ":" + Convert.ToString(x["label"]); }).ToList();
                     // Each row's doc:ab:label key must still appear among the current sources. A
                     // closed document, a removed artboard or a renamed one stops the merge before
                     // any planning.
-                    foreach (BaskiRow r in sel)
+                    foreach (BaskiRow r in mergeRows)
                         if (!current.Contains(r.Doc + ":" + r.Ab + ":" + r.Label))
                             throw new System.InvalidOperationException("Açık belgeler değişmiş (" + r.Label + "). Listeyi yeniden yükleyin.");
                     // With no qualifying rows, the check above has nothing to test and this
                     // throws.
-                    if (sel.Count == 0) throw new System.InvalidOperationException("Adedi sıfırdan büyük en az bir tasarım gerekir.");
+                    if (mergeRows.Count == 0) throw new System.InvalidOperationException("Adedi sıfırdan büyük en az bir tasarım gerekir.");
 
                     List<string> notes;
                     // An empty height box passes null, which the form describes as unlimited
                     // length.
-                    List<BaskiNestPage> pages = BaskiRunner.Plan(sel, (double)Ui.ParseNumber(sheetW.Text),
+                    List<BaskiNestPage> pages = BaskiRunner.Plan(mergeRows, (double)Ui.ParseNumber(sheetW.Text),
                         string.IsNullOrWhiteSpace(sheetH.Text) ? (double?)null : (double)Ui.ParseNumber(sheetH.Text), (double)Ui.ParseNumber(gap.Text), out notes);
                     // Declining the prompt returns before Build, so no new document is created.
                     if (pages.Count > 1 && !Ui.Confirm(ctx.Owner, "İçerik tek sayfaya sığmıyor; " + pages.Count + " sayfa oluşturulacak. Devam?", "Baskı Birleştir")) return;
