@@ -187,22 +187,22 @@ namespace Illustrator2BrisaRa.App
         {
             object has;
             if (!m.TryGetValue("hasDocument", out has) || !(bool)has) return "Açık belge yok.";
-            var shaped = new StringBuilder();
-            shaped.AppendLine("Belge: " + m["name"] + "  (artboard " + (Convert.ToInt32(m["artboardIndex"]) + 1) + "/" + m["artboardCount"] + ", " + m["colorSpace"] + ")");
-            shaped.AppendLine("Artboard: " + F(m, "artboardWidthMm") + " × " + F(m, "artboardHeightMm") + " mm");
-            shaped.AppendLine("Seçili nesne: " + m["count"]);
+            var text = new StringBuilder();
+            text.AppendLine("Belge: " + m["name"] + "  (artboard " + (Convert.ToInt32(m["artboardIndex"]) + 1) + "/" + m["artboardCount"] + ", " + m["colorSpace"] + ")");
+            text.AppendLine("Artboard: " + F(m, "artboardWidthMm") + " × " + F(m, "artboardHeightMm") + " mm");
+            text.AppendLine("Seçili nesne: " + m["count"]);
             // Size and area lines appear only when something is selected. True area also needs its
             // key to be present, while cut length prints whenever its key exists, even with no
             // selection.
             if (CalculatorKeys.Number(m, "count") > 0)
             {
-                shaped.AppendLine("En × Boy: " + F(m, "widthMm") + " × " + F(m, "heightMm") + " mm");
-                shaped.AppendLine("Alan: " + F(m, "areaMm2") + " mm²   Uzunluk: " + F(m, "lengthMm") + " mm");
-                if (m.ContainsKey("trueAreaMm2")) shaped.AppendLine("Gerçek alan: " + F(m, "trueAreaMm2") + " mm²");
+                text.AppendLine("En × Boy: " + F(m, "widthMm") + " × " + F(m, "heightMm") + " mm");
+                text.AppendLine("Alan: " + F(m, "areaMm2") + " mm²   Uzunluk: " + F(m, "lengthMm") + " mm");
+                if (m.ContainsKey("trueAreaMm2")) text.AppendLine("Gerçek alan: " + F(m, "trueAreaMm2") + " mm²");
             }
-            if (m.ContainsKey("cutLengthMm")) shaped.AppendLine("Toplam kesim: " + F(m, "cutLengthMm") + " mm");
+            if (m.ContainsKey("cutLengthMm")) text.AppendLine("Toplam kesim: " + F(m, "cutLengthMm") + " mm");
             // TrimEnd removes the newline left by the last AppendLine.
-            return shaped.ToString().TrimEnd();
+            return text.ToString().TrimEnd();
         }
         /// <summary>
         /// Formats with at most two decimals in the current culture and no trailing zeros, so 10
