@@ -194,8 +194,7 @@ namespace Illustrator2BrisaRa.App {
             var spot = new Button { Height = 38, Margin = new Thickness(0, 10, 0, 0), Content = "Spot Renkleri Kontrol Et", ToolTip = "White, Clear ve Promoter spotlarını overprint yapar; Promoter en üstte olacak şekilde sıralar." };
             // Shows the counts the host returns for each spot name and overprint kind.
             spot.Click += delegate { ctx.Guard(delegate { var result = ctx.Ai.Call("dtfSpotCheck()"); Modal.Message(ctx.Owner, "White: " + result["White"] + "\nClear: " + result["Clear"] + "\nPromoter: " + result["Promoter"] + "\nOverprint Fill: " + result["FillOverprints"] + "\nOverprint Outline: " + result["OutlineOverprints"] + "\n\nKatman sırası: Promoter > Clear > White > normal tasarım", "Spot Renkleri Kontrol Et", MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.None); }); };
-            var root = new StackPanel { Margin = new Thickness(12), Children = { new TextBlock { Margin = new Thickness(0, 0, 0, 10), FontSize = 20, FontWeight = FontWeights.SemiBold, Text = "DTF Dizim" }, fields, pane, new StackPanel { Margin = new Thickness(0, 10, 0, 0), Children = { nest, interleave, rotateRow, symbols } }, buttonRow, status, spot } };
-            return root;
+            return new StackPanel { Margin = new Thickness(12), Children = { new TextBlock { Margin = new Thickness(0, 0, 0, 10), FontSize = 20, FontWeight = FontWeights.SemiBold, Text = "DTF Dizim" }, fields, pane, new StackPanel { Margin = new Thickness(0, 10, 0, 0), Children = { nest, interleave, rotateRow, symbols } }, buttonRow, status, spot } };
         }
         /// <summary>
         /// Throws if the text is not numeric or is zero or below.

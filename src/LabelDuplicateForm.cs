@@ -883,10 +883,8 @@ double preferredHeight = Math.Min(650, Math.Max(540, workArea.Height - 80));
             // selection. A tick written while updating (restored state, a preset) only sets the
             // box and rotates nothing.
             rotate.Checked += delegate{if(!updating)rotateAndRecalculate(90);}; rotate.Unchecked += delegate{if(!updating)rotateAndRecalculate(-90);};
-            RoutedEventHandler beginDuplication=delegate{Duplicate(false);};
-            start.Click += beginDuplication;
-            RoutedEventHandler beginAllDuplication=delegate{Duplicate(true);};
-            startAll.Click += beginAllDuplication;
+            start.Click += delegate{Duplicate(false);};
+            startAll.Click += delegate{Duplicate(true);};
             // Appends one tab-separated quote line from the last calculation, adding a newline
             // only when the box already has text. Nothing is added when recalculation fails.
             addQuote.Click += delegate
