@@ -1,7 +1,7 @@
 /*
  * label.jsx: Etiket Çoğalt (label duplication) in the MUHA library. labelSource measures the
  * selected design by its CutContour line, selectionComplexity counts its leaf objects,
- * rotateSelection turns it, and labelLayout (v1, LabelRunner) and labelLayout2 (the form) copy it
+ * rotateSelection turns it, and labelLayout (LabelRunner) and labelLayout2 (the form) copy it
  * onto boards ("tahta") of columns × rows labels that repeat sheetsX × sheetsY times, in a group
  * named "Etiket Çoğalt". Lengths are mm in document coordinates (Y up).
  */
@@ -121,7 +121,7 @@ MUHA.rotateSelection = function (degrees) {
     });
 };
 
-// v1 (LabelRunner.Layout): copies the selection, the original staying in place, to the right of
+// For LabelRunner.Layout: copies the selection, the original staying in place, to the right of
 // it. Every label copy is a direct child group of the layout group; frames gives each board a
 // "Tabaka" CutContour frame (sheetW × sheetH), and info one text line under the boards.
 MUHA.labelLayout = function (planJson) {
@@ -145,7 +145,7 @@ MUHA.labelLayout = function (planJson) {
     });
 };
 
-// v2 (the form): the selected originals are replaced by the layout. Each board is a child group
+// For the form: the selected originals are replaced by the layout. Each board is a child group
 // with a "Tabaka" frame (0.4 mm black), its labels and, with addInfo, the info text (5 pt) in a
 // CutContour "Bilgi kutusu"; the other boards are copies of the first. Several designs take the
 // cells in turn, or with separate each gets its own layout, appended to the right
@@ -180,7 +180,7 @@ MUHA.labelLayout2 = function (layoutJson) {
     });
 };
 
-// The boards of one v2 layout in group g with the top-left corner of the first at (l, t); design k
+// The boards of one labelLayout2 layout in group g with the top-left corner of the first at (l, t); design k
 // fills cell k and its copies every ds.length-th cell after it. Returns the number of labels.
 MUHA.labelBoards = function (doc, g, ds, p, n, l, t, text) {
     var sx = MUHA.num(p.stepX), sy = MUHA.num(p.stepY), bw = MUHA.num(p.boardX), bh = MUHA.num(p.boardY),
