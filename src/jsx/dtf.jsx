@@ -134,13 +134,13 @@ MUHA.dtfRegions = function (idsJson, mode, tolMm) {
 // on which centre Illustrator turns about.
 MUHA.dtfTurn = function (item, angle, cx, cy) {
     if (!(angle % 360)) return item;
-    var tmp = item.parent.groupItems.add(), mk, b;
-    item.move(tmp, ElementPlacement.PLACEATEND);
-    mk = MUHA.rect(tmp, cx - 0.05, cy - 0.05, 0.1, 0.1);
-    tmp.rotate(angle, true, true, true, true, Transformation.CENTER);
+    var holder = item.parent.groupItems.add(), mk, b;
+    item.move(holder, ElementPlacement.PLACEATEND);
+    mk = MUHA.rect(holder, cx - 0.05, cy - 0.05, 0.1, 0.1);
+    holder.rotate(angle, true, true, true, true, Transformation.CENTER);
     b = mk.geometricBounds;
-    item.move(tmp, ElementPlacement.PLACEBEFORE);
-    tmp.remove();
+    item.move(holder, ElementPlacement.PLACEBEFORE);
+    holder.remove();
     item.translate(MUHA.toPt(cx) - (b[0] + b[2]) / 2, MUHA.toPt(cy) - (b[1] + b[3]) / 2);
     return item;
 };
