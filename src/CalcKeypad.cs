@@ -84,9 +84,9 @@ internal sealed class CalcKeypad
 
         WrapPanel memoryBar = new() { Margin = new Thickness(0,0,0,4) };
         memoryBar.Children.Add(_memory);
-        // The label shows a typographic minus, but the captured key stays "M-", which is what
+        // The label shows a typographic minus, but the key passed on stays "M-", which is what
         // Memory matches.
-        foreach (string key in new[] { "M+", "M-", "MR", "MC" }) { string captured = key; Button b = Ui.Btn(key.Replace("-", "−"), () => Memory(captured), null, 46, false); b.Margin = new Thickness(0,0,4,0); memoryBar.Children.Add(b); }
+        foreach (string key in new[] { "M+", "M-", "MR", "MC" }) { Button b = Ui.Btn(key.Replace("-", "−"), () => Memory(key), null, 46, false); b.Margin = new Thickness(0,0,4,0); memoryBar.Children.Add(b); }
         // Picks the lowest unused number: with M1 and M3 present the new channel is M2, which then
         // becomes selected.
         Button add = Ui.Btn("+ Kanal", () => { int i = 1; while (_memorySlots.ContainsKey("M" + i)) i++; _memorySlots["M" + i] = 0m; SaveState(); Refresh("M" + i); }, "Yeni bellek kanalı");
@@ -111,12 +111,11 @@ internal sealed class CalcKeypad
         UniformGrid grid = new() { Columns = 4, Rows = 5 };
         foreach (string[] row in map) foreach (string action in row)
         {
-            string a = action;
             // Only the caption changes; the click still sends the command name, and Decimal shows
             // the culture's separator.
-            string text = a == "Backspace" ? "⌫" : a == "Negate" ? "±" : a == "Decimal" ? CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator : a == "*" ? "×" : a == "/" ? "÷" : a == "-" ? "−" : a;
+            string text = action == "Backspace" ? "⌫" : action == "Negate" ? "±" : action == "Decimal" ? CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator : action == "*" ? "×" : action == "/" ? "÷" : action == "-" ? "−" : action;
             var button = new Button { Content = text, Height = 38, Margin = new Thickness(2), FontSize = 15 };
-            button.Click += (_, _) => Press(a); grid.Children.Add(button);
+            button.Click += (_, _) => Press(action); grid.Children.Add(button);
         }
         Panel.Children.Add(grid);
         Button equals = new() { Content = "=", Height = 38, Margin = new Thickness(2), FontSize = 16, FontWeight = FontWeights.Bold };
