@@ -129,11 +129,11 @@ namespace Illustrator2BrisaRa.App {
             var clear = new Button { Height = 34, Margin = new Thickness(4, 0, 0, 0), Content = "Listeyi Temizle" };
             // Asks for confirmation only when there is something to clear.
             clear.Click += delegate { if (_held.Count > 0 && Modal.Message(ctx.Owner, "Listedeki " + _held.Count + " satırın hepsi silinsin mi?", "Listeyi Temizle", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.None) != MessageBoxResult.Yes) return; _held.Clear(); status.Text = "Tutulan tasarım yok."; };
-            var noundo = new Button { Height = 34, Margin = new Thickness(4, 0, 0, 0), Content = "Son Listeyi Geri Al", ToolTip = "Dizimi Illustrator'da Ctrl+Z ile geri aldıktan sonra son dizilen listeyi geri getirir." };
+            var restoreLast = new Button { Height = 34, Margin = new Thickness(4, 0, 0, 0), Content = "Son Listeyi Geri Al", ToolTip = "Dizimi Illustrator'da Ctrl+Z ile geri aldıktan sonra son dizilen listeyi geri getirir." };
             // Puts back the same row objects that were snapshotted after the last successful
             // arrange, with the quantities they had then; the list currently held is discarded.
-            noundo.Click += delegate { if (_lastList == null || _lastList.Count == 0) { status.Text = "Geri alınacak son liste yok."; return; } _held.Clear(); foreach (var row in _lastList) _held.Add(row); status.Text = _held.Count + " tasarım listeye geri yüklendi. Illustrator'da dizimi Ctrl+Z ile geri almadıysanız yeniden dizmeden önce kontrol edin."; };
-            var toolbar = new UniformGrid { Rows = 1, Columns = 4, Margin = new Thickness(0, 0, 0, 6) }; toolbar.Children.Add(addButton); toolbar.Children.Add(remove); toolbar.Children.Add(clear); toolbar.Children.Add(noundo);
+            restoreLast.Click += delegate { if (_lastList == null || _lastList.Count == 0) { status.Text = "Geri alınacak son liste yok."; return; } _held.Clear(); foreach (var row in _lastList) _held.Add(row); status.Text = _held.Count + " tasarım listeye geri yüklendi. Illustrator'da dizimi Ctrl+Z ile geri almadıysanız yeniden dizmeden önce kontrol edin."; };
+            var toolbar = new UniformGrid { Rows = 1, Columns = 4, Margin = new Thickness(0, 0, 0, 6) }; toolbar.Children.Add(addButton); toolbar.Children.Add(remove); toolbar.Children.Add(clear); toolbar.Children.Add(restoreLast);
             // Delete is left alone while a cell TextBox has focus, so it still edits text in the
             // Adet column.
             grid.PreviewKeyDown += delegate(object s, System.Windows.Input.KeyEventArgs e) { if (e.Key == System.Windows.Input.Key.Delete && !(e.OriginalSource is TextBox)) { e.Handled = true; removeSelected(); } };
@@ -194,8 +194,7 @@ namespace Illustrator2BrisaRa.App {
             var spot = new Button { Height = 38, Margin = new Thickness(0, 10, 0, 0), Content = "Spot Renkleri Kontrol Et", ToolTip = "White, Clear ve Promoter spotlarını overprint yapar; Promoter en üstte olacak şekilde sıralar." };
             // Shows the counts the host returns for each spot name and overprint kind.
             spot.Click += delegate { ctx.Guard(delegate { var result = ctx.Ai.Call("dtfSpotCheck()"); Modal.Message(ctx.Owner, "White: " + result["White"] + "\nClear: " + result["Clear"] + "\nPromoter: " + result["Promoter"] + "\nOverprint Fill: " + result["FillOverprints"] + "\nOverprint Outline: " + result["OutlineOverprints"] + "\n\nKatman sırası: Promoter > Clear > White > normal tasarım", "Spot Renkleri Kontrol Et", MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.None); }); };
-            var root = new StackPanel { Margin = new Thickness(12), Children = { new TextBlock { Margin = new Thickness(0, 0, 0, 10), FontSize = 20, FontWeight = FontWeights.SemiBold, Text = "DTF Dizim" }, fields, pane, new StackPanel { Margin = new Thickness(0, 10, 0, 0), Children = { nest, interleave, rotateRow, symbols } }, buttonRow, status, spot } };
-            return root;
+            return new StackPanel { Margin = new Thickness(12), Children = { new TextBlock { Margin = new Thickness(0, 0, 0, 10), FontSize = 20, FontWeight = FontWeights.SemiBold, Text = "DTF Dizim" }, fields, pane, new StackPanel { Margin = new Thickness(0, 10, 0, 0), Children = { nest, interleave, rotateRow, symbols } }, buttonRow, status, spot } };
         }
         /// <summary>
         /// Throws if the text is not numeric or is zero or below.
