@@ -151,7 +151,7 @@ namespace Illustrator2BrisaRa.App
         internal bool HasSelection
         {
             // True only when the metrics hold a "count" value greater than 0.
-            get { return Convert.ToDecimal(CalculatorKeys.Number(Metrics, "count")) > 0; }
+            get { return CalculatorKeys.Number(Metrics, "count") > 0; }
         }
     }
 
