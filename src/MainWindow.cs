@@ -83,7 +83,7 @@ namespace Illustrator2BrisaRa.App
             var header = new Border
             {
                 Child = grid, Background = System.Windows.Media.Brushes.White,
-                BorderBrush = new System.Windows.Media.BrushConverter().ConvertFromString("#DCE1EA") as System.Windows.Media.Brush,
+                BorderBrush = Theme.LineBrush,
                 BorderThickness = new Thickness(0, 0, 0, 1), Margin = new Thickness(0, 0, 0, 12)
             };
             // The header and status bar are added to the DockPanel before Tabs, because the last
@@ -95,7 +95,7 @@ namespace Illustrator2BrisaRa.App
             var status = new Border
             {
                 Child = _status, Background = System.Windows.Media.Brushes.White,
-                BorderBrush = new System.Windows.Media.BrushConverter().ConvertFromString("#DCE1EA") as System.Windows.Media.Brush,
+                BorderBrush = Theme.LineBrush,
                 BorderThickness = new Thickness(0, 1, 0, 0), Margin = new Thickness(0, 12, 0, 0)
             };
             DockPanel.SetDock(status, Dock.Bottom);

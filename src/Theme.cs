@@ -17,7 +17,7 @@ namespace Illustrator2BrisaRa.App
         internal static readonly Brush MutedBrush = Make("#667085");
         internal static readonly Brush TextBrush = Make("#1F2937");
         private static readonly Brush BackBrush = Make("#F4F6FA");
-        private static readonly Brush LineBrush = Make("#DCE1EA");
+        internal static readonly Brush LineBrush = Make("#DCE1EA");
 
         /// <summary>
         /// Accent-filled button for the main action of a panel.
