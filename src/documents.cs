@@ -323,7 +323,7 @@ namespace Illustrator2BrisaRa.App
             // document's customer, the line's product and its order line, so FilesTab.BuildLink
             // and TargetPath work from the line rather than from the panel's selection, and ctx
             // itself is left unchanged.
-            var compare = Ui.Btn("Açık Belgeyi Bu Satırla Eşleştir", delegate
+            var matchLine = Ui.Btn("Açık Belgeyi Bu Satırla Eşleştir", delegate
             {
                 guard(delegate
                 {
@@ -390,7 +390,7 @@ namespace Illustrator2BrisaRa.App
             };
             var buttons = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
             buttons.Children.Add(open);
-            buttons.Children.Add(compare);
+            buttons.Children.Add(matchLine);
             buttons.Children.Add(convert);
 
             // The top and bottom panels are docked and added before the grid, so the grid, as the
