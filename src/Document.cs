@@ -156,8 +156,8 @@ namespace Illustrator2BrisaRa.App
             string ai = Directory.GetFiles(directory, pattern)
                 .OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
             if (ai != null) return ai;
-            string pattern2 = (line != null ? OrderLineStem(line) + "*" : "*") + ".cdr";
-            string cdr = Directory.GetFiles(directory, pattern2).OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
+            string cdrPattern = (line != null ? OrderLineStem(line) + "*" : "*") + ".cdr";
+            string cdr = Directory.GetFiles(directory, cdrPattern).OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
             isCdr = cdr != null;
             return cdr;
         }
