@@ -446,11 +446,11 @@ namespace Illustrator2BrisaRa.App
                     var cur = currency.SelectedItem as BrisaRaCurrencyRate;
                     // The sentinel or no selection maps to a null code, which also forces the
                     // reference price to null whatever the price box holds.
-                    string code2 = cur == null || string.IsNullOrEmpty(cur.Code) ? null : cur.Code;
+                    string currencyCode = cur == null || string.IsNullOrEmpty(cur.Code) ? null : cur.Code;
                     var req = ProductRequests.BuildUpdate(
                         name.Text, code.Text, Ui.ParseNumber(price.Text), description.Text,
-                        p.ImageUrl, code2,
-                        code2 != null && !string.IsNullOrWhiteSpace(refPrice.Text) ? Ui.ParseNumber(refPrice.Text) : (decimal?)null);
+                        p.ImageUrl, currencyCode,
+                        currencyCode != null && !string.IsNullOrWhiteSpace(refPrice.Text) ? Ui.ParseNumber(refPrice.Text) : (decimal?)null);
                     // Confirmation comes after the request is built, so an input error in building
                     // is reported before the user is asked.
                     if (!Ui.Confirm(window,
