@@ -127,8 +127,8 @@ namespace Illustrator2BrisaRa.App
             };
             // Size boxes start from the measured millimetres, formatted with at most one decimal
             // in the current culture. For example, 210.46 shows as "210.5".
-            var w = new TextBox { Height = 26, Width = 90, Text = widthMm.ToString("0.#", CultureInfo.CurrentCulture) };
-            var hbox = new TextBox { Height = 26, Width = 90, Text = heightMm.ToString("0.#", CultureInfo.CurrentCulture) };
+            var widthBox = new TextBox { Height = 26, Width = 90, Text = widthMm.ToString("0.#", CultureInfo.CurrentCulture) };
+            var heightBox = new TextBox { Height = 26, Width = 90, Text = heightMm.ToString("0.#", CultureInfo.CurrentCulture) };
             var price = new TextBox { Height = 26, Width = 120, Text = "0" };
             var purchase = new TextBox { Height = 26, Width = 120, Text = "0" };
             var description = new TextBox { Height = 60, Width = 300, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap };
@@ -227,13 +227,13 @@ namespace Illustrator2BrisaRa.App
                             // size boxes' current values and shows them in the box.
                             string prefill = DesignProductDefaults.DimensionValue(
                                 attr.SystemName, attr.Name,
-                                Ui.ParseNumber(w.Text),
-                                Ui.ParseNumber(hbox.Text));
+                                Ui.ParseNumber(widthBox.Text),
+                                Ui.ParseNumber(heightBox.Text));
                             var box = new TextBox { Height = 26, Width = 300, Text = prefill ?? "", IsReadOnly = prefill != null };
                             attributePanel.Children.Add(box);
                             attributeReaders.Add(() =>
                             {
-                                if (prefill != null) box.Text = DesignProductDefaults.DimensionValue(attr.SystemName, attr.Name, Ui.ParseNumber(w.Text), Ui.ParseNumber(hbox.Text));
+                                if (prefill != null) box.Text = DesignProductDefaults.DimensionValue(attr.SystemName, attr.Name, Ui.ParseNumber(widthBox.Text), Ui.ParseNumber(heightBox.Text));
                                 return new BrisaRaAttributeSelection { AttributeId = attr.AttributeId, Value = box.Text };
                             });
                         }
@@ -257,8 +257,8 @@ namespace Illustrator2BrisaRa.App
                         CustomerId = ctx.Customer.CustomerId,
                         ProductId = ((BrisaRaLookupItem)template.SelectedItem).Id,
                         Quantity = 1,
-                        WidthMm = Ui.ParseNumber(w.Text),
-                        HeightMm = Ui.ParseNumber(hbox.Text),
+                        WidthMm = Ui.ParseNumber(widthBox.Text),
+                        HeightMm = Ui.ParseNumber(heightBox.Text),
                         Attributes = attributeReaders.Select(r => r()).ToList(),
                     });
                     // Formatted with two decimals in the current culture, for example 1234.5
@@ -282,7 +282,7 @@ namespace Illustrator2BrisaRa.App
                         group.SelectedItem as BrisaRaLookupItem, brand.SelectedItem as BrisaRaLookupItem,
                         unit.SelectedItem as BrisaRaLookupItem, tax.SelectedItem as BrisaRaLookupItem,
                         template.SelectedItem as BrisaRaLookupItem,
-                        Ui.ParseNumber(w.Text), Ui.ParseNumber(hbox.Text),
+                        Ui.ParseNumber(widthBox.Text), Ui.ParseNumber(heightBox.Text),
                         isManual() ? Ui.ParseNumber(price.Text) : 0m,
                         Ui.ParseNumber(purchase.Text), description.Text,
                         null, ecommerce.IsChecked == true,
@@ -322,7 +322,7 @@ namespace Illustrator2BrisaRa.App
             panel.Children.Add(Label("KDV")); panel.Children.Add(tax);
             panel.Children.Add(Label("Özelleştirme şablonu")); panel.Children.Add(template);
             panel.Children.Add(Ui.Row(new UIElement[] {
-                Ui.Lbl("En mm"), w, Ui.Lbl("Boy mm"), hbox,
+                Ui.Lbl("En mm"), widthBox, Ui.Lbl("Boy mm"), heightBox,
             }));
             panel.Children.Add(attributePanel);
             panel.Children.Add(Ui.Row(new UIElement[] {
