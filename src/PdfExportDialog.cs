@@ -85,10 +85,10 @@ namespace Illustrator2BrisaRa.App
                     try
                     {
                         var cleanQuantity = quantity.Text.Trim();
-                        var title = ctx.Customer != null && ctx.Product != null ? PrintFileName(ctx.Customer.Name, ctx.Product.ProductName, ctx.Product.ProductCode, cleanQuantity) : "";
+                        var fileName = ctx.Customer != null && ctx.Product != null ? PrintFileName(ctx.Customer.Name, ctx.Product.ProductName, ctx.Product.ProductCode, cleanQuantity) : "";
                         // Used when no customer or product is set or their parts clean to nothing;
                         // "Afis.ai" with an empty quantity gives "Afis_0_Adet".
-                        if (string.IsNullOrWhiteSpace(title)) title = FileNameText(System.IO.Path.GetFileNameWithoutExtension(docName)) + "_" + (cleanQuantity.Length == 0 ? "0" : cleanQuantity) + "_Adet";
+                        if (string.IsNullOrWhiteSpace(fileName)) fileName = FileNameText(System.IO.Path.GetFileNameWithoutExtension(docName)) + "_" + (cleanQuantity.Length == 0 ? "0" : cleanQuantity) + "_Adet";
                         var root = ctx.Settings.LocalDesignRoot;
                         if (string.IsNullOrWhiteSpace(root)) root = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "BrisaRa Tasarımlar");
                         var pdfRoot = System.IO.Path.Combine(root, "pdf");
@@ -101,7 +101,7 @@ namespace Illustrator2BrisaRa.App
                         catch
                         {
                         }
-                        var sfd = new SaveFileDialog { Title = "PDF Kaydet", Filter = "Adobe PDF (*.pdf)|*.pdf", FileName = title, AddExtension = true, DefaultExt = ".pdf", OverwritePrompt = true, InitialDirectory = Directory.Exists(pdfRoot) ? pdfRoot : null };
+                        var sfd = new SaveFileDialog { Title = "PDF Kaydet", Filter = "Adobe PDF (*.pdf)|*.pdf", FileName = fileName, AddExtension = true, DefaultExt = ".pdf", OverwritePrompt = true, InitialDirectory = Directory.Exists(pdfRoot) ? pdfRoot : null };
                         // Cancelling returns without closing, so the quantity can be changed and
                         // saved again.
                         if (sfd.ShowDialog() != true) return;
