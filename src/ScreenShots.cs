@@ -56,10 +56,10 @@ namespace Illustrator2BrisaRa.App
                     var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap((int)w.ActualWidth, (int)w.ActualHeight,
                         96, 96, System.Windows.Media.PixelFormats.Pbgra32);
                     rtb.Render(w);
-                    var png2 = new System.Windows.Media.Imaging.PngBitmapEncoder();
-                    png2.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(rtb));
+                    var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+                    encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(rtb));
                     using (var f = File.Create(png))
-                        png2.Save(f);
+                        encoder.Save(f);
                     // Closing the form as cancelled lets ShowAsync return, and the continuation
                     // below then shuts the application down.
                     w.DialogResult = false;
