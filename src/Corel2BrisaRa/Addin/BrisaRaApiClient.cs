@@ -31,7 +31,7 @@ internal sealed class BrisaRaApiClient
 
     private static JavaScriptSerializer Json() => new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
-    private static string Q(string s) => Uri.EscapeDataString(s ?? "");
+    private static string Escape(string s) => Uri.EscapeDataString(s ?? "");
 
     private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, HttpContent content = null)
     {
@@ -88,10 +88,10 @@ internal sealed class BrisaRaApiClient
     }
 
     public Task<List<BrisaRaCustomer>> GetCustomersAsync(string search) =>
-        GetAsync<List<BrisaRaCustomer>>("customers?search=" + Q(search));
+        GetAsync<List<BrisaRaCustomer>>("customers?search=" + Escape(search));
 
     public Task<BrisaRaPage<BrisaRaCustomerProduct>> GetCustomerProductsAsync(Guid customerId, int page, int pageSize, string search, bool customizableOnly) =>
-        GetAsync<BrisaRaPage<BrisaRaCustomerProduct>>("customers/" + customerId + "/products?page=" + page + "&pageSize=" + pageSize + "&search=" + Q(search) + "&customizableOnly=" + (customizableOnly ? "true" : "false"));
+        GetAsync<BrisaRaPage<BrisaRaCustomerProduct>>("customers/" + customerId + "/products?page=" + page + "&pageSize=" + pageSize + "&search=" + Escape(search) + "&customizableOnly=" + (customizableOnly ? "true" : "false"));
 
     public Task<List<BrisaRaOrderLine>> GetCustomerProductOrderLinesAsync(Guid customerId, Guid productId, bool openOnly) =>
         GetAsync<List<BrisaRaOrderLine>>("customers/" + customerId + "/products/" + productId + "/order-lines?openOnly=" + (openOnly ? "true" : "false"));
@@ -137,16 +137,16 @@ internal sealed class BrisaRaApiClient
 
     /// <summary>Documents of one kind dated from..to (both days included), one 1-based page.</summary>
     public Task<BrisaRaPage<BrisaRaDocument>> GetCustomerDocumentsAsync(Guid customerId, string kind, DateTime from, DateTime to, int page, int pageSize, bool newestFirst) =>
-        GetAsync<BrisaRaPage<BrisaRaDocument>>("customers/" + customerId + "/documents?kind=" + Q(kind) + "&from=" + from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "&to=" + to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "&page=" + page + "&pageSize=" + pageSize + "&newestFirst=" + (newestFirst ? "true" : "false"));
+        GetAsync<BrisaRaPage<BrisaRaDocument>>("customers/" + customerId + "/documents?kind=" + Escape(kind) + "&from=" + from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "&to=" + to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "&page=" + page + "&pageSize=" + pageSize + "&newestFirst=" + (newestFirst ? "true" : "false"));
 
     public Task<BrisaRaDocumentDetail> GetDocumentDetailAsync(string kind, Guid documentId) =>
-        GetAsync<BrisaRaDocumentDetail>("documents/" + Q(kind) + "/" + documentId);
+        GetAsync<BrisaRaDocumentDetail>("documents/" + Escape(kind) + "/" + documentId);
 
     /// <summary>The catalogue with the customer's prices.</summary>
     public Task<List<BrisaRaProductSummary>> GetProductsAsync(Guid customerId, string search) =>
-        GetAsync<List<BrisaRaProductSummary>>("customers/" + customerId + "/catalog?search=" + Q(search));
+        GetAsync<List<BrisaRaProductSummary>>("customers/" + customerId + "/catalog?search=" + Escape(search));
 
     /// <summary>The request's IdempotencyKey makes a repeated send return the first result.</summary>
     public Task<BrisaRaSalesDocumentResult> CreateSalesDocumentAsync(string kind, BrisaRaSalesDocumentRequest request) =>
-        CallAsync<BrisaRaSalesDocumentResult>(HttpMethod.Post, "documents/" + Q(kind), Body(request));
+        CallAsync<BrisaRaSalesDocumentResult>(HttpMethod.Post, "documents/" + Escape(kind), Body(request));
 }
