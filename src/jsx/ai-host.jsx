@@ -30,7 +30,7 @@ MUHA.fail = function (msg) { throw new Error(msg); };
 // JSON text of a value: integers stay integers, other numbers get 6 decimals at most, NaN/Infinity
 // become null, strings are escaped (non-ASCII kept raw), undefined and functions are skipped.
 MUHA.json = function (v) {
-    var t = typeof v, i, parts, k, s;
+    var t = typeof v, i, parts, k;
     if (v === null || v === undefined || t === 'function') return 'null';
     if (t === 'number') {
         if (!isFinite(v)) return 'null';
@@ -49,8 +49,7 @@ MUHA.json = function (v) {
         if (!v.hasOwnProperty(k) || v[k] === undefined || typeof v[k] === 'function') continue;
         parts.push(MUHA.quote(k) + ':' + MUHA.json(v[k]));
     }
-    s = '{' + parts.join(',') + '}';
-    return s;
+    return '{' + parts.join(',') + '}';
 };
 
 // A JSON string literal: escapes quote, backslash, control characters and U+2028/2029.
