@@ -105,10 +105,10 @@ MUHA.openFile = function (path, pages) {
 // PDFSaveOptions for preset: "auto" = PDF/X-1a when Illustrator has it, else PDF/X-4; "" = the
 // defaults; any other text = the preset of that name.
 MUHA.pdfOptions = function (preset) {
-    var o = new PDFSaveOptions(), list = app.PDFPresetsList, name = '', i, re;
+    var o = new PDFSaveOptions(), list = app.PDFPresetsList, name = '', i, pass;
     if (preset === 'auto') {
-        for (re = 0; re < 2 && !name; re++) {
-            for (i = 0; i < list.length; i++) if ((re === 0 ? /PDF\/X-1a/i : /PDF\/X-4/i).test(list[i])) { name = list[i]; break; }
+        for (pass = 0; pass < 2 && !name; pass++) {
+            for (i = 0; i < list.length; i++) if ((pass === 0 ? /PDF\/X-1a/i : /PDF\/X-4/i).test(list[i])) { name = list[i]; break; }
         }
     } else if (preset) name = String(preset);
     if (name) o.pDFPreset = name;
