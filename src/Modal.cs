@@ -160,7 +160,7 @@ namespace Illustrator2BrisaRa.App
                 // Reads the sibling add-in's settings file from the current user's roaming
                 // application data folder.
                 string corelFile = System.IO.Path.Combine(Environment.GetFolderPath(
-                    Environment.SpecialFolder.ApplicationData), "Corel2BrisaRa", "api-settings.dat");
+                    Environment.SpecialFolder.ApplicationData), "Corel2BrisaRa", Corel2BrisaRa.Addin.BrisaRaApiSettings.FileName);
                 // A missing file stops the import with an exception before anything is asked or
                 // copied.
                 if (!System.IO.File.Exists(corelFile))
@@ -170,7 +170,7 @@ namespace Illustrator2BrisaRa.App
                 System.IO.Directory.CreateDirectory(ctx.Dir);
                 // The copy overwrites any settings file already in ctx.Dir; the fields are then
                 // refreshed through reload.
-                System.IO.File.Copy(corelFile, System.IO.Path.Combine(ctx.Dir, "api-settings.dat"), true);
+                System.IO.File.Copy(corelFile, System.IO.Path.Combine(ctx.Dir, Corel2BrisaRa.Addin.BrisaRaApiSettings.FileName), true);
                 ctx.ReloadSettings(); reload(); ctx.Status("Corel ayarları içe aktarıldı.", false);
                 ctx.GuardAsync(delegate { return ctx.RefreshLicenseAsync(); });
             }); }, "Aynı Windows kullanıcısıyla şifrelenmiş dosya kopyalanır; Corel'deki dosya değişmez.");
