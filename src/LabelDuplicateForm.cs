@@ -387,20 +387,20 @@ namespace Illustrator2BrisaRa.App
             var startAll = LabelDuplicateForm.FormButton("Hepsini Dizilime Başla", 28);
             controls.Children.Add(startAll);
             // The cost column is widened to fit a price box next to its currency picker.
-            var effort = FormGrid(false, 10);
-            effort.ColumnDefinitions[1].Width = new GridLength(142);
-            FormRow(effort, 0, 0, "Etiket Adeti", FieldBox("Quantity", "0"));
-            FormRow(effort, 1, 0, "Silindir Yüksekliği", FieldBox("Thickness", "1,7"));
-            FormRow(effort, 2, 0, "1 Etiket Gramajı", FieldBox("GramsPerLabel", "", true));
-            FormRow(effort, 3, 0, "Toplam Hammadde", FieldBox("MaterialGrams", "", true));
+            var cost = FormGrid(false, 10);
+            cost.ColumnDefinitions[1].Width = new GridLength(142);
+            FormRow(cost, 0, 0, "Etiket Adeti", FieldBox("Quantity", "0"));
+            FormRow(cost, 1, 0, "Silindir Yüksekliği", FieldBox("Thickness", "1,7"));
+            FormRow(cost, 2, 0, "1 Etiket Gramajı", FieldBox("GramsPerLabel", "", true));
+            FormRow(cost, 3, 0, "Toplam Hammadde", FieldBox("MaterialGrams", "", true));
             // The material price is entered per kilogram in the chosen currency; ReadSettings
             // converts it to TL per gram.
-            FormRow(effort, 4, 0, "Hammadde Kg Birim", CurrencyBox("MaterialKgPrice", "190", "MaterialCurrency"));
-            FormRow(effort, 5, 0, "Hammadde Maliyeti", FieldBox("MaterialCost", "", true));
-            FormRow(effort, 6, 0, "Baskı Birim", CurrencyBox("PrintPrice", "60", "PrintCurrency"));
-            FormRow(effort, 7, 0, "Baskı (m²)", FieldBox("PrintArea", "", true));
-            FormRow(effort, 8, 0, "Baskı Maliyet", FieldBox("PrintCost", "", true));
-            FormRow(effort, 9, 0, "Toplam Maliyet", FieldBox("TotalCost", "", true));
+            FormRow(cost, 4, 0, "Hammadde Kg Birim", CurrencyBox("MaterialKgPrice", "190", "MaterialCurrency"));
+            FormRow(cost, 5, 0, "Hammadde Maliyeti", FieldBox("MaterialCost", "", true));
+            FormRow(cost, 6, 0, "Baskı Birim", CurrencyBox("PrintPrice", "60", "PrintCurrency"));
+            FormRow(cost, 7, 0, "Baskı (m²)", FieldBox("PrintArea", "", true));
+            FormRow(cost, 8, 0, "Baskı Maliyet", FieldBox("PrintCost", "", true));
+            FormRow(cost, 9, 0, "Toplam Maliyet", FieldBox("TotalCost", "", true));
             // The quote box is free text. The add button appends computed lines, and the text is
             // saved in the state file.
             var quote = new TextBox { AcceptsReturn=true, TextWrapping=TextWrapping.Wrap, VerticalScrollBarVisibility=ScrollBarVisibility.Auto, MinHeight=290, Margin=new Thickness(6) };
@@ -416,8 +416,8 @@ namespace Illustrator2BrisaRa.App
             grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});
             Grid.SetColumn(layoutGroups,0); grid.Children.Add(layoutGroups);
             Grid.SetColumn(controls,1); grid.Children.Add(controls);
-            var effortGroup = LabelDuplicateForm.FormGroup("", effort);
-            Grid.SetColumn(effortGroup,2); grid.Children.Add(effortGroup);
+            var costGroup = LabelDuplicateForm.FormGroup("", cost);
+            Grid.SetColumn(costGroup,2); grid.Children.Add(costGroup);
             Grid.SetColumn(quoteBoard,3); grid.Children.Add(quoteBoard);
             // The cost tab is a read-only monospaced summary that is rebuilt after every
             // successful calculation.
