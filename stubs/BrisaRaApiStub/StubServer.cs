@@ -66,7 +66,7 @@ namespace BrisaRaApiStub
     public sealed class StubServer
     {
         private static readonly string[] Kinds = { "invoice", "order", "quotation" };
-        private readonly Seed _data;
+        private readonly Seed _d;
         private readonly List<DesignFile> _files = new List<DesignFile>();
         private readonly Dictionary<string, byte[]> _images = new Dictionary<string, byte[]>();
         private readonly JavaScriptSerializer _json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
@@ -87,11 +87,11 @@ namespace BrisaRaApiStub
         public StubServer()
         {
             using (var r = new StreamReader(typeof(StubServer).Assembly.GetManifestResourceStream("seed.json"), Encoding.UTF8))
-                _data = _json.Deserialize<Seed>(r.ReadToEnd());
-            foreach (var doc in _data.Documents) doc.Date = DateTime.Today.AddDays(-doc.DaysAgo);
+                _d = _json.Deserialize<Seed>(r.ReadToEnd());
+            foreach (var doc in _d.Documents) doc.Date = DateTime.Today.AddDays(-doc.DaysAgo);
         }
 
-        public string ApiKey => _data.ApiKey;
+        public string ApiKey => _d.ApiKey;
         public string BaseUrl { get; private set; }
 
         public void Start(int port)
@@ -117,7 +117,7 @@ namespace BrisaRaApiStub
                 byte[] input;
                 using (var ms = new MemoryStream()) { ctx.Request.InputStream.CopyTo(ms); input = ms.ToArray(); }
                 object result;
-                lock (_data) result = Route(ctx.Request, input);
+                lock (_d) result = Route(ctx.Request, input);
                 if (result is byte[] bytes) { body = bytes; type = "application/octet-stream"; }
                 else body = Encoding.UTF8.GetBytes(result == null ? "" : _json.Serialize(result));
             }
@@ -138,56 +138,56 @@ namespace BrisaRaApiStub
 
         private object Route(HttpListenerRequest req, byte[] input)
         {
-            string path = req.Url.AbsolutePath.TrimEnd('/'), method = req.HttpMethod;
+            string path = req.Url.AbsolutePath.TrimEnd('/'), m = req.HttpMethod;
             var q = req.QueryString;
-            Match match = null;
-            if (method == "GET" && (match = Regex.Match(path, "^/images/([0-9a-f]{32}\\.png)$")).Success)
-                return _images.TryGetValue(match.Groups[1].Value, out var png) ? png : throw new Fail(404, "Görsel bulunamadı.");
+            Match x = null;
+            if (m == "GET" && (x = Regex.Match(path, "^/images/([0-9a-f]{32}\\.png)$")).Success)
+                return _images.TryGetValue(x.Groups[1].Value, out var png) ? png : throw new Fail(404, "Görsel bulunamadı.");
             if (!path.StartsWith("/api/v1/")) throw new Fail(404, "Bilinmeyen adres.");
-            if (req.Headers["X-Api-Key"] != _data.ApiKey) throw new Fail(401, "API anahtarı geçersiz.");
+            if (req.Headers["X-Api-Key"] != _d.ApiKey) throw new Fail(401, "API anahtarı geçersiz.");
             path = path.Substring(8);
             string text = Encoding.UTF8.GetString(input);
-            Func<string, bool> at = pattern => (match = Regex.Match(path, "^" + pattern.Replace("{id}", "([0-9a-fA-F-]{36})") + "$")).Success;
-            Func<int, Guid> id = i => Guid.Parse(match.Groups[i].Value);
+            Func<string, bool> at = pattern => (x = Regex.Match(path, "^" + pattern.Replace("{id}", "([0-9a-fA-F-]{36})") + "$")).Success;
+            Func<int, Guid> id = i => Guid.Parse(x.Groups[i].Value);
 
-            if (method == "GET" && at("license"))
-                return new { _data.Company.CompanyId, _data.Company.CompanyName, _data.Company.MembershipType, IsActive = false, Message = "Bu hesabın geçerli bir kullanım hakkı (lisans) yok; araçlar kilitli kalır." };
-            if (method == "GET" && at("customers"))
-                return _data.Customers.Where(c => Has(c.Name, q["search"]) || Has(c.Code, q["search"])).Take(100).ToList();
-            if (method == "GET" && at("customers/{id}/products"))
+            if (m == "GET" && at("license"))
+                return new { _d.Company.CompanyId, _d.Company.CompanyName, _d.Company.MembershipType, IsActive = false, Message = "Bu hesabın geçerli bir kullanım hakkı (lisans) yok; araçlar kilitli kalır." };
+            if (m == "GET" && at("customers"))
+                return _d.Customers.Where(c => Has(c.Name, q["search"]) || Has(c.Code, q["search"])).Take(100).ToList();
+            if (m == "GET" && at("customers/{id}/products"))
             {
                 var list = ProductsOf(CustomerById(id(1)).CustomerId)
                     .Where(p => (Has(p.ProductCode, q["search"]) || Has(p.ProductName, q["search"])) && (q["customizableOnly"] != "true" || p.IsCustomizable))
                     .OrderBy(p => p.ProductCode, StringComparer.Ordinal).ToList();
                 return Page(list, q, Out);
             }
-            if (method == "GET" && at("customers/{id}/products/{id}/order-lines"))
+            if (m == "GET" && at("customers/{id}/products/{id}/order-lines"))
             {
                 var customer = CustomerById(id(1)); var product = ProductById(id(2));
-                return _data.Documents.Where(d => d.LedgerId == customer.CustomerId && (q["openOnly"] != "true" || d.Status == "Açık"))
+                return _d.Documents.Where(d => d.LedgerId == customer.CustomerId && (q["openOnly"] != "true" || d.Status == "Açık"))
                     .SelectMany(d => d.Lines.Select((l, i) => new { d, l, No = i + 1 }))
                     .Where(t => t.l.ProductId == product.ProductId && !string.IsNullOrWhiteSpace(t.l.LineId))
                     .OrderByDescending(t => t.d.Date)
                     .Select(t => new { t.d.Kind, t.d.DocumentId, t.d.VoucherNo, Date = Iso(t.d.Date), t.d.Status, t.l.LineId, LineNo = t.No, Qty = t.l.Quantity, t.l.LineDescription }).ToList();
             }
-            if (method == "GET" && at("products/schema/new"))
-                return new { SuggestedProductCode = NextCode(), _data.Groups, _data.Brands, _data.Units, _data.Taxes, CustomizableProducts = _data.Products.Where(p => p.IsTemplate).Select(p => new { Id = p.ProductId, Name = p.ProductName }).ToList() };
-            if (method == "GET" && at("products/schema/edit"))
-                return new { ReferenceCurrencies = _data.Currencies };
-            if (method == "GET" && at("products/{id}/configuration"))
+            if (m == "GET" && at("products/schema/new"))
+                return new { SuggestedProductCode = NextCode(), _d.Groups, _d.Brands, _d.Units, _d.Taxes, CustomizableProducts = _d.Products.Where(p => p.IsTemplate).Select(p => new { Id = p.ProductId, Name = p.ProductName }).ToList() };
+            if (m == "GET" && at("products/schema/edit"))
+                return new { ReferenceCurrencies = _d.Currencies };
+            if (m == "GET" && at("products/{id}/configuration"))
             {
                 var t = ProductById(id(1));
                 if (!t.IsTemplate) throw new Fail(404, "Bu ürün özelleştirilebilir bir şablon değil.");
                 return new { Attributes = t.Configuration };
             }
-            if (method == "POST" && at("design-price"))
+            if (m == "POST" && at("design-price"))
             {
                 var r = _json.Deserialize<PriceRequest>(text);
                 CustomerById(r.CustomerId);
                 decimal unit = Price(ProductById(r.ProductId), r.WidthMm, r.HeightMm, r.Attributes);
                 return new { UnitPrice = unit };
             }
-            if (method == "POST" && at("product-images"))
+            if (m == "POST" && at("product-images"))
             {
                 var file = FilePart(req, input);
                 if (file.Value.Length < 8 || file.Value[0] != 0x89 || Encoding.ASCII.GetString(file.Value, 1, 3) != "PNG") throw new Fail(400, "Yalnız PNG görsel yüklenebilir.");
@@ -195,13 +195,13 @@ namespace BrisaRaApiStub
                 _images[name] = file.Value;
                 return new { Url = BaseUrl + "/images/" + name };
             }
-            if (method == "POST" && at("products"))
+            if (m == "POST" && at("products"))
             {
                 var p = _json.Deserialize<Product>(text);
                 CustomerById(p.CustomerId);
                 Check(p, Guid.Empty);
-                if (_data.Units.All(u => u.Id != p.UnitId)) throw new Fail(400, "Birim bulunamadı.");
-                if (_data.Taxes.All(t => t.Id != p.TaxId)) throw new Fail(400, "KDV oranı bulunamadı.");
+                if (_d.Units.All(u => u.Id != p.UnitId)) throw new Fail(400, "Birim bulunamadı.");
+                if (_d.Taxes.All(t => t.Id != p.TaxId)) throw new Fail(400, "KDV oranı bulunamadı.");
                 if (p.TemplateProductId != Guid.Empty)
                 {
                     if (p.WidthMm <= 0 || p.HeightMm <= 0) throw new Fail(400, "Özelleştirilebilir üründe en ve boy sıfırdan büyük olmalı.");
@@ -210,42 +210,42 @@ namespace BrisaRaApiStub
                 }
                 else if (p.SalesRate < 0) throw new Fail(400, "Satış fiyatı negatif olamaz.");
                 p.ProductId = Guid.NewGuid(); p.IsTemplate = false; p.Configuration = new List<Attribute>();
-                _data.Products.Add(p);
+                _d.Products.Add(p);
                 return Out(p);
             }
-            if (method == "POST" && at("products/{id}/copy"))
+            if (m == "POST" && at("products/{id}/copy"))
             {
                 var src = ProductById(id(1)); var r = _json.Deserialize<Product>(text);
                 CustomerById(r.CustomerId);
                 if (string.IsNullOrWhiteSpace(r.ProductName)) throw new Fail(400, "Ürün adı boş olamaz.");
                 var p = _json.Deserialize<Product>(_json.Serialize(src));
                 p.ProductId = Guid.NewGuid(); p.ProductCode = NextCode(); p.CustomerId = r.CustomerId; p.ProductName = r.ProductName.Trim(); p.ImageUrl = r.ImageUrl;
-                _data.Products.Add(p);
+                _d.Products.Add(p);
                 return Out(p);
             }
-            if (method == "PUT" && at("products/{id}"))
+            if (m == "PUT" && at("products/{id}"))
             {
                 var p = ProductById(id(1)); var r = _json.Deserialize<Product>(text);
                 Check(r, p.ProductId);
                 if (r.SalesRate < 0) throw new Fail(400, "Fiyat negatif olamaz.");
-                if (!string.IsNullOrEmpty(r.ReferenceCurrencyCode) && _data.Currencies.All(c => c.Code != r.ReferenceCurrencyCode)) throw new Fail(400, "Referans döviz bulunamadı.");
+                if (!string.IsNullOrEmpty(r.ReferenceCurrencyCode) && _d.Currencies.All(c => c.Code != r.ReferenceCurrencyCode)) throw new Fail(400, "Referans döviz bulunamadı.");
                 p.ProductName = r.ProductName.Trim(); p.ProductCode = r.ProductCode.Trim(); p.SalesRate = r.SalesRate; p.Description = r.Description; p.ImageUrl = r.ImageUrl;
                 p.ReferenceCurrencyCode = string.IsNullOrEmpty(r.ReferenceCurrencyCode) ? null : r.ReferenceCurrencyCode;
                 p.BaseSalesPriceInRefCurrency = p.ReferenceCurrencyCode == null ? null : r.BaseSalesPriceInRefCurrency;
                 return Out(p);
             }
-            if (method == "DELETE" && at("products/{id}"))
+            if (m == "DELETE" && at("products/{id}"))
             {
                 var p = ProductById(id(1));
                 if (!CanDelete(p)) throw new Fail(409, "Ürün silinemez: satış belgelerinde kullanılıyor.");
-                _data.Products.Remove(p);
+                _d.Products.Remove(p);
                 _files.RemoveAll(f => f.ProductId == p.ProductId);
                 return null;
             }
             if (at("customers/{id}/products/{id}/design-files"))
             {
                 var customer = CustomerById(id(1)); var product = ProductById(id(2));
-                if (method == "POST")
+                if (m == "POST")
                 {
                     var file = FilePart(req, input);
                     var f = new DesignFile { FileId = Guid.NewGuid(), CustomerId = customer.CustomerId, ProductId = product.ProductId, OriginalFileName = file.Key, Content = file.Value,
@@ -253,24 +253,24 @@ namespace BrisaRaApiStub
                     _files.Add(f);
                     return Out(f);
                 }
-                if (method == "GET")
+                if (m == "GET")
                     return _files.Where(f => f.CustomerId == customer.CustomerId && f.ProductId == product.ProductId).OrderByDescending(f => f.Version).Select(Out).ToList();
             }
-            if (method == "GET" && at("design-files/{id}/content"))
+            if (m == "GET" && at("design-files/{id}/content"))
                 return (_files.FirstOrDefault(f => f.FileId == id(1)) ?? throw new Fail(404, "Tasarım dosyası bulunamadı.")).Content;
-            if (method == "GET" && at("customers/{id}/documents"))
+            if (m == "GET" && at("customers/{id}/documents"))
             {
                 var customer = CustomerById(id(1));
                 string kind = KindOf(q["kind"]);
                 DateTime from = Day(q["from"]), to = Day(q["to"]);
-                var list = _data.Documents.Where(d => d.LedgerId == customer.CustomerId && d.Kind == kind && d.Date.Date >= from && d.Date.Date <= to);
+                var list = _d.Documents.Where(d => d.LedgerId == customer.CustomerId && d.Kind == kind && d.Date.Date >= from && d.Date.Date <= to);
                 list = q["newestFirst"] == "true" ? list.OrderByDescending(d => d.Date) : list.OrderBy(d => d.Date);
                 return Page(list.ToList(), q, d => new { d.DocumentId, d.Kind, d.VoucherNo, Date = Iso(d.Date), d.Status, GrandTotal = Totals(d)[2], d.IsConverted });
             }
-            if (method == "GET" && at("documents/(\\w+)/{id}"))
+            if (m == "GET" && at("documents/(\\w+)/{id}"))
             {
-                string kind = KindOf(match.Groups[1].Value);
-                var d = _data.Documents.FirstOrDefault(o => o.DocumentId == id(2) && o.Kind == kind) ?? throw new Fail(404, "Belge bulunamadı.");
+                string kind = KindOf(x.Groups[1].Value);
+                var d = _d.Documents.FirstOrDefault(o => o.DocumentId == id(2) && o.Kind == kind) ?? throw new Fail(404, "Belge bulunamadı.");
                 var t = Totals(d);
                 return new
                 {
@@ -278,28 +278,28 @@ namespace BrisaRaApiStub
                     NetAmounts = t[0], TotalTax = t[1], GrandTotal = t[2],
                     Lines = d.Lines.Select(l =>
                     {
-                        var p = _data.Products.FirstOrDefault(o => o.ProductId == l.ProductId);
-                        return new { l.ProductId, ProductCode = p?.ProductCode, ProductName = p?.ProductName, Qty = l.Quantity, UnitName = p == null ? null : _data.Units.FirstOrDefault(u => u.Id == p.UnitId)?.Name,
+                        var p = _d.Products.FirstOrDefault(o => o.ProductId == l.ProductId);
+                        return new { l.ProductId, ProductCode = p?.ProductCode, ProductName = p?.ProductName, Qty = l.Quantity, UnitName = p == null ? null : _d.Units.FirstOrDefault(u => u.Id == p.UnitId)?.Name,
                             Rate = l.UnitPrice ?? 0m, NetAmount = LineNet(l), l.DiscountPercent, IsCustomizable = p != null && p.IsCustomizable, l.LineId, l.LineDescription };
                     }).ToList()
                 };
             }
-            if (method == "GET" && at("customers/{id}/catalog"))
+            if (m == "GET" && at("customers/{id}/catalog"))
             {
                 var customer = CustomerById(id(1));
                 return ProductsOf(customer.CustomerId).Concat(ProductsOf(Guid.Empty))
                     .Where(p => Has(p.ProductCode, q["search"]) || Has(p.ProductName, q["search"])).OrderBy(p => p.ProductCode, StringComparer.Ordinal)
                     .Select(p => new { p.ProductId, Code = p.ProductCode, Name = p.ProductName, p.SalesRate, TaxRate = TaxRate(p.TaxId) }).ToList();
             }
-            if (method == "POST" && at("documents/(\\w+)"))
-                return CreateDocument(KindOf(match.Groups[1].Value), _json.Deserialize<DocumentRequest>(text));
+            if (m == "POST" && at("documents/(\\w+)"))
+                return CreateDocument(KindOf(x.Groups[1].Value), _json.Deserialize<DocumentRequest>(text));
             throw new Fail(404, "Bilinmeyen adres.");
         }
 
         /// <summary>A repeated IdempotencyKey returns the first result and stores nothing.</summary>
         private object CreateDocument(string kind, DocumentRequest r)
         {
-            var old = string.IsNullOrEmpty(r.IdempotencyKey) ? null : _data.Documents.FirstOrDefault(d => d.IdempotencyKey == r.IdempotencyKey);
+            var old = string.IsNullOrEmpty(r.IdempotencyKey) ? null : _d.Documents.FirstOrDefault(d => d.IdempotencyKey == r.IdempotencyKey);
             var doc = old;
             if (doc == null)
             {
@@ -309,17 +309,17 @@ namespace BrisaRaApiStub
                 doc = new Document { DocumentId = Guid.NewGuid(), Kind = kind, LedgerId = customer.CustomerId, Date = date, Narration = r.Narration, BillDiscountPercent = r.BillDiscountPercent,
                     IdempotencyKey = r.IdempotencyKey, Status = kind == "invoice" ? "Taslak" : "Açık" };
                 string prefix = kind == "invoice" ? "FAT" : kind == "order" ? "SIP" : "TEK";
-                int no = _data.Documents.Count(d => d.Kind == kind && d.Date.Year == date.Year);
-                do doc.VoucherNo = prefix + "/" + date.Year + "-" + ++no; while (_data.Documents.Any(d => d.VoucherNo == doc.VoucherNo));
+                int no = _d.Documents.Count(d => d.Kind == kind && d.Date.Year == date.Year);
+                do doc.VoucherNo = prefix + "/" + date.Year + "-" + ++no; while (_d.Documents.Any(d => d.VoucherNo == doc.VoucherNo));
                 int n = 0;
                 foreach (var l in r.Lines)
                 {
                     var p = ProductById(l.ProductId);
                     if (l.Quantity <= 0) throw new Fail(400, "Satır miktarı sıfırdan büyük olmalı.");
-                    if (l.TaxId.HasValue && l.TaxId != Guid.Empty && _data.Taxes.All(t => t.Id != l.TaxId)) throw new Fail(400, "KDV oranı bulunamadı.");
+                    if (l.TaxId.HasValue && l.TaxId != Guid.Empty && _d.Taxes.All(t => t.Id != l.TaxId)) throw new Fail(400, "KDV oranı bulunamadı.");
                     doc.Lines.Add(new Line { ProductId = p.ProductId, Quantity = l.Quantity, UnitPrice = l.UnitPrice ?? p.SalesRate, DiscountPercent = l.DiscountPercent, TaxId = l.TaxId, LineDescription = l.LineDescription, LineId = "L-" + ++n });
                 }
-                _data.Documents.Add(doc);
+                _d.Documents.Add(doc);
             }
             return new { doc.VoucherNo, Message = old != null ? "Bu belge daha önce kaydedilmişti." : kind == "invoice" ? "Taslak olarak kaydedildi." : "" };
         }
@@ -340,17 +340,17 @@ namespace BrisaRaApiStub
             return new { Items = list.Skip((page - 1) * size).Take(size).Select(map).ToList(), Page = page, TotalCount = list.Count, TotalPages = Math.Max(1, (list.Count + size - 1) / size) };
         }
 
-        private Customer CustomerById(Guid id) => _data.Customers.FirstOrDefault(c => c.CustomerId == id) ?? throw new Fail(404, "Müşteri bulunamadı.");
-        private Product ProductById(Guid id) => _data.Products.FirstOrDefault(p => p.ProductId == id) ?? throw new Fail(404, "Ürün bulunamadı.");
-        private IEnumerable<Product> ProductsOf(Guid customerId) => _data.Products.Where(p => !p.IsTemplate && p.CustomerId == customerId);
-        private bool CanDelete(Product p) => !_data.Documents.Any(d => d.Lines.Any(l => l.ProductId == p.ProductId));
-        private decimal TaxRate(Guid? taxId) => _data.Taxes.FirstOrDefault(t => t.Id == taxId)?.Rate ?? 0m;
+        private Customer CustomerById(Guid id) => _d.Customers.FirstOrDefault(c => c.CustomerId == id) ?? throw new Fail(404, "Müşteri bulunamadı.");
+        private Product ProductById(Guid id) => _d.Products.FirstOrDefault(p => p.ProductId == id) ?? throw new Fail(404, "Ürün bulunamadı.");
+        private IEnumerable<Product> ProductsOf(Guid customerId) => _d.Products.Where(p => !p.IsTemplate && p.CustomerId == customerId);
+        private bool CanDelete(Product p) => !_d.Documents.Any(d => d.Lines.Any(l => l.ProductId == p.ProductId));
+        private decimal TaxRate(Guid? taxId) => _d.Taxes.FirstOrDefault(t => t.Id == taxId)?.Rate ?? 0m;
 
         /// <summary>Codes U-1001, U-1002, ... : the first one no product holds.</summary>
         private string NextCode()
         {
             int n = 1001;
-            while (_data.Products.Any(p => p.ProductCode == "U-" + n)) n++;
+            while (_d.Products.Any(p => p.ProductCode == "U-" + n)) n++;
             return "U-" + n;
         }
 
@@ -358,7 +358,7 @@ namespace BrisaRaApiStub
         {
             if (string.IsNullOrWhiteSpace(p.ProductName)) throw new Fail(400, "Ürün adı boş olamaz.");
             if (string.IsNullOrWhiteSpace(p.ProductCode)) throw new Fail(400, "Ürün kodu boş olamaz.");
-            if (_data.Products.Any(o => o.ProductId != self && string.Equals(o.ProductCode, p.ProductCode.Trim(), StringComparison.OrdinalIgnoreCase))) throw new Fail(409, "Bu ürün kodu zaten kullanılıyor: " + p.ProductCode.Trim());
+            if (_d.Products.Any(o => o.ProductId != self && string.Equals(o.ProductCode, p.ProductCode.Trim(), StringComparison.OrdinalIgnoreCase))) throw new Fail(409, "Bu ürün kodu zaten kullanılıyor: " + p.ProductCode.Trim());
         }
 
         /// <summary>
@@ -390,7 +390,7 @@ namespace BrisaRaApiStub
             {
                 decimal n = LineNet(l) * keep;
                 net += n;
-                tax += n * TaxRate(l.TaxId.HasValue && l.TaxId != Guid.Empty ? l.TaxId : _data.Products.FirstOrDefault(p => p.ProductId == l.ProductId)?.TaxId) / 100m;
+                tax += n * TaxRate(l.TaxId.HasValue && l.TaxId != Guid.Empty ? l.TaxId : _d.Products.FirstOrDefault(p => p.ProductId == l.ProductId)?.TaxId) / 100m;
             }
             return new[] { Math.Round(net, 2), Math.Round(tax, 2), Math.Round(net, 2) + Math.Round(tax, 2) };
         }
