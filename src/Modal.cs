@@ -159,18 +159,18 @@ namespace Illustrator2BrisaRa.App
             {
                 // Reads the sibling add-in's settings file from the current user's roaming
                 // application data folder.
-                string corelFile = System.IO.Path.Combine(Environment.GetFolderPath(
-                    Environment.SpecialFolder.ApplicationData), "Corel2BrisaRa", Corel2BrisaRa.Addin.BrisaRaApiSettings.FileName);
+                string coreFile = System.IO.Path.Combine(Environment.GetFolderPath(
+                    Environment.SpecialFolder.ApplicationData), "Corel2BrisaRa", "api-settings.dat");
                 // A missing file stops the import with an exception before anything is asked or
                 // copied.
-                if (!System.IO.File.Exists(corelFile))
+                if (!System.IO.File.Exists(coreFile))
                     throw new InvalidOperationException("Corel2BrisaRa ayar dosyası bulunamadı.");
                 // Declining returns before the folder is created, so nothing on disk changes.
                 if (!Ui.Confirm(ctx.Owner, "Corel2BrisaRa'nin API ayarları (anahtar dahil) bu uygulamaya kopyalansın mı?", "İçe aktar")) return;
                 System.IO.Directory.CreateDirectory(ctx.Dir);
                 // The copy overwrites any settings file already in ctx.Dir; the fields are then
                 // refreshed through reload.
-                System.IO.File.Copy(corelFile, System.IO.Path.Combine(ctx.Dir, Corel2BrisaRa.Addin.BrisaRaApiSettings.FileName), true);
+                System.IO.File.Copy(coreFile, System.IO.Path.Combine(ctx.Dir, "api-settings.dat"), true);
                 ctx.ReloadSettings(); reload(); ctx.Status("Corel ayarları içe aktarıldı.", false);
                 ctx.GuardAsync(delegate { return ctx.RefreshLicenseAsync(); });
             }); }, "Aynı Windows kullanıcısıyla şifrelenmiş dosya kopyalanır; Corel'deki dosya değişmez.");
